@@ -159,9 +159,9 @@ public sealed class SahaDefterSektoru : ArayuzSektoru
         d.DetayEk("sevkiyat", (k, app) => SdArayuz.SevkiyatDetay(k, app));
         d.DetayEk("hedef_prim", (k, app) => SdArayuz.HedefDetay(k, app));
 
-        d.PanoOzel(7, SdArayuz.PanoBenim);
-        d.PanoOzel(8, SdArayuz.PanoPlasiyerler);
-        d.PanoOzel(9, SdArayuz.PanoUyarilar);
+        d.PanoOzel(7, app => SdArayuz.PanoBenim(app));
+        d.PanoOzel(8, app => SdArayuz.PanoPlasiyerler(app));
+        d.PanoOzel(9, app => SdArayuz.PanoUyarilar(app));
 
         d.Rapor("plasiyer-performansi", SdRaporlar.PlasiyerPerformansi);
         d.Rapor("ziyaret-uyumu", SdRaporlar.VisitCompliance);
@@ -213,7 +213,7 @@ public sealed class SahaDefterSektoru : ArayuzSektoru
             "SELECT `musteri_id` FROM `siparis` WHERE `tarih_saat` >= ? AND `kaynak` = 'saha' ORDER BY `tarih_saat` DESC LIMIT 1",
             bugun + " 00:00:00");
         if (saha == 0) saha = musteri;
-        if (saha != 0) yield return new EkranSenaryosu("sayfa-saha-musteri", "s:saha", baglam: new { id = saha });
+        if (saha != 0) yield return new EkranSenaryosu("sayfa-saha-musteri", "s:saha", baglam: new { musteri = saha });
 
         var plasiyer = app.Db.DegerTam(
             "SELECT `plasiyer_id` FROM `tahsilat` WHERE `teslim_durumu` = 'plasiyerde' GROUP BY `plasiyer_id` " +
@@ -221,14 +221,14 @@ public sealed class SahaDefterSektoru : ArayuzSektoru
         if (plasiyer != 0) yield return new EkranSenaryosu("sayfa-gun-sonu-plasiyer", "s:gun-sonu", baglam: new { plasiyer, tarih = bugun });
 
         var onay = app.Db.DegerTam("SELECT `siparis_id` FROM `onay_talebi` WHERE `durum` = 'bekliyor' AND `siparis_id` IS NOT NULL ORDER BY `id` DESC LIMIT 1");
-        if (onay != 0) yield return new EkranSenaryosu("sayfa-onay-kuyrugu-siparis", "s:onay-kuyrugu", baglam: new { tablo = "siparis", id = onay });
+        if (onay != 0) yield return new EkranSenaryosu("sayfa-onay-kuyrugu-siparis", "s:onay-kuyrugu", baglam: new { varlik = "siparis", id = onay });
 
         var b2b = app.Db.DegerTam("SELECT `id` FROM `musteri` WHERE `b2b_aktif` = 1 AND `b2b_token` IS NOT NULL ORDER BY `id` LIMIT 1");
-        if (b2b != 0) yield return new EkranSenaryosu("sayfa-b2b-musteri", "s:b2b", baglam: new { id = b2b });
+        if (b2b != 0) yield return new EkranSenaryosu("sayfa-b2b-musteri", "s:b2b", baglam: new { musteri = b2b });
 
         var plan = app.Db.KolonTam("SELECT `id` FROM `siparis` WHERE `durum` = 'onaylandi' ORDER BY `teslim_tarihi`, `id` LIMIT 3");
         if (plan.Count > 0)
             yield return new EkranSenaryosu("sayfa-sevkiyat-planla-toplama", "s:sevkiyat-planla",
-                baglam: new { tarih = Tr.TarihEkle(bugun, 7, "day"), siparisler = string.Join(",", plan) });
+                baglam: new { teslim = Tr.TarihEkle(bugun, 7, "day"), siparis = string.Join(",", plan) });
     }
 }

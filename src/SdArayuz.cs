@@ -319,7 +319,7 @@ public static class SdArayuz
                 new TabloSutunu("Sipariş", true, "Auto"), new TabloSutunu("Tahsilat", true, "Auto"),
                 new TabloSutunu("Üzerinde", true, "Auto"), new TabloSutunu("Son kayıt", false, "Auto")
             },
-            satirlar, null, i => Gezgin.Sayfa("saha", new { plasiyer = idler[i] }), "Aktif plasiyer yok.");
+            satirlar, null, i => Gezgin.Sayfa("saha", new { p = idler[i] }), "Aktif plasiyer yok.");
         return Ui.Dikey(10, tablo, Not(
             "Üzerinde: kasaya henüz teslim edilmemiş tahsilat (kırmızı: önceki günden kalan var). " +
             "Son kayıt 12 saatten eskiyse kırmızı görünür. Satıra tıklayınca plasiyerin saha ekranı açılır."));

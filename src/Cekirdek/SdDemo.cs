@@ -219,7 +219,7 @@ public static class SdDemo
                 kayit["ruhsat_belge_no"] = "İşyeri ruhsatı 2019/883";
                 kayit["ruhsat_bitis"] = DayOffset(-5);
             }
-            CustomerIds[unvan] = app.Kaydet("musteri", kayit, sessiz: KaydetSecenek.SessizSecenek);
+            CustomerIds[unvan] = app.Kaydet("musteri", kayit, secenek: KaydetSecenek.SessizSecenek);
         }
         var CustomerRecords = app.Listele("musteri").ToDictionary(r => r.Id);
         string Once(int gun) => Saat.Bugun.AddDays(gun).ToString("dd.MM.yyyy", Inv);
@@ -307,7 +307,7 @@ public static class SdDemo
             };
             if (ek != null)
                 a.Birlestir(ek);
-            return app.Kaydet("siparis", a, kalemler: kalemler, sessiz: KaydetSecenek.SessizSecenek);
+            return app.Kaydet("siparis", a, kalemler: kalemler, secenek: KaydetSecenek.SessizSecenek);
         }
         // Siparişin bekleyen onay talepleri onaylanır.
         void ApproveOrderRequests(long sid, string @not = "Müşteri ödeme planı teyit edildi.")
@@ -327,7 +327,7 @@ public static class SdDemo
                 ["tarih_saat"] = zaman, ["plasiyer_id"] = mu["plasiyer_id"], ["musteri_id"] = mid, ["sonuc"] = sonuc,
                 ["enlem"] = SalesRules.RoundMoney(la, 6), ["boylam"] = SalesRules.RoundMoney(lo, 6),
                 ["konum_dogrulugu_m"] = Demo.Sayi(6, 35)
-            }, sessiz: KaydetSecenek.SessizSecenek);
+            }, secenek: KaydetSecenek.SessizSecenek);
         }
         long? CreateShipment(IEnumerable<long> sids, string tarih, string sonDurum = "tamamlandi")
         {
@@ -361,7 +361,7 @@ public static class SdDemo
                 k["evrak_karekod"] = tur == "cek" ? "KRK" + Demo.Sayi(100000000, 999999999).ToString(Inv) : null;
             }
             else if (tur == "kredi_karti" || tur == "havale_eft") k["banka_ref"] = (tur == "kredi_karti" ? "POS-" : "EFT-") + Demo.Sayi(100000, 999999).ToString(Inv);
-            app.Kaydet("tahsilat", k, sessiz: KaydetSecenek.SessizSecenek);
+            app.Kaydet("tahsilat", k, secenek: KaydetSecenek.SessizSecenek);
         }
         bool IsCreditCustomer(long id) => CustomerRecords[id].Metin("durum") == "aktif" && CustomerRecords[id].Metin("odeme_sekli") != "pesin";
 
@@ -438,7 +438,7 @@ public static class SdDemo
         }
 
         // ---- Portföydeki çek/senetler: karekod kaydı ve durumlar ----
-        var portfoy = app.Listele("cek_senet", new Kosul { ["durum"] = "portfoyde" }, sira: "alis_tarihi ASC");
+        var portfoy = app.Listele("cek_senet", new Kosul { ["durum"] = "portfoyde" }, orderBy: "alis_tarihi ASC");
         for (var i = 0; i < portfoy.Count; i++)
         {
             var cz = portfoy[i];
@@ -455,7 +455,7 @@ public static class SdDemo
             }
             else if (i % 4 == 0) d["durum"] = "bankada_tahsilde";
             else if (i % 5 == 3) { d["durum"] = "ciro_edildi"; d["ciro_edilen"] = "Kardelen Gıda Üretim A.Ş. (tedarikçi)"; }
-            if (d.Count > 0) app.Kaydet("cek_senet", d, cz.Id, sessiz: KaydetSecenek.DenetimsizSecenek);
+            if (d.Count > 0) app.Kaydet("cek_senet", d, cz.Id, secenek: KaydetSecenek.DenetimsizSecenek);
         }
 
         // ---- Son iki günün siparişleri; sevkiyatlardan biri yolda ----
@@ -580,7 +580,7 @@ public static class SdDemo
                     ["tarih"] = DayOffset(gun), ["musteri_id"] = mu, ["neden"] = neden, ["durum"] = "talep",
                     ["aciklama"] = neden == "hasarli" ? "Taşımada ezilmiş; fotoğraf müşteride." : null
                 },
-                kalemler: kalemler, sessiz: KaydetSecenek.SessizSecenek);
+                kalemler: kalemler, secenek: KaydetSecenek.SessizSecenek);
             if (hedef == "depoya_ulasti")
                 app.Kaydet("iade", new Kayit { ["durum"] = "depoya_ulasti" }, id);
             else if (hedef is "onaylandi" or "reddedildi")

@@ -132,7 +132,7 @@ public static class OnayKuyruguSayfasi
         kartGovde.Children.Add(tablo);
         if (bekleyen.Count > 0)
         {
-            kartGovde.Children.Add(Ui.Form((not, AlanGenisligi.Wide)));
+            kartGovde.Children.Add(Ui.Form((not, AlanGenisligi.Genis)));
             kartGovde.Children.Add(SdArayuz.Dugmeler(
                 Ui.Buton("Seçilenleri onayla", "basari", "onay", () => ApplyDecision("onaylandi")),
                 Ui.Buton("Seçilenleri reddet", "tehlike", "kapat", () => ApplyDecision("reddedildi"))));
@@ -203,7 +203,7 @@ public static class OnayKuyruguSayfasi
             {
                 var t = app.Bul("onay_talebi", id);
                 if (t == null || t.Metin("durum") != "bekliyor") continue; // zaten kararlanmış
-                if (!SalesRules.OnayYetkili(app, t)) { bekleyenNot.Add(app.GorunumAdi("onay_talebi", t) + " (yönetici onayı gerekir)"); continue; }
+                if (!SalesRules.OnayYetkili(app, t)) { bekleyenNot.Add(app.GorunumAdi("onay_talebi", t.Id) + " (yönetici onayı gerekir)"); continue; }
                 try
                 {
                     app.Kaydet("onay_talebi", new CY.Veri.Kayit

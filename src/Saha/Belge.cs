@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using CY.Arayuz;
 using CY.Belge;
@@ -33,6 +34,23 @@ public static partial class SdBelgeler
     }
 
     internal static string Yetkili(Kayit m) => m?.Bos("yetkili") == false ? m.Metin("yetkili") : m?.Metin("unvan") ?? string.Empty;
+
+    static byte[]? ResimBaytlari(Uygulama app, string? yol)
+    {
+        if (string.IsNullOrWhiteSpace(yol))
+        {
+            return null;
+        }
+        try
+        {
+            var tam = app.DosyaYolu(yol);
+            return File.Exists(tam) ? File.ReadAllBytes(tam) : null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return null;
+        }
+    }
     #endregion
 
     #region Şablonlar
@@ -370,9 +388,9 @@ public static partial class SdBelgeler
                         u.Kod,
                         u.Ad + (u.Marka.Length > 0 ? "\n" + u.Marka : string.Empty),
                         u.PackSize.ToString(Inv),
-                        f.N.ParaBicim("₺"),
-                        "**" + f.F.ParaBicim("₺") + "**",
-                        (f.F * u.PackSize).ParaBicim("₺"),
+                        f.birim.ParaBicim("₺"),
+                        "**" + f.net.ParaBicim("₺") + "**",
+                        (f.net * u.PackSize).ParaBicim("₺"),
                         "%" + u.VatRate.SayiKisa(4),
                         string.Join(", ", u.Campaigns.Select(SalesRules.KampanyaMetni)),
                     };

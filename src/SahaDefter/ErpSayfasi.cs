@@ -143,9 +143,9 @@ public static class ErpSayfasi
             Ui.Kart(Ui.Tablo(new[]
                     {
                         new TabloSutunu("Sipariş"), new TabloSutunu("Tarih"),
-                        new TabloSutunu("Müşteri", icerik: "2*"), new TabloSutunu("Durum"), new TabloSutunu("Tutar", sayi: true)
+                        new TabloSutunu("Müşteri", genislik: "2*"), new TabloSutunu("Durum"), new TabloSutunu("Tutar", sag: true)
                     }, onizlemeSatirlari,
-                    acilinca: i => Gezgin.Ac("siparis", onizlemeKayit[i].Id), bosMesaji: "Aktarılmamış sipariş yok."),
+                    onSatir: i => Gezgin.Ac("siparis", onizlemeKayit[i].Id), bos: "Aktarılmamış sipariş yok."),
                 "Sıradaki siparişler (ilk 10)"),
             Ui.Izgara(new[] { icer, ik }, 2));
     }
@@ -236,7 +236,7 @@ public static class ErpSayfasi
         string bit = app.Ayar("sd_son_erp_" + tur, string.Empty) ?? string.Empty;
         if (bit.Length == 0)
         {
-            return Ui.Yazi("Geri alınacak aktarım yok.", solan: true, boyut: 12);
+            return Ui.Yazi("Geri alınacak aktarım yok.", soluk: true, boyut: 12);
         }
         Button geri = Ui.Buton("Son aktarımı geri al (" + Tr.TarihSaatBicim(bit) + ")", "hayalet", "geri",
             () => GeriAl(app, b, tur));

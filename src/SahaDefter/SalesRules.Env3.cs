@@ -10,7 +10,7 @@ public static partial class SalesRules
         public int PlanliEdilen { get; init; }
         public int Ziyaret { get; init; }
         public int RotaDisi { get; init; }
-        public decimal? Compliance { get; init; }
+        public decimal? Uyum { get; init; }
         public long Supheli { get; init; }
         public decimal? Donusum { get; init; }
         public OrderedDictionary<long, RotaPlanOgesi> Plan { get; init; } = new OrderedDictionary<long, RotaPlanOgesi>();

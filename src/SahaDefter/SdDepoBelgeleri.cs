@@ -51,10 +51,10 @@ public static class SdDepoBelgeleri
                         kayit.Tam("teslim_cek_adet").ToString(Inv), "**" + cekFark.ToString(Inv) + "**"],
                     ["Kredi kartı (bilgi)", Tr.ParaBicim(kayit["sistem_kk_tutar"]), "—", "—"],
                     ["Havale / EFT (bilgi)", Tr.ParaBicim(kayit["sistem_havale_tutar"]), "—", "—"],
-                ], sagaHizali: [1, 2, 3]);
+                ], sayisal: [1, 2, 3]);
 
         b.Bolum("Tahsilat dökümü");
-        BelgeServisi.TabloYaz(b, ["#", "Makbuz", "Zaman", "Müşteri", "Tür / evrak", "Teslim", "Tutar"], rows, sagaHizali: [0, 6]);
+        BelgeServisi.TabloYaz(b, ["#", "Makbuz", "Zaman", "Müşteri", "Tür / evrak", "Teslim", "Tutar"], rows, sayisal: [0, 6]);
         b.Not("Gün özeti: " + kayit.Tam("siparis_adet") + " sipariş (" + Tr.ParaBicim(kayit["siparis_tutar"])
               + "), " + kayit.Tam("ziyaret_adet") + " ziyaret.");
         b.UzunMetin("Fark açıklaması", kayit.MetinVeyaNull("fark_aciklamasi"));
@@ -100,7 +100,7 @@ public static class SdDepoBelgeleri
             }));
 
         BelgeServisi.TabloYaz(b, ["Alındı", "Raf", "Kod", "Ürün", "Koli", "Adet", "Toplam birim", "Bedava dahil"], rows,
-                              sagaHizali: [4, 5, 6, 7]);
+                              sayisal: [4, 5, 6, 7]);
         b.Bolum("Teslim sırası");
         var teslim = kalemler.Select((k, i) =>
         {
@@ -113,7 +113,7 @@ public static class SdDepoBelgeleri
                 Tr.TelefonBicim(mus?.Metin("telefon")), Tr.ParaBicim(s?["genel_toplam"] ?? (object)0m),
             };
         }).ToList();
-        BelgeServisi.TabloYaz(b, ["#", "Sipariş", "Müşteri / adres", "Telefon", "Tutar"], teslim, sagaHizali: [0, 4]);
+        BelgeServisi.TabloYaz(b, ["#", "Sipariş", "Müşteri / adres", "Telefon", "Tutar"], teslim, sayisal: [0, 4]);
         b.Not("Koli = toplam ÷ koli içi (aşağı yuvarlanır), adet = kalan. Kampanya bedava miktarları toplama dahildir.");
         b.Imzalar("Toplayan", "Kontrol eden");
     }
@@ -167,7 +167,7 @@ public static class SdDepoBelgeleri
                 new("Gönderici", gondericiAdres.Where(x => !string.IsNullOrWhiteSpace(x)).ToArray()),
                 new("Alıcı", "**" + (mus?.Metin("unvan") ?? "") + "**", vknMusteri, SdBelgeler.AdresSatiri(mus, "Adres eksik")));
 
-            BelgeServisi.TabloYaz(b, ["#", "Mal kodu", "Malın cinsi", "Koli / adet", "Miktar", "Birim"], kalemTablo, sagaHizali: [0, 3, 4]);
+            BelgeServisi.TabloYaz(b, ["#", "Mal kodu", "Malın cinsi", "Koli / adet", "Miktar", "Birim"], kalemTablo, sayisal: [0, 3, 4]);
             b.Not("Önizleme: e-İrsaliye mükellefi iseniz resmi irsaliye özel entegratör / ERP üzerinden düzenlenir (e-İrsaliye durumu: "
                   + app.Goster("sevkiyat", "e_irsaliye_durumu", kayit["e_irsaliye_durumu"]) + "). Malı teslim aldım.");
             b.Imzalar(new Imza("Teslim eden", kayit.Metin("sofor_adi")), new Imza("Teslim alan", SdBelgeler.Yetkili(mus)));
@@ -194,7 +194,7 @@ public static class SdDepoBelgeleri
             new[] { "Tahsilat", Tr.ParaBicim(kayit["tahsilat_hedefi"]), Tr.ParaBicim(kayit["gerceklesen_tahsilat"]), "%" + Tr.SayiKisa(kayit["tahsilat_gerceklesme"], 1) },
             new[] { "Ziyaret", kayit.Tam("ziyaret_hedefi").ToString(Inv), kayit.Tam("gerceklesen_ziyaret").ToString(Inv), zHedef },
             new[] { "Yeni müşteri", kayit.Tam("yeni_musteri_hedefi").ToString(Inv), kayit.Tam("gerceklesen_yeni_musteri").ToString(Inv), mHedef },
-        }, sagaHizali: [1, 2, 3]);
+        }, sayisal: [1, 2, 3]);
 
         b.Toplamlar(new (string, string)[]
         {

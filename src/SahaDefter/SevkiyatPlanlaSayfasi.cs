@@ -93,7 +93,7 @@ public static class SevkiyatPlanlaSayfasi
             new TabloSutunu("Teslim", false, "Auto"),
             new TabloSutunu("Koli", true, "Auto"),
             new TabloSutunu("Tutar", true, "Auto"),
-        ], rowsA, null, boslukMetni: "Sevke hazır (onaylanmış) sipariş yok."));
+        ], rowsA, null, bos: "Sevke hazır (onaylanmış) sipariş yok."));
         if (yazabilir)
         {
             aday.Children.Add(Ui.Form(
@@ -152,7 +152,7 @@ public static class SevkiyatPlanlaSayfasi
                 new TabloSutunu("Toplam birim", true, "Auto"),
                 new TabloSutunu("Bedava dahil", true, "Auto"),
                 new TabloSutunu("Sipariş", true, "Auto"),
-            ], rowsO, boslukMetni: "Satır yok."), "Konsolide toplama listesi — " + secili.Count + " sipariş", kapat));
+            ], rowsO, bos: "Satır yok."), "Konsolide toplama listesi — " + secili.Count + " sipariş", kapat));
         }
 
         // --- Açık sevkiyatlar ve tek dokunuşla toplama / yükleme / yola çıktı ---
@@ -201,7 +201,7 @@ public static class SevkiyatPlanlaSayfasi
             new TabloSutunu(string.Empty, false, "Auto"),
         ], rowsS,
             onSatir: i => Gezgin.Ac("sevkiyat", acikSevk[i].Id),
-            boslukMetni: "Açık sevkiyat yok."), "Açık sevkiyatlar"));
+            bos: "Açık sevkiyat yok."), "Açık sevkiyatlar"));
         return icerik;
     }
 

@@ -280,7 +280,7 @@ namespace SahaDefter
                 PlanliEdilen = planliEdilen,
                 Ziyaret = ziyaretler.Count,
                 RotaDisi = edilen.Keys.Count(k => !plan.ContainsKey(k)),
-                Compliance = plan.Count > 0 ? RoundMoney((decimal)planliEdilen / plan.Count * 100, 1) : null,
+                Uyum = plan.Count > 0 ? RoundMoney((decimal)planliEdilen / plan.Count * 100, 1) : null,
                 Supheli = supheli,
                 Donusum = ziyaretler.Count > 0 ? RoundMoney((decimal)donusum / ziyaretler.Count * 100, 1) : null,
             };
@@ -406,28 +406,5 @@ namespace SahaDefter
 
         /// <summary>Uygulama başına bellek önbelleği.</summary>
         private static readonly ConditionalWeakTable<Uygulama, Dictionary<string, object>> Bellek = new();
-
-        /// <summary>Anlaşmalı fiyat kademesi.</summary>
-        public sealed partial record Kademe
-        {
-            private readonly decimal minQuantity;
-            private readonly decimal tierPrice;
-            private readonly decimal discount1;
-            private readonly decimal discount2;
-            private readonly long listId;
-            private readonly string listName;
-            private readonly long revision;
-
-            public Kademe(decimal Min, decimal Fiyat, decimal I1, decimal I2, long ListeId, string ListeAd, long Surum)
-            {
-                minQuantity = Min;
-                tierPrice = Fiyat;
-                discount1 = I1;
-                discount2 = I2;
-                listId = ListeId;
-                listName = ListeAd;
-                revision = Surum;
-            }
-        }
     }
 }

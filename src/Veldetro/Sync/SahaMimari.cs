@@ -24,7 +24,7 @@ public static partial class SalesRules
     public sealed record SahaSonucu(string Durum, string Mesaj, string? No = null);
 
     /// B2B sonucu.
-    public sealed record B2bSonucu(bool Succeeded, string Mesaj, string? Number = null, decimal Tutar = 0m);
+    public sealed record B2bSonucu(bool Ok, string Mesaj, string? No = null, decimal Tutar = 0m);
 
     /// ERP bakiye tablosu ile açık bakiye eşleme sonucu.
     public sealed record ErpBakiyeSonucu(int Guncellenen, List<string> Bulunamayan, List<string> Hatali);

@@ -42,6 +42,20 @@ public static partial class SalesRules
         return r;
     }
 
+    /// <summary>CSV başlıklarının sütun sırası.</summary>
+    sealed class ColumnMap
+    {
+        public List<string> Labels { get; init; } = [];
+
+        /// <summary>Adlardan ilk bulunanın sütunu (adların sırasıyla).</summary>
+        public int? FindFirstIndex(string[] adlar)
+        {
+            foreach (var ad in adlar)
+                if (Labels.IndexOf(ad) is >= 0 and var i) return i;
+            return null;
+        }
+    }
+
     public static ErpBakiyeSonucu ErpBakiyeIce(Uygulama app, string icerik)
     {
         var satirlar = CsvOku(icerik);
@@ -220,9 +234,6 @@ public static partial class SalesRules
     }
 
     // ================================================================== 4. Toplama listesi (planlama)
-
-    public record ToplamaSatiri(Kayit Urun, decimal Miktar, long Koli, decimal Adet,
-                                decimal Bedava, long SiparisSayisi, long Raf);
 
     public static List<ToplamaSatiri> ToplamaListesi(Uygulama app, IEnumerable<long> siparisIdler)
     {

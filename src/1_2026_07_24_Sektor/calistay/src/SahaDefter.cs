@@ -145,7 +145,7 @@ public static class SdRaporlar
         var t = Ui.Tablo(ekranSutunlari ?? sutunlar, satirlar.Select(r =>
                 esle(r).Select(h => (object?)(h.Gorunum ?? h.Metin)).ToArray()).ToList(),
             toplam == null ? null : esle(toplam).Select(h => (object?)(h.Gorunum ?? h.Metin)).ToArray(),
-            satirTikla, bosMesaj: "Seçilen ölçütlerde kayıt yok.");
+            satirTikla, bos: "Seçilen ölçütlerde kayıt yok.");
         Yigin yigin = Ui.Dikey(16);
         foreach (UIElement? oge in ust) if (oge != null) yigin.Children.Add(oge);
         yigin.Children.Add(Ui.Kart(t, kartBasligi));
@@ -291,13 +291,13 @@ public static class SdRaporlar
         UIElement[] alt =
         [
             Ui.Kart(Ui.Tablo(new TabloSutunu[] { S("Plasiyer", "1.2*"), S("Müşteri", "1.8*"), S("Rota", "*"),
-                Sg("Sıra"), S("Son ziyaret") }, uyumsuz, satirTikla: i => Gezgin.Ac("musteri", edilmeyenId[i]),
-                bosMesaj: "Planlı tüm müşteriler ziyaret edilmiş."),
+                Sg("Sıra"), S("Son ziyaret") }, uyumsuz, onSatir: i => Gezgin.Ac("musteri", edilmeyenId[i]),
+                bos: "Planlı tüm müşteriler ziyaret edilmiş."),
                 "Ziyaret edilmeyen planlı müşteriler (" + uyumsuz.Count + ")"),
             Ui.Kart(Ui.Tablo(new TabloSutunu[] { S("Ziyaret"), S("Zaman"), S("Plasiyer", "*"),
                 S("Müşteri", "1.6*"), Sg("Mesafe"), S(string.Empty) }, supheli,
-                satirTikla: i => Gezgin.Ac("ziyaret", supheliler[i].Id),
-                bosMesaj: "Son 7 günde şüpheli ziyaret yok."),
+                onSatir: i => Gezgin.Ac("ziyaret", supheliler[i].Id),
+                bos: "Son 7 günde şüpheli ziyaret yok."),
                 "Şüpheli ziyaretler — son 7 gün (mesafe > " + esik + " m ya da konumsuz)")
         ];
         return Cikti(app, "ziyaret-uyumu", "Ziyaret uyumu",
@@ -415,7 +415,7 @@ public static class SdRaporlar
         aciklama.FontSize = 12;
         var izgara = Ui.Izgara(new UIElement[]
             {
-                Ui.Kart(Ui.Tablo(new TabloSutunu[] { S("Durum", "*"), Sg("Adet"), Sg("Tutar") }, durumOzet, bosMesaj: "Çek / senet yok."), "Duruma göre portföy"),
+                Ui.Kart(Ui.Tablo(new TabloSutunu[] { S("Durum", "*"), Sg("Adet"), Sg("Tutar") }, durumOzet, bos: "Çek / senet yok."), "Duruma göre portföy"),
                 Ui.Kart(Ui.Dikey(8, Ui.CubukGrafik(vade, "para", 170), aciklama), "Haftalık vade dağılımı")
             },
             sutunSayisi: 2, esikGenislik: 380);
@@ -621,7 +621,7 @@ public static class SdRaporlar
         }
         var karKart = Ui.Kart(Ui.Tablo(new TabloSutunu[] { S("Plasiyer", "*"), S("Sipariş"), S("Ürün", "1.6*"), Sg("Birim net"),
             Sg("Taban (alış + min. kâr)"), S("İskontolar", "*") }, kar,
-            satirTikla: i => Gezgin.Ac("siparis", detayId[i]), bosMesaj: "Kâr alt sınırı altında satır yok."),
+            onSatir: i => Gezgin.Ac("siparis", detayId[i]), bos: "Kâr alt sınırı altında satır yok."),
             "Kâr alt sınırı altındaki satırlar");
         return Cikti(app, "iskonto-sapma", "Fiyat-iskonto sapması",
             [

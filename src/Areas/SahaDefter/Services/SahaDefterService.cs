@@ -1,4 +1,5 @@
-using ALMERO.Veri;
+using CY.Veri;
+using System.IO;
 using System.Text.RegularExpressions;
 
 namespace SahaDefter;

@@ -166,17 +166,17 @@ public static class B2bSayfasi
 
             var fiyat_hucresi = Ui.Dikey(1);
             fiyat_hucresi.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            var birim = Ui.Yazi(Tr.ParaBicim(fiyat.Birim), false, 12.8, true);
+            var birim = Ui.Yazi(Tr.ParaBicim(fiyat.net), false, 12.8, true);
             birim.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             fiyat_hucresi.Children.Add(birim);
-            if (fiyat.Tenzil) {
-                var eski = Ui.Yazi(Tr.ParaBicim(fiyat.Eski), true, 11.5);
+            if (fiyat.iskonto) {
+                var eski = Ui.Yazi(Tr.ParaBicim(fiyat.birim), true, 11.5);
                 eski.TextDecorations = System.Windows.TextDecorations.Strikethrough;
                 eski.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
                 fiyat_hucresi.Children.Add(eski);
             }
 
-            return new object[] { urun_hucresi, rozetler, fiyat_hucresi, Tr.ParaBicim(fiyat.Birim * u.PackSize) };
+            return new object[] { urun_hucresi, rozetler, fiyat_hucresi, Tr.ParaBicim(fiyat.net * u.PackSize) };
         }).ToList();
 
         var min = app.SektorAyarOndalik("b2b_min_tutar", 1500m);

@@ -96,7 +96,7 @@ public static class GunSonuSayfasi
             Ui.Istatistik("Çek / senet", oz.SistemCekAdet + " adet", "fis", "mor", Tr.ParaBicim(oz.SistemCekTutar)),
             Ui.Istatistik("Kart + havale", Tr.ParaBicim(oz.SistemKkTutar + oz.SistemHavaleTutar), "kart", "mavi", "bilgi amaçlı"),
             Ui.Istatistik("Gün özeti", oz.SiparisAdet + " sipariş", "sepet", "turkuaz", Tr.ParaBicim(oz.SiparisTutar) + " · " + oz.ZiyaretAdet + " ziyaret"),
-        }, min: 200, bosluk: 16));
+        }, esikGenislik: 200, bosluk: 16));
         if (oz.Tahsilatlar.Count == 0) sayfa.Children.Add(Ui.Uyari("Bu plasiyerin " + Tr.TarihBicim(tarih) + " tarihine kadar kasaya teslim etmediği tahsilat yok. Yine de gün özeti için sıfır tutanak oluşturabilirsiniz.", "bilgi"));
         if (oz.Gec > 0) sayfa.Children.Add(Ui.Uyari(oz.Gec + " tahsilat önceki günlerden kalmış (geç teslim). Önceki gün kapanmadan bu gün kapatılırsa hepsi bu tutanağa girer.", "uyari"));
 

@@ -1,0 +1,59 @@
+// Stand-in for the CY framework: export of tables (CSV, which Excel opens) and documents (HTML, printable to PDF).
+// Csv is headless: no WPF type anywhere in this file.
+using System.IO;
+using System.Text;
+using CY.Belge;
+using CY.Veri;
+
+namespace CY.Arayuz;
+
+public static class DisaAktar
+{
+    // ';'-separated lines (the Turkish Excel list separator; decimals keep their comma), quoted where needed.
+    public static string Csv(IEnumerable<IEnumerable<object?>> satirlar)
+    {
+        var sb = new StringBuilder();
+        foreach (var satir in satirlar) sb.Append(string.Join(";", satir.Select(Hucre))).Append("\r\n");
+        return sb.ToString();
+    }
+
+    static string Hucre(object? x)
+    {
+        var m = x switch { null => string.Empty, string s => s, IFormattable f => f.ToString(null, Tr.Kultur), _ => x.ToString() ?? string.Empty };
+        return m.IndexOfAny([';', '"', '\r', '\n']) < 0 ? m : "\"" + m.Replace("\"", "\"\"") + "\"";
+    }
+
+    // Asks where to save and writes the table as CSV (with a BOM, so Excel reads the Turkish letters), then opens it.
+    public static void Tablo(Uygulama app, string dosyaAdi, string sayfaAdi, IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<object?>> satirlar)
+    {
+        var yol = Ileti.DosyaKaydet("Excel / CSV dosyası (*.csv)|*.csv", dosyaAdi + ".csv");
+        if (yol is null) return;
+        if (!Yaz(yol, Csv([basliklar, .. satirlar]), true)) return;
+        app.Bildir("basari", sayfaAdi + " kaydedildi: " + Path.GetFileName(yol));
+        Ileti.KabuklaAc(yol);
+    }
+
+    // The document renderer is not rebuilt: the document is saved as a self-contained HTML page and opened,
+    // where the browser prints it (or saves it as PDF).
+    public static void Pdf(Uygulama app, BelgeYazici belge, string ad)
+    {
+        var yol = Ileti.DosyaKaydet("Yazdırılabilir belge (*.html)|*.html", Tr.KisaAdYap(ad, "-") + ".html");
+        if (yol is null || !Yaz(yol, belge.Html(), false)) return;
+        app.Bildir("basari", "Belge kaydedildi: " + Path.GetFileName(yol));
+        Ileti.KabuklaAc(yol);
+    }
+
+    static bool Yaz(string yol, string metin, bool bom)
+    {
+        try
+        {
+            File.WriteAllText(yol, metin, new UTF8Encoding(bom));
+            return true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Ileti.Hata("Dosya yazılamadı: " + e.Message);
+            return false;
+        }
+    }
+}

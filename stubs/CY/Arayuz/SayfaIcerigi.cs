@@ -1,0 +1,23 @@
+// Stand-in for the CY framework: a page's or report's result (SayfaIcerigi) and a table column (TabloSutunu).
+using System.Windows;
+
+namespace CY.Arayuz;
+
+// The shell shows Baslik and AltBaslik in the page header and the Aksiyonlar buttons in its toolbar.
+public sealed class SayfaIcerigi(UIElement icerik, string? baslik = null)
+{
+    public UIElement Icerik { get; } = icerik;
+    public string? Baslik { get; } = baslik;
+    public string? AltBaslik { get; set; }
+    public List<UIElement> Aksiyonlar { get; } = [];
+}
+
+// genislik: a GridLength text ("Auto", "*", "1.6*", "40"); sag: right-aligned; sar: long text that wraps.
+public sealed class TabloSutunu(string baslik, bool sag = false, string genislik = "Auto", double minGenislik = 0, bool sar = false)
+{
+    public string Baslik { get; } = baslik;
+    public bool Sag { get; } = sag;
+    public string Genislik { get; } = genislik;
+    public double MinGenislik { get; } = minGenislik;
+    public bool Sar { get; } = sar;
+}
