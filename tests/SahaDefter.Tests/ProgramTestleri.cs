@@ -3,6 +3,8 @@ using CY.Veri;
 using SahaDefter;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SahaDefter.Tests;
 
 /// <summary>Program, başlattığı yoldan kurulur: sektör + stand-in, boş bir veritabanında.</summary>

@@ -317,12 +317,32 @@ sealed class KabukPenceresi : Window
             .. sanallar.Select(a => (object?)(k[a] is decimal or double ? Tr.SayiKisa(k[a]) : Cevir.Metin(k[a]))),
         ]).ToList();
         var tablo = Ui.Tablo(sutunlar, hucreler, null, i => KayitAc(t, satirlar[i].Id), "Kayıt yok.");
-        return new SayfaIcerigi(Ui.Kart(tablo), v.Cogul)
+        var sayfa = new SayfaIcerigi(Ui.Kart(tablo), v.Cogul)
         {
             AltBaslik = satirlar.Count + " kayıt" + (suzgec is null ? string.Empty
                 : " · süzgeç: " + string.Join(", ", suzgec.Parametreler.Select(p => app.Goster(t, p.Key, p.Value) is var g && g.Length > 0 ? (v.Alan(p.Key)?.Etiket ?? p.Key) + " = " + g : p.Key))),
         };
+        if (app.Kimlik.Izin(t, "yaz")) sayfa.Aksiyonlar.Add(Ui.Buton("Yeni", "ana", "ekle", () => YeniKayit(t)));
+        return sayfa;
     }, app.Tanim.Varliklar.GetValueOrDefault(t)?.Cogul ?? t, t);
+
+    // ----- new record: its fields start with the table's defaults (schema and Varsayilan) and are saved through Kaydet
+
+    void YeniKayit(string t) => Gorunum(() =>
+    {
+        var v = app.Varlik(t);
+        var k = app.YeniKayit(t);
+        var alanlar = v.Alanlar.Values.Where(a => a.Hesap is null && a.NumaraOnek is null).Select(a => (a.Ad, Alan: a.Secenekler.Count > 0
+            ? (UIElement)Ui.Secim(a.Etiket, a.Secenekler, k.MetinVeyaNull(a.Ad), "—") : Ui.Metin(a.Etiket, k.MetinVeyaNull(a.Ad)))).ToList();
+        var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () => Calistir(() =>
+        {
+            var yeni = new Kayit();
+            foreach (var (ad, alan) in alanlar)
+                yeni[ad] = alan is SecimAlani s ? s.SeciliDeger : ((MetinAlani)alan).Deger.Trim() is { Length: > 0 } d ? d : null;
+            KayitAc(t, app.Kaydet(t, yeni));
+        }));
+        return new SayfaIcerigi(Ui.Kart(Ui.Form([.. alanlar.Select(x => (x.Alan, AlanGenisligi.Yarim))])), "Yeni " + v.Ad.TrKucuk()) { Aksiyonlar = { kaydet } };
+    }, "Yeni kayıt", t);
 
     // A field's display: select values as coloured badges, relations as links to the related record.
     object? Deger(string t, Tanim.AlanTanimi a, Kayit k) => a.Tur switch
