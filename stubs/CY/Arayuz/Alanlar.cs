@@ -9,7 +9,7 @@ public enum AlanGenisligi { Ceyrek = 3, Ucte1 = 4, Yarim = 6, Genis = 8, Tam = 1
 
 public sealed record SecimOgesi(string Deger, string Etiket, string? Aciklama = null);
 
-// A field's chrome: label above, control, a hint (or error) line below.
+// Alanın çerçevesi: üstte etiket, ortada kontrol, altta ipucu (ya da hata) satırı.
 static class Cerceve
 {
     public static (StackPanel Kok, TextBlock Alt) Kur(string? etiket, bool zorunlu, UIElement kontrol, string? aciklama)
@@ -51,7 +51,7 @@ public sealed class SecimAlani : UserControl
         };
     }
 
-    // null for the empty option.
+    // Boş seçenekte null.
     public string? SeciliDeger => kutu.SelectedItem is ComboBoxItem { Tag: string { Length: > 0 } d } ? d : null;
 
     public bool SaltOkunur { get => !kutu.IsEnabled; set => kutu.IsEnabled = !value; }
@@ -88,7 +88,7 @@ public sealed class OnayAlani : UserControl
     public bool Deger => kutu.IsChecked == true;
 }
 
-// A number typed as "12,5" (Turkish) or "12.5"; read clamped to min/max and rounded to `ondalik` places.
+// "12,5" (Türkçe) ya da "12.5" diye yazılan sayı; min/max aralığına sıkıştırılıp `ondalik` basamağa yuvarlanarak okunur.
 public class SayiAlani : UserControl
 {
     static readonly CultureInfo Kultur = CultureInfo.GetCultureInfo("tr-TR");

@@ -1,7 +1,7 @@
 // Stand-in for the CY framework: the namespace CY.Arayuz.Veri, imported by the tablo/* files and otherwise unused.
 namespace CY.Arayuz.Veri
 {
-    // An empty namespace is not written into the assembly, so another project's `using` of it fails (CS0234);
-    // one internal type keeps the namespace in the metadata.
+    // Boş bir ad alanı derlemeye yazılmaz, bu yüzden başka bir projede onu `using` ile almak hata verir (CS0234);
+    // tek bir internal tür ad alanını meta veride tutar.
     internal static class Bos { }
 }

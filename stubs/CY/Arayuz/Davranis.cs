@@ -1,5 +1,5 @@
 // Stand-in for the CY framework: the registry of a sector's behaviour (hooks, list rules, pages, documents, demo, tests).
-// Headless: UI callbacks are kept as object-returning delegates.
+// Arayüzsüz: arayüz geri çağrıları object döndüren temsilciler olarak tutulur.
 using CY.Belge;
 using CY.Veri;
 

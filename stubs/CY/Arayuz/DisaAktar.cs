@@ -1,5 +1,5 @@
 // Stand-in for the CY framework: export of tables (CSV, which Excel opens) and documents (HTML, printable to PDF).
-// Csv is headless: no WPF type anywhere in this file.
+// Csv arayüzsüzdür: bu dosyanın hiçbir yerinde WPF türü yok.
 using System.IO;
 using System.Text;
 using CY.Belge;
@@ -9,7 +9,7 @@ namespace CY.Arayuz;
 
 public static class DisaAktar
 {
-    // ';'-separated lines (the Turkish Excel list separator; decimals keep their comma), quoted where needed.
+    // ';' ile ayrılmış satırlar (Türkçe Excel'in liste ayırıcısı; ondalıklar virgülünü korur), gerekirse tırnak içinde.
     public static string Csv(IEnumerable<IEnumerable<object?>> satirlar)
     {
         var sb = new StringBuilder();
@@ -23,7 +23,7 @@ public static class DisaAktar
         return m.IndexOfAny([';', '"', '\r', '\n']) < 0 ? m : "\"" + m.Replace("\"", "\"\"") + "\"";
     }
 
-    // Asks where to save and writes the table as CSV (with a BOM, so Excel reads the Turkish letters), then opens it.
+    // Nereye kaydedileceğini sorar, tabloyu CSV olarak yazar (Excel Türkçe harfleri okusun diye BOM ile), sonra açar.
     public static void Tablo(Uygulama app, string dosyaAdi, string sayfaAdi, IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<object?>> satirlar)
     {
         var yol = Ileti.DosyaKaydet("Excel / CSV dosyası (*.csv)|*.csv", dosyaAdi + ".csv");
@@ -33,8 +33,8 @@ public static class DisaAktar
         Ileti.KabuklaAc(yol);
     }
 
-    // The document renderer is not rebuilt: the document is saved as a self-contained HTML page and opened,
-    // where the browser prints it (or saves it as PDF).
+    // Belge çizici yeniden kurulmadı: belge kendi başına yeten bir HTML sayfası olarak kaydedilip açılır;
+    // onu tarayıcı yazdırır (ya da PDF olarak kaydeder).
     public static void Pdf(Uygulama app, BelgeYazici belge, string ad)
     {
         var yol = Ileti.DosyaKaydet("Yazdırılabilir belge (*.html)|*.html", Tr.KisaAdYap(ad, "-") + ".html");

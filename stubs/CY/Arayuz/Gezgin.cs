@@ -14,14 +14,14 @@ public static class Gezgin
 
     public static void Ac(string varlik, long id) => KayitAcici?.Invoke(varlik, id);
 
-    // The properties of `parametreler` become page parameters; varlik/id also set SayfaBaglami.Varlik/Id.
+    // `parametreler` nesnesinin özellikleri sayfa parametresi olur; varlik/id SayfaBaglami.Varlik/Id'yi de ayarlar.
     public static void Sayfa(string sayfa, object? parametreler = null) => SayfaAcici?.Invoke(sayfa, SayfaBaglami.Olustur(parametreler));
 
     public static void Rapor(string rapor) => RaporAcici?.Invoke(rapor);
 
     public static void Liste(string varlik, object? filtre = null) => ListeAcici?.Invoke(varlik, SayfaBaglami.Olustur(filtre));
 
-    // Preview of a registered document of a record.
+    // Kaydın kaydedilmiş bir belgesinin önizlemesi.
     public static void Yazdir(string varlik, long id, string sablon) => Yazici?.Invoke(varlik, id, sablon);
 
     public static void Yenile() => Yenileyici?.Invoke();
@@ -31,6 +31,6 @@ public static class KayitIslemleri
 {
     public static event Action<string, long>? Duyuruldu;
 
-    // id 0: any record of the entity.
+    // id 0: varlığın herhangi bir kaydı.
     public static void Duyur(string varlik, long id = 0) => Duyuruldu?.Invoke(varlik, id);
 }

@@ -8,10 +8,10 @@ namespace CY.Arayuz;
 
 public static class Ileti
 {
-    // The shell shows the notice (tur, mesaj) of Kopyala.
+    // Kopyala'nın bildirimini (tur, mesaj) kabuk gösterir.
     public static Action<string, string>? Bildirici { get; set; }
 
-    // A web address, tel: or wa.me link.
+    // Web adresi, tel: ya da wa.me bağlantısı.
     public static void Baglanti(string url) => KabuklaAc(url);
 
     public static void KabuklaAc(string yol)
@@ -50,7 +50,7 @@ public static class Ileti
         else MessageBox.Show(mesaj, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
-    // A question with the given button texts; true for `evet`.
+    // Verilen düğme metinleriyle bir soru; `evet` seçilirse true.
     public static bool Sor(string soru, string baslik, string evet, string hayir)
     {
         var pencere = new Window
@@ -75,7 +75,7 @@ public static class Ileti
         return sonuc;
     }
 
-    // filtre: "Ad (*.x)|*.x"; null when cancelled.
+    // filtre: "Ad (*.x)|*.x"; vazgeçilirse null.
     public static string? DosyaSec(string filtre)
     {
         var d = new OpenFileDialog { Filter = filtre };

@@ -27,8 +27,8 @@ sealed class KabukPenceresi : Window
     readonly ContentControl govde = new() { Margin = new Thickness(24, 20, 24, 24) };
     readonly ComboBox kullanici = new() { Width = 220, VerticalAlignment = VerticalAlignment.Center };
     readonly TextBlock durum = new() { Padding = new Thickness(12, 5, 12, 5), TextWrapping = TextWrapping.Wrap };
-    Action? yenile;           // re-renders the current view
-    string? gosterilenVarlik; // the entity of the list or record shown, refreshed when its records change
+    Action? yenile;           // geçerli görünümü yeniden çizer
+    string? gosterilenVarlik; // gösterilen liste ya da kaydın varlığı; kayıtları değişince yenilenir
     bool kullaniciDoluyor;
 
     public KabukPenceresi(Uygulama app)
@@ -74,7 +74,7 @@ sealed class KabukPenceresi : Window
         kok.Children.Add(new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = govde });
         Content = kok;
 
-        // Navigation and notices of the screens reach this window through these handlers.
+        // Ekranların gezinme istekleri ve bildirimleri bu pencereye bu işleyicilerle ulaşır.
         Gezgin.KayitAcici = KayitAc;
         Gezgin.SayfaAcici = SayfaAc;
         Gezgin.RaporAcici = RaporAc;
@@ -97,9 +97,9 @@ sealed class KabukPenceresi : Window
         Pano();
     }
 
-    // ----- top bar, navigation, notices
+    // ----- üst çubuk, gezinme, bildirimler
 
-    // "Sistem" (null) or a user of sistem_kullanici; the selection stays on the current user.
+    // "Sistem" (null) ya da sistem_kullanici'dan bir kullanıcı; seçim geçerli kullanıcıda kalır.
     void Kullanicilar()
     {
         kullaniciDoluyor = true;
@@ -186,7 +186,7 @@ sealed class KabukPenceresi : Window
         }
     }
 
-    // ----- views: each is drawn by a function kept in `yenile`, so Yenile() and record notices redraw it.
+    // ----- görünümler: her biri `yenile` içinde tutulan bir işlevle çizilir; Yenile() ve kayıt bildirimleri onu yeniden çizer.
 
     void Gorunum(Func<object?> ciz, string baslik, string? varlik)
     {
@@ -205,7 +205,7 @@ sealed class KabukPenceresi : Window
         Ciz();
     }
 
-    // A page or report returns a SayfaIcerigi (title, subtitle, toolbar actions, content) or a bare element.
+    // Sayfa ya da rapor bir SayfaIcerigi (başlık, alt başlık, araç çubuğu eylemleri, içerik) ya da yalın bir öğe döndürür.
     void Goster(string baslik, object? sonuc)
     {
         var araclar = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -252,15 +252,15 @@ sealed class KabukPenceresi : Window
         SayfaCiz(Ad(anahtar), ciz, new SayfaBaglami().Parametre("k", anahtar));
     }
 
-    // The page keeps its SayfaBaglami: its parameters survive a redraw through b.Yenile().
+    // Sayfa kendi SayfaBaglami'nı korur: parametreleri b.Yenile() ile yeniden çizimden sağ çıkar.
     void SayfaCiz(string baslik, Func<Uygulama, SayfaBaglami, object?> ciz, SayfaBaglami b)
     {
         Gorunum(() => ciz(app, b), baslik, null);
         b.Yenileyici = yenile;
     }
 
-    // Dashboard: the first-run texts while the database is empty, then the cards in a Yigin (a card's content may
-    // collapse its card: SdArayuz.KartiGizle looks for the ancestor whose parent is a Yigin).
+    // Pano: veritabanı boşken ilk açılış metinleri, sonra bir Yigin içinde kartlar (kartın içeriği kartını
+    // gizleyebilir: SdArayuz.KartiGizle, üst öğesi Yigin olan atayı arar).
     void Pano() => Gorunum(() =>
     {
         var y = Ui.Dikey(16);
@@ -298,7 +298,7 @@ sealed class KabukPenceresi : Window
         return Ui.Kart(y, "Hoş geldiniz", null, s.FirmaEtiketi + ": " + s.FirmaOrnegi);
     }
 
-    // ----- entity list: the rows of EkranListesi with their "_renk" colour and Sanal columns
+    // ----- varlık listesi: EkranListesi satırları, "_renk" renkleri ve Sanal sütunlarıyla
 
     void Liste(string t, SayfaBaglami? suzgec) => Gorunum(() =>
     {
@@ -326,7 +326,7 @@ sealed class KabukPenceresi : Window
         return sayfa;
     }, app.Tanim.Varliklar.GetValueOrDefault(t)?.Cogul ?? t, t);
 
-    // ----- new record: its fields start with the table's defaults (schema and Varsayilan) and are saved through Kaydet
+    // ----- yeni kayıt: alanlar tablonun varsayılanlarıyla (şema ve Varsayilan) başlar, Kaydet ile kaydedilir
 
     void YeniKayit(string t) => Gorunum(() =>
     {
@@ -344,7 +344,7 @@ sealed class KabukPenceresi : Window
         return new SayfaIcerigi(Ui.Kart(Ui.Form([.. alanlar.Select(x => (x.Alan, AlanGenisligi.Yarim))])), "Yeni " + v.Ad.TrKucuk()) { Aksiyonlar = { kaydet } };
     }, "Yeni kayıt", t);
 
-    // A field's display: select values as coloured badges, relations as links to the related record.
+    // Alanın gösterimi: seçim değerleri renkli rozet, ilişkiler ilgili kayda bağlantı olarak.
     object? Deger(string t, Tanim.AlanTanimi a, Kayit k) => a.Tur switch
     {
         "secim" when !k.Bos(a.Ad) => Ui.Rozet(app.Goster(t, a.Ad, k[a.Ad]), a.Renkler?.GetValueOrDefault(k.Metin(a.Ad)) ?? "gri"),
@@ -352,7 +352,7 @@ sealed class KabukPenceresi : Window
         _ => app.Goster(t, a.Ad, k[a.Ad]),
     };
 
-    // ----- record view: fields, line items, the table's detail panels, action 0 and the documents
+    // ----- kayıt görünümü: alanlar, kalemler, tablonun ayrıntı panelleri, 0. eylem ve belgeler
 
     void KayitAc(string t, long id) => Gorunum(() =>
     {
@@ -378,7 +378,7 @@ sealed class KabukPenceresi : Window
         return sayfa;
     }, app.Tanim.Varliklar.GetValueOrDefault(t)?.Ad ?? t, t);
 
-    // A document is written as HTML into the temp folder and opened by the system (browser: print / save as PDF).
+    // Belge HTML olarak geçici klasöre yazılır ve sistemce açılır (tarayıcı: yazdır / PDF olarak kaydet).
     void Belge(string belge, Kayit k)
     {
         var yol = Path.Combine(Path.GetTempPath(), app.Sektor.Marka.AsciiAd + "-" + belge + "-" + k.Id + ".html");
@@ -386,7 +386,7 @@ sealed class KabukPenceresi : Window
         Ileti.KabuklaAc(yol);
     }
 
-    // ----- "__aktar": import of new cards from a CSV file whose headers are field names (or labels) of the module
+    // ----- "__aktar": başlıkları modülün alan adları (ya da etiketleri) olan bir CSV dosyasından yeni kartların aktarımı
 
     void Aktar(string modul)
     {

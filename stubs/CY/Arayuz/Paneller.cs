@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace CY.Arayuz;
 
-// A StackPanel that leaves `Aralik` between its visible children, also those added later.
+// Görünür çocukları arasında, sonradan eklenenler dahil, `Aralik` kadar boşluk bırakan bir StackPanel.
 public class Yigin : StackPanel
 {
     public double Aralik { get; set; }
@@ -43,7 +43,7 @@ public class Yigin : StackPanel
     }
 }
 
-// SutunSayisi equal columns with Bosluk between cells; fewer columns when a column would be narrower than EsikGenislik.
+// Hücreler arasında Bosluk bırakan SutunSayisi eşit sütun; bir sütun EsikGenislik'ten dar kalacaksa sütun sayısı azalır.
 public class EsitIzgara : Panel
 {
     public int SutunSayisi { get; set; } = 4;

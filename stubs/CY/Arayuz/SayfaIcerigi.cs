@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace CY.Arayuz;
 
-// The shell shows Baslik and AltBaslik in the page header and the Aksiyonlar buttons in its toolbar.
+// Kabuk Baslik ve AltBaslik'ı sayfa başlığında, Aksiyonlar düğmelerini araç çubuğunda gösterir.
 public sealed class SayfaIcerigi(UIElement icerik, string? baslik = null)
 {
     public UIElement Icerik { get; } = icerik;
@@ -12,7 +12,7 @@ public sealed class SayfaIcerigi(UIElement icerik, string? baslik = null)
     public List<UIElement> Aksiyonlar { get; } = [];
 }
 
-// genislik: a GridLength text ("Auto", "*", "1.6*", "40"); sag: right-aligned; sar: long text that wraps.
+// genislik: GridLength metni ("Auto", "*", "1.6*", "40"); sag: sağa hizalı; sar: satır kaydıran uzun metin.
 public sealed class TabloSutunu(string baslik, bool sag = false, string genislik = "Auto", double minGenislik = 0, bool sar = false)
 {
     public string Baslik { get; } = baslik;

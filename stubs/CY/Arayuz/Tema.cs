@@ -15,7 +15,7 @@ static class Tema
         ["mor"] = ("#7e22ce", "#f3e8ff"), ["pembe"] = ("#be185d", "#fce7f3"), ["turkuaz"] = ("#0f766e", "#ccfbf1"),
     };
 
-    // Segoe MDL2 Assets glyphs for the icon keys the screens use.
+    // Ekranların kullandığı simge anahtarları için Segoe MDL2 Assets glifleri.
     static readonly Dictionary<string, char> Simgeler = new(StringComparer.Ordinal)
     {
         ["harita"] = '\uE707', ["konum"] = '\uE81D', ["belge"] = '\uE8A5', ["etiket"] = '\uE8EC', ["dis_baglanti"] = '\uE8A7',
@@ -32,7 +32,7 @@ static class Tema
 
     public static string Simge(string ad) => Simgeler.TryGetValue(ad, out var s) ? s.ToString() : "\u2022";
 
-    // A colour name of the schema ("kirmizi") or a hex colour; unknown names are grey.
+    // Şemadaki bir renk adı ("kirmizi") ya da onaltılık renk; bilinmeyen adlar gri olur.
     static (string Koyu, string Acik) Ton(string? ad) => ad is not null && Tonlar.TryGetValue(ad, out var t) ? t
         : ad is ['#', _, _, _, _, _, _] ? (ad, "#26" + ad[1..]) : Tonlar["gri"];
 
@@ -46,7 +46,7 @@ static class Tema
         return f;
     }
 
-    // The resource keys the screens read with SetResourceReference; the accent is the brand colour.
+    // Ekranların SetResourceReference ile okuduğu kaynak anahtarları; vurgu rengi markanın rengidir.
     public static ResourceDictionary Kaynaklar(string? vurgu)
     {
         var v = vurgu is ['#', _, _, _, _, _, _] ? vurgu : "#4338ca";

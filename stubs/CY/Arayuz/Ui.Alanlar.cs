@@ -3,7 +3,7 @@ namespace CY.Arayuz;
 
 public static partial class Ui
 {
-    // bosSecenek: an empty first option ("Tüm ...", "... seçin").
+    // bosSecenek: boş bir ilk seçenek ("Tüm ...", "... seçin").
     public static SecimAlani Secim(string? etiket, IEnumerable<SecimOgesi> secenekler, string? secili = null, string? bosSecenek = null)
         => new(etiket, secenekler, secili, bosSecenek);
 
@@ -12,7 +12,7 @@ public static partial class Ui
 
     public static TarihAlani Tarih(string? etiket, DateTime? deger = null) => new(etiket, deger);
 
-    // maxEntry 0: no limit.
+    // maxEntry 0: sınır yok.
     public static MetinAlani Metin(string? etiket, string? deger = null, string? placeholder = null, bool zorunlu = false,
         string? aciklama = null, string? ipucu = null, int maxEntry = 0)
         => new(etiket, deger, placeholder, zorunlu, aciklama, ipucu, maxEntry);
@@ -23,7 +23,7 @@ public static partial class Ui
         string? aciklama = null, string? ipucu = null, decimal? min = null, decimal? max = null)
         => new(etiket, deger, ondalik, sonek, zorunlu, aciklama, ipucu, min, max);
 
-    // mercek: the amount in large type; ipucu: a line under the field.
+    // mercek: tutar büyük yazıyla; ipucu: alanın altında bir satır.
     public static ParaAlani Para(string? etiket, decimal? deger, bool mercek = false, string? ipucu = null) => new(etiket, deger, mercek, ipucu);
 
     public static OnayAlani OnayKutusu(string metin, bool deger = false) => new(metin, deger);

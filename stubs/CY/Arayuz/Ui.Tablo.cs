@@ -11,8 +11,8 @@ public static partial class Ui
 {
     static readonly GridLengthConverter Uzunluk = new();
 
-    // Cells are texts, elements or null. footer: a totals row; onSatir: row click (index into satirlar), a click on
-    // a button or box inside the row stays with that control; bos: the text of an empty table.
+    // Hücreler metin, öğe ya da null. footer: toplamlar satırı; onSatir: satıra tıklama (satirlar içindeki sıra), satırdaki
+    // bir düğmeye ya da kutuya tıklama o kontrolde kalır; bos: boş tablonun metni.
     public static FrameworkElement Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar,
         object?[]? footer = null, Action<int>? onSatir = null, string? bos = null)
     {
@@ -81,7 +81,7 @@ public static partial class Ui
         if (onSatir is not null && n > 0)
         {
             g.Cursor = Cursors.Hand;
-            // Buttons, boxes and links mark the click handled, so a handled click never reaches here.
+            // Düğme, kutu ve bağlantılar tıklamayı işlendi diye işaretler; işlenmiş bir tıklama buraya hiç gelmez.
             g.MouseLeftButtonUp += (_, e) =>
             {
                 for (var d = e.OriginalSource as DependencyObject; d is not null; d = Ust(d))
@@ -136,7 +136,7 @@ public static partial class Ui
         return g;
     }
 
-    // bicim "para": values as money; otherwise as grouped numbers.
+    // bicim "para": değerler para olarak; değilse basamakları gruplanmış sayı olarak.
     public static UIElement CubukGrafik(IEnumerable<(string Ad, double Deger)> seri, string bicim, double yukseklik = 150)
     {
         var liste = seri.ToList();

@@ -10,7 +10,7 @@ namespace CY.Arayuz;
 
 public static partial class Ui
 {
-    // ----- text and badges
+    // ----- metin ve rozetler
 
     public static TextBlock Yazi(string? metin, bool soluk = false, double boyut = 13, bool kalin = false, bool kisalt = false)
     {
@@ -20,7 +20,7 @@ public static partial class Ui
         return t;
     }
 
-    // Parts are texts or (text, bold) pairs.
+    // Parçalar metin ya da (metin, kalın) çiftleridir.
     public static TextBlock ZenginYazi(params object[] parcalar)
     {
         var t = Yazi(null);
@@ -81,7 +81,7 @@ public static partial class Ui
         return new StackPanel { Margin = new Thickness(0, 16, 0, 16), Children = { s, m } };
     }
 
-    // ----- buttons and icons
+    // ----- düğmeler ve simgeler
 
     static TextBlock Simge(string ad, double boyut) => new()
     {
@@ -129,7 +129,7 @@ public static partial class Ui
         return new Border { Width = boyut, Height = boyut, CornerRadius = new CornerRadius(boyut / 4), Background = Tema.Acik(renk), Child = s };
     }
 
-    // ----- layout
+    // ----- yerleşim
 
     public static Yigin Dikey(double aralik, params UIElement?[] ogeler) => Doldur(new Yigin { Aralik = aralik }, ogeler);
 
@@ -151,7 +151,7 @@ public static partial class Ui
         return g;
     }
 
-    // sag: an element on the right of the header; ipucu: a hint line under the title; dolgu: padding.
+    // sag: başlığın sağındaki öğe; ipucu: başlığın altındaki ipucu satırı; dolgu: iç boşluk.
     public static Border Kart(UIElement icerik, string? baslik = null, UIElement? sag = null, string? ipucu = null, Thickness? dolgu = null)
     {
         var kart = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = dolgu ?? new Thickness(16, 14, 16, 16) };
@@ -176,8 +176,8 @@ public static partial class Ui
         return kart;
     }
 
-    // Fields flow over 12 columns (AlanGenisligi = span); a field that no longer fits starts a new row and the
-    // previous one widens to the row's end.
+    // Alanlar 12 sütuna akar (AlanGenisligi = kapladığı sütun); artık sığmayan alan yeni satır başlatır ve
+    // bir önceki alan satırın sonuna kadar genişler.
     public static UIElement Form(params (UIElement alan, AlanGenisligi genislik)[] alanlar)
     {
         var g = new Grid();
@@ -205,7 +205,7 @@ public static partial class Ui
         return g;
     }
 
-    // A tab's content is built when the tab is first shown.
+    // Sekmenin içeriği, sekme ilk gösterildiğinde kurulur.
     public static UIElement Sekmeler(params (string baslik, Func<UIElement> icerik)[] sekmeler)
     {
         var tc = new TabControl();
@@ -220,7 +220,7 @@ public static partial class Ui
         return tc;
     }
 
-    // Label/value pairs in `sutun` pairs per row; a value is a text or an element.
+    // Her satırda `sutun` çift olmak üzere etiket/değer çiftleri; değer bir metin ya da öğedir.
     public static UIElement TanimListesi(IEnumerable<KeyValuePair<string, object?>> satirlar, int sutun)
     {
         var g = new Grid();

@@ -5,7 +5,7 @@ namespace CY.Belge;
 
 public static class BelgeServisi
 {
-    // The stand-in takes nothing from the application; the footer comes from altNot.
+    // Bu vekil sürüm uygulamadan hiçbir şey almaz; alt bilgi altNot'tan gelir.
     public static BelgeYazici Yazici(object app, string baslik, string? altBaslik, string? altNot, DateTime tarih) =>
         new(baslik) { AltBaslik = altBaslik, Tarih = tarih, AltNot = altNot };
 
@@ -31,7 +31,7 @@ public static class BelgeServisi
         }
         b.Yaz(s.Append("</table>").ToString());
 
-        // A row shorter than the header spans its last cell over the remaining columns.
+        // Başlıktan kısa bir satır, son hücresini kalan sütunlara yayar.
         void Satir(IReadOnlyList<string> hucreler)
         {
             s.Append("<tr>");

@@ -29,7 +29,7 @@ public sealed class BelgeYazici
     public void IkiSutun(Action<BelgeYazici> sol, Action<BelgeYazici> sag) =>
         Yaz("<div class=\"sira\"><div>" + Alt(sol) + "</div><div>" + Alt(sag) + "</div></div>");
 
-    // Nullable-oblivious: callers pass both (string, string) and (string, string?) tuples; a null value shows as empty.
+    // Nullable denetimi dışında: çağıranlar hem (string, string) hem (string, string?) demetleri geçirir; null değer boş görünür.
 #nullable disable
     public void TanimTablosu(params IEnumerable<(string Etiket, string Deger)> satirlar) =>
         Yaz("<table class=\"tanim\">"
