@@ -36,7 +36,7 @@ public class BelgeTestleri
         Assert.Contains((belge, app.Varlik(tablo).Belgeler[belge]), app.Belgeler(tablo, k));
         var metin = Metin(app.BelgeYap(belge, k));
         var kalemler = tablo == "sevkiyat" ? app.Kalemler(tablo, k.Id) : [];
-        var katalog = tablo == "musteri" ? SalesRules.KatalogVeri(app, k) : null;
+        var katalog = belge == "musteri-katalog" ? SalesRules.KatalogVeri(app, k) : null;
         string[] rakamlar = belge switch
         {
             "siparis-fisi" => [k.Metin("siparis_no"), "Genel toplam " + k["genel_toplam"].ParaBicim()],
