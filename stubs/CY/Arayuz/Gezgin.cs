@@ -14,7 +14,7 @@ public static class Gezgin
 
     public static void Ac(string varlik, long id) => KayitAcici?.Invoke(varlik, id);
 
-    // `parametreler` nesnesinin özellikleri sayfa parametresi olur; varlik/id SayfaBaglami.Varlik/Id'yi de ayarlar.
+    // `parametreler` nesnesinin özellikleri sayfa parametresi olur; varlik/id SayfaBaglami.Varlik/Id olarak okunur.
     public static void Sayfa(string sayfa, object? parametreler = null) => SayfaAcici?.Invoke(sayfa, SayfaBaglami.Olustur(parametreler));
 
     public static void Rapor(string rapor) => RaporAcici?.Invoke(rapor);

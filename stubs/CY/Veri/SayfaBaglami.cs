@@ -7,8 +7,9 @@ namespace CY.Veri;
 public class SayfaBaglami
 {
     public Dictionary<string, string> Parametreler { get; } = new(StringComparer.Ordinal);
-    public string? Varlik { get; set; }
-    public long? Id { get; set; }
+    // Sayfanın varlik/id parametreleri: parametreler temizlenince bunlar da düşer.
+    public string? Varlik => Al("varlik");
+    public long? Id => Al("id") is { } id ? Cevir.Tam(id) : null;
     /// <summary>Kabuğun verdiği yeniden çizme işi.</summary>
     public Action? Yenileyici { get; set; }
 
@@ -25,7 +26,7 @@ public class SayfaBaglami
 
     public void Yenile() => Yenileyici?.Invoke();
 
-    /// <summary>Anonim nesneden ya da sözlükten bağlam: varlik/id anahtarları Varlik/Id olur.</summary>
+    /// <summary>Anonim nesneden ya da sözlükten bağlam.</summary>
     public static SayfaBaglami Olustur(object? baglam)
     {
         var b = new SayfaBaglami();
@@ -37,8 +38,6 @@ public class SayfaBaglami
         };
         foreach (var (ad, deger) in ciftler)
             if (deger is not null) b.Parametreler[ad] = Cevir.Metin(deger);
-        b.Varlik = b.Al("varlik");
-        b.Id = b.Al("id") is { } id ? Cevir.Tam(id) : null;
         return b;
     }
 }
