@@ -40,7 +40,8 @@ sealed class KabukPenceresi : Window
         Height = 860;
         SetResourceReference(BackgroundProperty, "CardAltBrush");
 
-        var ust = new DockPanel { Background = Tema.Firca(marka.Renk is ['#', _, _, _, _, _, _] ? marka.Renk : "#4338ca") };
+        var ust = new DockPanel();
+        ust.SetResourceReference(Panel.BackgroundProperty, "AccentBrush");
         var sag = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12), VerticalAlignment = VerticalAlignment.Center };
         sag.Children.Add(new TextBlock { Text = "Kullanıcı ", Foreground = System.Windows.Media.Brushes.White, VerticalAlignment = VerticalAlignment.Center });
         sag.Children.Add(kullanici);
@@ -158,7 +159,7 @@ sealed class KabukPenceresi : Window
         }
         catch (Exception e)
         {
-            gezinti.Children.Add(Ui.Yazi(Mesaj(e), true, 11.5));
+            gezinti.Children.Add(Ui.Yazi(e.Message, true, 11.5));
         }
     }
 
@@ -172,8 +173,6 @@ sealed class KabukPenceresi : Window
         durum.Foreground = Tema.Koyu(renk);
     }
 
-    static string Mesaj(Exception e) => e is DogrulamaHatasi d ? string.Join(" ", d.Hatalar.Values) : e.Message;
-
     void Calistir(Action islem)
     {
         try
@@ -182,7 +181,7 @@ sealed class KabukPenceresi : Window
         }
         catch (Exception e)
         {
-            Bildir("hata", Mesaj(e));
+            Bildir("hata", e.Message);
         }
     }
 
@@ -198,7 +197,7 @@ sealed class KabukPenceresi : Window
             }
             catch (Exception e)
             {
-                Goster(baslik, Ui.Uyari(Mesaj(e), "hata"));
+                Goster(baslik, Ui.Uyari(e.Message, "hata"));
             }
         }
         (yenile, gosterilenVarlik) = (Ciz, varlik);
@@ -274,7 +273,7 @@ sealed class KabukPenceresi : Window
             }
             catch (Exception e)
             {
-                icerik = Ui.Uyari(Mesaj(e), "hata");
+                icerik = Ui.Uyari(e.Message, "hata");
             }
             y.Children.Add(Ui.Kart(icerik));
         }
@@ -414,9 +413,9 @@ sealed class KabukPenceresi : Window
                     app.Kaydet(modul, k);
                     eklenen++;
                 }
-                catch (Exception e) when (e is Hata or DogrulamaHatasi)
+                catch (Hata e)
                 {
-                    hatalar.Add(i + 1 + ". satır: " + Mesaj(e));
+                    hatalar.Add(i + 1 + ". satır: " + e.Message);
                 }
             }
             sonuc.Children.Clear();
