@@ -4,33 +4,13 @@ using CY.Arayuz;
 using CY.Veri;
 using SahaDefter;
 using Xunit;
+using static SahaDefter.Tests.ProgramTestleri;
 
 namespace SahaDefter.Tests;
 
 public class EksikIsTestleri
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-
-    static Uygulama Yeni() => Uygulama.Olustur(new SahaDefterSektoru(), ":memory:");
-
-    static long Urun(Uygulama app, string kod, Kayit? ek = null) => app.Kaydet("urun", new Kayit
-    {
-        ["kod"] = kod, ["ad"] = "Test ürünü " + kod, ["marka"] = "Test", ["kategori"] = "yag_salca", ["birim"] = "adet",
-        ["koli_ici"] = 12, ["kdv_orani"] = 10, ["alis_fiyati"] = 6, ["liste_fiyati"] = 10, ["min_kar_orani"] = 5,
-        ["stok_miktari"] = 500, ["min_stok"] = 24, ["aktif"] = 1
-    }.Birlestir(ek), secenek: KaydetSecenek.SessizSecenek);
-
-    static long Musteri(Uygulama app, string unvan, Kayit? ek = null) => app.Kaydet("musteri", new Kayit
-    {
-        ["unvan"] = unvan, ["kanal"] = "bakkal", ["durum"] = "aktif", ["odeme_sekli"] = "pesin", ["vade_gun"] = 30,
-        ["risk_limiti"] = 100000, ["genel_iskonto"] = 0, ["il"] = "Bursa", ["ilce"] = "Osmangazi"
-    }.Birlestir(ek), secenek: KaydetSecenek.SessizSecenek);
-
-    static long Plasiyer(Uygulama app, string kod) => app.Kaydet("plasiyer", new Kayit
-    {
-        ["kod"] = kod, ["ad_soyad"] = "Test Plasiyer " + kod, ["bolge"] = "Osmangazi", ["max_ek_iskonto"] = 3,
-        ["max_vade_gun"] = 45, ["prim_orani"] = 1.5m, ["aktif"] = 1
-    }, secenek: KaydetSecenek.SessizSecenek);
 
     static long Tahsilat(Uygulama app, long mus, long pl, string tur, decimal tutar) => app.Kaydet("tahsilat", new Kayit
     {

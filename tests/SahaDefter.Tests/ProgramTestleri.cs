@@ -12,24 +12,24 @@ public class ProgramTestleri
 {
     internal static Uygulama Yeni() => Uygulama.Olustur(new SahaDefterSektoru(), ":memory:");
 
-    internal static long Urun(Uygulama app, string kod, decimal stok) => app.Kaydet("urun", new Kayit
+    internal static long Urun(Uygulama app, string kod, Kayit? ek = null) => app.Kaydet("urun", new Kayit
     {
-        ["kod"] = kod, ["ad"] = "Ürün " + kod, ["kategori"] = "kuru_gida", ["birim"] = "adet", ["koli_ici"] = 12,
-        ["kdv_orani"] = 10, ["alis_fiyati"] = 6, ["liste_fiyati"] = 10, ["stok_miktari"] = stok, ["min_stok"] = 24, ["aktif"] = 1,
-    });
+        ["kod"] = kod, ["ad"] = "Test ürünü " + kod, ["marka"] = "Test", ["kategori"] = "yag_salca", ["birim"] = "adet",
+        ["koli_ici"] = 12, ["kdv_orani"] = 10, ["alis_fiyati"] = 6, ["liste_fiyati"] = 10, ["min_kar_orani"] = 5,
+        ["stok_miktari"] = 500, ["min_stok"] = 24, ["aktif"] = 1
+    }.Birlestir(ek), secenek: KaydetSecenek.SessizSecenek);
 
-    internal static long Musteri(Uygulama app, string unvan, long plasiyer, decimal riskLimiti = 100000, string durum = "aktif")
-        => app.Kaydet("musteri", new Kayit
-        {
-            ["unvan"] = unvan, ["kanal"] = "bakkal", ["durum"] = durum, ["odeme_sekli"] = "pesin", ["vade_gun"] = 30,
-            ["risk_limiti"] = riskLimiti, ["plasiyer_id"] = plasiyer,
-        });
-
-    internal static long Plasiyer(Uygulama app, string kod, long? kullanici) => app.Kaydet("plasiyer", new Kayit
+    internal static long Musteri(Uygulama app, string unvan, Kayit? ek = null) => app.Kaydet("musteri", new Kayit
     {
-        ["kod"] = kod, ["ad_soyad"] = "Plasiyer " + kod, ["kullanici_id"] = kullanici, ["max_ek_iskonto"] = 3,
-        ["max_vade_gun"] = 45, ["prim_orani"] = 1.5m, ["aktif"] = 1,
-    });
+        ["unvan"] = unvan, ["kanal"] = "bakkal", ["durum"] = "aktif", ["odeme_sekli"] = "pesin", ["vade_gun"] = 30,
+        ["risk_limiti"] = 100000, ["genel_iskonto"] = 0, ["il"] = "Bursa", ["ilce"] = "Osmangazi"
+    }.Birlestir(ek), secenek: KaydetSecenek.SessizSecenek);
+
+    internal static long Plasiyer(Uygulama app, string kod, long? kullanici = null) => app.Kaydet("plasiyer", new Kayit
+    {
+        ["kod"] = kod, ["ad_soyad"] = "Test Plasiyer " + kod, ["bolge"] = "Osmangazi", ["kullanici_id"] = kullanici, ["max_ek_iskonto"] = 3,
+        ["max_vade_gun"] = 45, ["prim_orani"] = 1.5m, ["aktif"] = 1
+    }, secenek: KaydetSecenek.SessizSecenek);
 
     internal static long Siparis(Uygulama app, long musteri, long plasiyer, long urun, long koli) => app.Kaydet("siparis",
         new Kayit { ["musteri_id"] = musteri, ["plasiyer_id"] = plasiyer, ["odeme_sekli"] = "pesin", ["durum"] = "onaylandi" },
@@ -87,10 +87,11 @@ public class ProgramTestleri
         long k1 = app.KullaniciOlustur("Satıcı Bir", "p1@test", "x", "plasiyer"), k2 = app.KullaniciOlustur("Satıcı İki", "p2@test", "x", "plasiyer");
         var mudur = app.KullaniciOlustur("Müdür", "m@test", "x", "satis_muduru");
         long p1 = Plasiyer(app, "P1", k1), p2 = Plasiyer(app, "P2", k2);
-        long m1 = Musteri(app, "Bir Bakkal", p1), m2 = Musteri(app, "İki Market", p2), riskli = Musteri(app, "Riskli Bakkal", p1, 100);
-        var bloke = Musteri(app, "Bloke Bakkal", p2, durum: "bloke");
-        var urun = Urun(app, "U1", 500);
-        Urun(app, "U0", 0);
+        long m1 = Musteri(app, "Bir Bakkal", new Kayit { ["plasiyer_id"] = p1 }), m2 = Musteri(app, "İki Market", new Kayit { ["plasiyer_id"] = p2 });
+        var riskli = Musteri(app, "Riskli Bakkal", new Kayit { ["plasiyer_id"] = p1, ["risk_limiti"] = 100 });
+        var bloke = Musteri(app, "Bloke Bakkal", new Kayit { ["plasiyer_id"] = p2, ["durum"] = "bloke" });
+        var urun = Urun(app, "U1");
+        Urun(app, "U0", new Kayit { ["stok_miktari"] = 0 });
         var onayli = Siparis(app, m1, p1, urun, 1);
         Siparis(app, m2, p2, urun, 1);
         var bekleyen = Siparis(app, riskli, p1, urun, 1);
