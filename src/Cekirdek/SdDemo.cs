@@ -488,8 +488,8 @@ public static class SdDemo
             var baslangic = Saat.Bugun.AddHours(8).AddMinutes(30);
             var zaman = baslangic.AddMinutes(dakika);
             var sinir = Saat.Simdi.AddSeconds(-60);
-            if (zaman > sinir) zaman = sinir;
             if (zaman < baslangic) zaman = baslangic;
+            if (zaman > sinir) zaman = sinir;
             return zaman.ToString("HH:mm", Inv);
         }
         void RecordFieldActivity(string tur, long mid, Kayit veri, string saat, bool uzak = false, bool cevrimdisi = false)

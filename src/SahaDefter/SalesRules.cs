@@ -315,7 +315,7 @@ public static partial class SalesRules
             => string.Join(";", s.Select(k =>
                 k.Tam("urun_id").ToString(Inv) + "|" + FormatFixed(k.Ondalik("birim_fiyat")) +
                 "|" + FormatFixed(k.Ondalik("iskonto1")) + "|" + FormatFixed(k.Ondalik("iskonto2")) +
-                "|" + k.Tam("min_miktar").ToString(Inv)));
+                "|" + FormatFixed(k.Ondalik("min_miktar"))));
 
         if (kalemler is not null)
             fark = fark || Imza(app.Kalemler("fiyat_listesi", eski.Id)) != Imza(kalemler);

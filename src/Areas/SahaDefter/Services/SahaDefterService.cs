@@ -93,7 +93,7 @@ public static partial class SalesRules
                 ["ek_iskonto"] = ek, ["kdv_orani"] = kdv, ["brut_tutar"] = RoundMoney(brut, 2),
                 ["net_tutar"] = net, ["kdv_tutar"] = RoundMoney(net * kdv / 100, 2),
                 ["bedava_mi"] = 0L, ["kampanya_id"] = en?.Id,
-                ["fiyat_elle"] = elleIzin && !s.Bos("fiyat_elle") ? 1L : 0L,
+                ["fiyat_elle"] = elleIzin && !s.Bos("fiyat_elle") && s.Ondalik("birim_fiyat") > 0 ? 1L : 0L,
                 ["_kampanya_tur"] = enTur, ["_carpan"] = carpan, ["_liste"] = fiyat.ListeAd });
             if (en != null && enTur == "koli_bedava" && enBedava > 0)
             {
