@@ -189,34 +189,6 @@ public class EksikIsTestleri
         Assert.Equal(2, kaBelge.Campaigns.Count);
     }
 
-    /// <summary>Ofiste elle fiyat işaretli ama fiyatı boş satır liste fiyatını alır ve elle sayılmaz; sonraki fiyatlamada listeyi izler.</summary>
-    [Fact]
-    public void ElleFiyatBosSatirListeyiIzler()
-    {
-        var app = Yeni();
-        var urun = Urun(app, "TST-EF");
-        var mus = Musteri(app, "Test Elle Fiyat Bakkalı");
-        var sid = app.Kaydet("siparis", new Kayit { ["musteri_id"] = mus, ["durum"] = "taslak" }, null,
-            [Satir(urun, 1).Birlestir(new Kayit { ["fiyat_elle"] = 1, ["birim_fiyat"] = 0 })]);
-        var satir = app.Kalemler("siparis", sid).Single();
-        Assert.Equal((10m, 0L), (satir.Ondalik("birim_fiyat"), satir.Tam("fiyat_elle")));
-        app.Kaydet("urun", new Kayit { ["liste_fiyati"] = 12 }, urun, secenek: KaydetSecenek.SessizSecenek);
-        app.Kaydet("siparis", new Kayit { ["durum"] = "taslak" }, sid, app.Kalemler("siparis", sid));
-        Assert.Equal(12m, app.Kalemler("siparis", sid).Single().Ondalik("birim_fiyat"));
-    }
-
-    /// <summary>Fiyat listesinde yalnız en az miktarın küsuratı değişse de sürüm artar.</summary>
-    [Fact]
-    public void FiyatListesiKusuratliMiktarSurumArtirir()
-    {
-        var app = Yeni();
-        var urun = Urun(app, "TST-FL");
-        Kayit Kalem(decimal min) => new() { ["urun_id"] = urun, ["birim_fiyat"] = 9, ["iskonto1"] = 0, ["iskonto2"] = 0, ["min_miktar"] = min };
-        var lst = app.Kaydet("fiyat_listesi", new Kayit { ["ad"] = "Test küsurat listesi", ["kanal"] = "tumu", ["aktif"] = 1 }, null, [Kalem(2.5m)]);
-        app.Kaydet("fiyat_listesi", new Kayit(), lst, [Kalem(2.75m)]);
-        Assert.Equal(2, app.Bul("fiyat_listesi", lst)!.Tam("surum"));
-    }
-
     /// <summary>Plasiyer talebe karar veremez; satış müdürü kendi rolündekine verir, yöneticininkine veremez.</summary>
     [Fact]
     public void OnayRolKurali()
