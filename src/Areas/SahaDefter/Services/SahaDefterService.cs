@@ -49,7 +49,8 @@ public static partial class SalesRules
                 if (!s.Bos("id")) sonuc.Sil.Add(s.Tam("id"));
                 continue;
             }
-            var fiyat = elleIzin && !s.Bos("fiyat_elle") && s.Ondalik("birim_fiyat") > 0
+            bool elle = elleIzin && !s.Bos("fiyat_elle") && s.Ondalik("birim_fiyat") > 0;
+            var fiyat = elle
                 ? new FiyatSecimi(s.Ondalik("birim_fiyat"), s.Ondalik("iskonto1"), s.Ondalik("iskonto2"), null, "Elle fiyat", 0)
                 : FiyatBul(fiyatlar, urun, miktar);
             decimal birim = RoundMoney(fiyat.BirimFiyat, 2);
@@ -93,7 +94,7 @@ public static partial class SalesRules
                 ["ek_iskonto"] = ek, ["kdv_orani"] = kdv, ["brut_tutar"] = RoundMoney(brut, 2),
                 ["net_tutar"] = net, ["kdv_tutar"] = RoundMoney(net * kdv / 100, 2),
                 ["bedava_mi"] = 0L, ["kampanya_id"] = en?.Id,
-                ["fiyat_elle"] = elleIzin && !s.Bos("fiyat_elle") && s.Ondalik("birim_fiyat") > 0 ? 1L : 0L,
+                ["fiyat_elle"] = elle ? 1L : 0L,
                 ["_kampanya_tur"] = enTur, ["_carpan"] = carpan, ["_liste"] = fiyat.ListeAd });
             if (en != null && enTur == "koli_bedava" && enBedava > 0)
             {
