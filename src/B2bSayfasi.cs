@@ -85,7 +85,7 @@ public static class B2bSayfasi
                     "https://wa.me/" + Tr.TelefonUluslararasi(tel) + "?text=" + Uri.EscapeDataString(BuildInviteText(mm, url)))) : null;
             return new object[] { mm.Metin("durum") == "bloke"
                 ? Ui.Yatay(6, Ui.Yazi(mm.Metin("unvan"), false, 12.8), Ui.Rozet("Bloke", "kirmizi"))
-                : (object)mm.Metin("unvan"), app.GorunumAdi("plasiyer", mm.Tam("plasiyer_id")),
+                : mm.Metin("unvan"), app.GorunumAdi("plasiyer", mm.Tam("plasiyer_id")),
                 var ? Ui.Rozet("Açık", "yesil") : Ui.Rozet("Yok", "gri"),
                 mm.Tam("kvkk_onay") != 0 ? Ui.Rozet("Var", "yesil") : Ui.Rozet("Yok", "sari"),
                 son == null ? Ui.Yazi("—", true) : SdArayuz.IkiSatir(Tr.TarihBicim(son["son"]), son.Tam("n") + " sipariş"),

@@ -153,7 +153,7 @@ public static class GunSonuSayfasi
         var gecmis = app.Listele("gun_sonu", new() { ["plasiyer_id"] = pid }, "tarih DESC", limit: 8);
         sayfa.Children.Add(Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Tutanak"), new TabloSutunu("Tarih"), new TabloSutunu("Sistem nakit", true, "*"), new TabloSutunu("Teslim nakit", true, "*"), new TabloSutunu("Fark", true, "*"), new TabloSutunu("Durum") }, gecmis.Select(g => new object[]
         {
-            g.Metin("gun_sonu_no"), Tr.TarihBicim(g["tarih"]), Tr.ParaBicim(g["sistem_nakit"]), Tr.ParaBicim(g["teslim_nakit"]), g.Ondalik("nakit_fark") == 0m ? (object)Tr.ParaBicim(0m) : Ui.Rozet(Tr.ParaBicim(g["nakit_fark"]), "kirmizi"), SdArayuz.SecimRozeti(app, "gun_sonu", "durum", g["durum"]),
+            g.Metin("gun_sonu_no"), Tr.TarihBicim(g["tarih"]), Tr.ParaBicim(g["sistem_nakit"]), Tr.ParaBicim(g["teslim_nakit"]), g.Ondalik("nakit_fark") == 0m ? Tr.ParaBicim(0m) : Ui.Rozet(Tr.ParaBicim(g["nakit_fark"]), "kirmizi"), SdArayuz.SecimRozeti(app, "gun_sonu", "durum", g["durum"]),
         }).ToList(), onSatir: i => Gezgin.Ac("gun_sonu", gecmis[i].Id), bos: "Önceki gün sonu yok."), "Önceki gün sonları"));
 
         return new SayfaIcerigi(sayfa) { AltBaslik = plasiyer.Metin("ad_soyad") + " · " + Tr.TarihBicim(tarih) };

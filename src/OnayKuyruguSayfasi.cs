@@ -181,7 +181,7 @@ public static class OnayKuyruguSayfasi
             {
                 new TabloSutunu("Karar zamanı"), new TabloSutunu("Tür"), new TabloSutunu("Belge"), new TabloSutunu("Karar"),
                 new TabloSutunu("Karar veren", false, "*"), new TabloSutunu("Not", false, "2*", 0, true), new TabloSutunu("", false, "44"),
-            }, sonSatirlar.Select(s => (IEnumerable<object>)s), null, (Action<int>)(i => Gezgin.Ac("onay_talebi", sonKararlar[i].Id)),
+            }, sonSatirlar.Select(s => (IEnumerable<object>)s), null, i => Gezgin.Ac("onay_talebi", sonKararlar[i].Id),
                 "Son 7 günde karar yok."),
                 "Son kararlar — plasiyere bildir"),
             Ui.Kart(Ui.Tablo(new[]

@@ -220,7 +220,7 @@ public static class SahaFormlari
             Recalculate();
             var kaloli = new Dictionary<string, object?>();
             var kadet = new Dictionary<string, object?>();
-            foreach (var s in satirlar.Where(s => s.Sepette)) { kaloli[s.Urun.Id.ToString((System.IFormatProvider)Inv)] = (object)s.KoliDeger; kadet[s.Urun.Id.ToString((System.IFormatProvider)Inv)] = (object)s.AdetDeger; }
+            foreach (var s in satirlar.Where(s => s.Sepette)) { kaloli[s.Urun.Id.ToString(Inv)] = s.KoliDeger; kadet[s.Urun.Id.ToString(Inv)] = s.AdetDeger; }
             var kayit = new CY.Veri.Kayit
             {
                 ["musteri_id"] = Customer.Id, ["cihaz_kayit_id"] = RecordId,

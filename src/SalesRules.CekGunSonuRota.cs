@@ -76,7 +76,7 @@ namespace SahaDefter
             foreach (var (tutar, vade) in cekler)
             {
                 toplamTutar += tutar;
-                agirlik += tutar * (decimal)Tr.GunFarki(bordroTarihi, vade);
+                agirlik += tutar * Tr.GunFarki(bordroTarihi, vade);
             }
             decimal ortalamaGun = toplamTutar > 0 ? agirlik / toplamTutar : 0;
             decimal aylik = app.SektorAyarOndalik("aylik_vade_farki", 3);

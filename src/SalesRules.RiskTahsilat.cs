@@ -125,7 +125,7 @@ public static partial class SalesRules
                 {
                     ["tur"] = ih.Tur, ["siparis_id"] = sid, ["musteri_id"] = s.Tam("musteri_id"),
                     ["plasiyer_id"] = s.TamVeyaNull("plasiyer_id") is > 0 ? s.Tam("plasiyer_id") : null,
-                    ["talep_eden_id"] = app.Kimlik.KullaniciId ?? (s.TamVeyaNull("olusturan_id") is > 0 ? s.Tam("olusturan_id") : (long?)null),
+                    ["talep_eden_id"] = app.Kimlik.KullaniciId ?? (s.TamVeyaNull("olusturan_id") is > 0 ? s.Tam("olusturan_id") : null),
                     ["talep_zamani"] = Tr.Simdi(), ["hesaplanan_deger"] = Tr.Kisalt(ih.Deger, 480),
                     ["gereken_rol"] = ih.Rol, ["durum"] = "bekliyor",
                 }, null, null, KaydetSecenek.DenetimsizSecenek);

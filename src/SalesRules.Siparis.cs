@@ -287,8 +287,8 @@ public static partial class SalesRules
     public static List<Kayit> PostSatirlar(IReadOnlyDictionary<string, object?> v, decimal ekIskonto = 0m,
         ICollection<long>? izinliUrunler = null)
     {
-        var koliler = UrunSozlugu(v.TryGetValue("koli", out var ko) ? ko : (object?)null);
-        var adetler = UrunSozlugu(v.TryGetValue("adet", out var ad) ? ad : (object?)null);
+        var koliler = UrunSozlugu(v.TryGetValue("koli", out var ko) ? ko : null);
+        var adetler = UrunSozlugu(v.TryGetValue("adet", out var ad) ? ad : null);
         var urunIds = koliler.Keys.Concat(adetler.Keys.Where(x => !koliler.ContainsKey(x))).ToList();
         var pay = new List<Kayit>();
         foreach (var id in urunIds)

@@ -47,7 +47,7 @@ public static partial class SalesRules
     {
         var kullanici = app.Kimlik.KullaniciId ?? 0;
         if (kullanici == 0) return null;
-        var plasiyerId = (long)app.Db.DegerTam(
+        var plasiyerId = app.Db.DegerTam(
             "SELECT `id` FROM `plasiyer` WHERE `kullanici_id` = ? " +
             "ORDER BY `aktif` DESC, `id` ASC LIMIT 1",
             kullanici);
@@ -178,7 +178,7 @@ public static partial class SalesRules
             "SELECT MAX(`tarih_saat`) FROM `siparis` WHERE `musteri_id` = ? " +
             "AND `durum` NOT IN ('iptal', 'taslak')",
             musteriId);
-        var sayi = (long)app.Db.DegerTam(
+        var sayi = app.Db.DegerTam(
             "SELECT COUNT(*) FROM `cek_senet` WHERE `ciranta_musteri_id` = ? " +
             "AND `durum` = 'karsiliksiz' AND `karsiliksiz_tarihi` >= ?",
             musteriId, Tr.TarihEkle(Tr.Bugun(), -365, "day"));

@@ -308,7 +308,7 @@ public static class SdArayuz
                 uyum.Uyum is { } y ? UyumRozeti(y) : Ui.Yazi("—", true, 13.0, false, false),
                 uyum.Supheli <= 0 ? "0" : Ui.Rozet(uyum.Supheli.ToString(Inv), "kirmizi"),
                 Tr.ParaBicim(ozet.SiparisTutar), Tr.ParaBicim(gebe),
-                ozet.Gec > 0 ? Ui.Rozet(Tr.ParaBicim(ozet.Uzerinde), "kirmizi") : (object)Tr.ParaBicim(ozet.Uzerinde),
+                ozet.Gec > 0 ? Ui.Rozet(Tr.ParaBicim(ozet.Uzerinde), "kirmizi") : Tr.ParaBicim(ozet.Uzerinde),
                 son]);
             idler.Add(p.Id);
         }
@@ -518,7 +518,7 @@ public static class SdArayuz
         {
             var sonuc = uyum.Edilen.TryGetValue(n, out var z)
                 ? (z.Tam("supheli") != 0 ? Ui.Yatay(4, SecimRozeti(app, "ziyaret", "sonuc", z["sonuc"]), Ui.Rozet("şüpheli", "kirmizi")) : SecimRozeti(app, "ziyaret", "sonuc", z["sonuc"]))
-                : (UIElement)Ui.Rozet("bekliyor", "gri");
+                : Ui.Rozet("bekliyor", "gri");
             satirlar.Add([rota.Sira.ToString(Inv), app.GorunumAdi("musteri", n), rota.RotaAd, sonuc]);
             musteriIdler.Add(n);
         }

@@ -573,7 +573,7 @@ public static class SdDemo
         {
             var kalemler = satirlar.Select(s => new Kayit
             {
-                ["urun_id"] = ProductIds[s.Kod], ["miktar"] = s.Miktar, ["skt"] = s.Skt is { } o ? DayOffset(o) : (string)null, ["lot_no"] = s.Lot
+                ["urun_id"] = ProductIds[s.Kod], ["miktar"] = s.Miktar, ["skt"] = s.Skt is { } o ? DayOffset(o) : null, ["lot_no"] = s.Lot
             }).ToList();
             var id = app.Kaydet("iade", new Kayit
                 {

@@ -110,7 +110,7 @@ public static class SdDepoBelgeleri
             {
                 (i + 1).ToString(Inv), s?.Metin("siparis_no") ?? "",
                 (mus?.Metin("unvan") ?? "") + "\n" + ((mus?.Metin("adres") ?? "") + " " + (mus?.Metin("ilce") ?? "")).Trim(),
-                Tr.TelefonBicim(mus?.Metin("telefon")), Tr.ParaBicim(s?["genel_toplam"] ?? (object)0m),
+                Tr.TelefonBicim(mus?.Metin("telefon")), Tr.ParaBicim(s?["genel_toplam"] ?? 0m),
             };
         }).ToList();
         BelgeServisi.TabloYaz(b, ["#", "Sipariş", "Müşteri / adres", "Telefon", "Tutar"], teslim, sayisal: [0, 4]);

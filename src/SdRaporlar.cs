@@ -76,20 +76,20 @@ public static class SdRaporlar
         if (bas != null && bit != null)
         {
             oge.Add(Etiket("Dönem"));
-            basG = Ui.Tarih((string?)null, TarihNesnesi(bas));
+            basG = Ui.Tarih(null, TarihNesnesi(bas));
             basG.Width = 150;
             oge.Add(basG);
             var ayiraç = Ui.Yazi("–", soluk: true, boyut: 13);
             ayiraç.VerticalAlignment = VerticalAlignment.Center;
             oge.Add(ayiraç);
-            bitG = Ui.Tarih((string?)null, TarihNesnesi(bit));
+            bitG = Ui.Tarih(null, TarihNesnesi(bit));
             bitG.Width = 150;
             oge.Add(bitG);
         }
         if (gun != null)
         {
             oge.Add(Etiket("Gün"));
-            gunG = Ui.Tarih((string?)null, TarihNesnesi(gun));
+            gunG = Ui.Tarih(null, TarihNesnesi(gun));
             gunG.Width = 150;
             oge.Add(gunG);
         }
