@@ -188,7 +188,7 @@ public static class B2bSayfasi
             Ui.Tablo(new[] { new TabloSutunu("Ürün", false, "2*"), new TabloSutunu("Kampanya / stok", false, "1.4*"),
                 new TabloSutunu("Birim fiyat", true), new TabloSutunu("Koli fiyatı", true) }, satirlar, null, null, "Satışa açık ürün yok."));
         foreach (var ek in veri.Esik)
-            ic.Children.Add(Ui.Yazi("• " + Tr.ParaBicim(ek.Min) + " üzeri siparişe %" + Tr.SayiKisa(ek.Amount, 2) + " (" + ek.Ad + ")", true, 12, false, true));
+            ic.Children.Add(Ui.Yazi("• " + Tr.ParaBicim(ek.Min) + " üzeri siparişe %" + Tr.SayiKisa(ek.IskontoYuzde, 2) + " (" + ek.Ad + ")", true, 12, false, true));
         ic.Children.Add(SdArayuz.Not("Fiyatlar size özel liste fiyatlarıdır (KDV hariç birim fiyat). En az sipariş tutarı " + Tr.ParaBicim(min) + " (KDV dahil). Kampanyalar sepet toplamında otomatik uygulanır; kesin tutar onayda belirlenir."));
         ic.Children.Add(Ui.Uyari("Önizleme: bu görünüm müşterinin linkte göreceği sayfadır; buradan sipariş gönderilmez.", "bilgi"));
         ic.Children.Add(Ui.Bolum("Son siparişleriniz", Ui.Tablo(new[] { new TabloSutunu("Sipariş"), new TabloSutunu("Tarih"),

@@ -112,7 +112,7 @@ public static class SahaFormlari
         var toplayici = Ui.Dikey(4, Ui.UstBaslik("Sipariş özeti"),
             CreateSummaryRow("Ara toplam", SubtotalText), CreateSummaryRow("İskonto", DiscountText), CreateSummaryRow("KDV", VatText), Ui.Ayrac(4, 4), CreateSummaryRow("Genel toplam", genelT, true), notT);
         foreach (var e in veri.Esik.OrderBy(e => e.Min))
-            toplayici.Children.Add(Ui.Yazi("• " + e.Min.ParaBicim() + " üzeri siparişe %" + e.Amount.SayiKisa(2) + " (" + e.Ad + ")", true, 11.5, false, true));
+            toplayici.Children.Add(Ui.Yazi("• " + e.Min.ParaBicim() + " üzeri siparişe %" + e.IskontoYuzde.SayiKisa(2) + " (" + e.Ad + ")", true, 11.5, false, true));
         var ExtraDiscount = Ui.Sayi("Ek iskonto %", null, 1, "%", false, "Yetkiniz %" + plasiyer["max_ek_iskonto"].SayiKisa(2) + "; üstü onaya düşer.", null, 0, IskontoTavan);
         var odeme = Ui.Secim("Ödeme", SalesRules.Odeme, Customer.Bos("odeme_sekli") ? "vadeli" : Customer.Metin("odeme_sekli"));
         var vade = Ui.Sayi("Vade (gün)", Customer.Tam("vade_gun"), 0, null, false, null, null, 0, VadeTavan);
@@ -153,7 +153,7 @@ public static class SahaFormlari
             {
                 var kampanyasiz = h.Odenen.Where(r => r["kampanya_id"] == null).Sum(r => r.Ondalik("net_tutar"));
                 var es = veri.Esik.Where(e => e.Min > kampanyasiz).OrderBy(e => e.Min).FirstOrDefault();
-                if (es != null) notlar.Add((es.Min - kampanyasiz).ParaBicim() + " daha (kampanyasız ürünlerde, KDV hariç) eklerseniz %" + es.Amount.SayiKisa(2) + " iskonto.");
+                if (es != null) notlar.Add((es.Min - kampanyasiz).ParaBicim() + " daha (kampanyasız ürünlerde, KDV hariç) eklerseniz %" + es.IskontoYuzde.SayiKisa(2) + " iskonto.");
             }
             notT.Text = string.Join("\n", notlar) + "\nKesin tutar kayıtta yeniden hesaplanır.";
         }

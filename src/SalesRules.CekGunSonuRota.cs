@@ -120,9 +120,9 @@ namespace SahaDefter
                 ["tarih_saat >="] = tarih + " 00:00:00",
                 ["tarih_saat <="] = tarih + " 23:59:59",
             };
-            Kosul cy = scope + new Kosul { ["durum"] = CiroDurumlari };
-            ozet.SiparisAdet = app.Say("siparis", cy);
-            ozet.SiparisTutar = RoundMoney(app.Topla("siparis", "genel_toplam", cy), 2);
+            Kosul ciro = scope + new Kosul { ["durum"] = CiroDurumlari };
+            ozet.SiparisAdet = app.Say("siparis", ciro);
+            ozet.SiparisTutar = RoundMoney(app.Topla("siparis", "genel_toplam", ciro), 2);
             ozet.ZiyaretAdet = app.Say("ziyaret", scope);
             return ozet;
         }
@@ -290,12 +290,14 @@ namespace SahaDefter
         public static Kayit ZiyaretOnce(Kayit z, Kayit? eski, Uygulama app)
         {
             if (PlasiyerRolu(app))
-            {                long ben = AktifPlasiyerId(app);
+            {
+                long ben = AktifPlasiyerId(app);
                 if (ben == 0) throw new Hata("Kullanıcınız bir plasiyer kartına bağlı değil.");
                 if (eski is not null && eski.Tam("plasiyer_id") != ben)
                     throw new Hata("Başka bir plasiyerin ziyaretini değiştiremezsiniz.");
                 z["plasiyer_id"] = ben;
-            }            Kayit? m = z.Bos("musteri_id") ? null : app.Bul("musteri", z.Tam("musteri_id"));
+            }
+            Kayit? m = z.Bos("musteri_id") ? null : app.Bul("musteri", z.Tam("musteri_id"));
             if (m is not null && z.Bos("plasiyer_id"))
                 z["plasiyer_id"] = m.TamVeyaNull("plasiyer_id") is > 0 ? m.Tam("plasiyer_id") : null;
             bool konumlu = z["enlem"] is not null && z["boylam"] is not null && z.Ondalik("enlem") != 0;
@@ -308,9 +310,9 @@ namespace SahaDefter
             }
             long esik = app.SektorAyarTam("supheli_mesafe_m", 300);
             z["supheli"] = !konumlu || (z["mesafe_m"] is not null && z.Tam("mesafe_m") > esik) ? 1L : 0L;
-            string d8 = DatePart(z.MetinVeyaNull("tarih_saat") ?? Tr.Simdi());
+            string gun = DatePart(z.MetinVeyaNull("tarih_saat") ?? Tr.Simdi());
             z["planli_mi"] = !z.Bos("plasiyer_id") && m is not null
-                             && RotaPlani(app, z.Tam("plasiyer_id"), d8).ContainsKey(m.Id) ? 1L : 0L;
+                             && RotaPlani(app, z.Tam("plasiyer_id"), gun).ContainsKey(m.Id) ? 1L : 0L;
             return z;
         }
 

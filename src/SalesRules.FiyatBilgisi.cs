@@ -15,8 +15,8 @@ public static partial class SalesRules {
 
   public sealed record FiyatSecimi(
       decimal BirimFiyat,
-      decimal FirstRate,
-      decimal SecondRate,
+      decimal Iskonto1,
+      decimal Iskonto2,
       long? ListeId,
       string ListeAd,
       long Surum);

@@ -6,5 +6,5 @@ using static SahaDefter.SalesRules;
 namespace SahaDefter;
 
 public static partial class SalesRules {
-  public sealed partial record Kademe(decimal Min, decimal Fiyat, decimal FirstRate, decimal Iskonto2, long ListeId, string ListeAd, long Surum);
+  public sealed partial record Kademe(decimal Min, decimal Fiyat, decimal Iskonto1, decimal Iskonto2, long ListeId, string ListeAd, long Surum);
 }

@@ -15,7 +15,7 @@ public static partial class SalesRules {
       string Category,
       long PackSize,
       decimal VatRate,
-      decimal ListFactor,
+      decimal ListeFiyati,
       string Birim,
       List<Kademe> PriceTiers,
       List<KatalogKampanya> Campaigns,
@@ -26,13 +26,13 @@ public static partial class SalesRules {
   public sealed record KatalogEsik(
       long Id,
       decimal Min,
-      decimal Amount,
+      decimal IskontoYuzde,
       string Ad);
 
   public sealed record KatalogKampanya(
       long Id,
       string Type,
-      decimal Amount,
+      decimal IskontoYuzde,
       string Birim,
       decimal Kosul,
       decimal Bedava,

@@ -59,8 +59,8 @@ public static partial class SalesRules
 
         // 4) İskonto aşımı — plasiyerin girdiği ek iskonto, plasiyer yetkisinin üstünde.
         var kalemler = app.Kalemler("siparis", s.Id);
-        var oranci = s.Bos("olusturan_id") ? "" : app.Db.DegerMetin("SELECT `rol` FROM `sistem_kullanici` WHERE `id` = ?", s.Tam("olusturan_id")) ?? "";
-        if (pl is not null && (s.Metin("kaynak") == "saha" || oranci == "plasiyer"))
+        var olusturanRol = s.Bos("olusturan_id") ? "" : app.Db.DegerMetin("SELECT `rol` FROM `sistem_kullanici` WHERE `id` = ?", s.Tam("olusturan_id")) ?? "";
+        if (pl is not null && (s.Metin("kaynak") == "saha" || olusturanRol == "plasiyer"))
         {
             var en = kalemler.Where(k => k.Tam("bedava_mi") == 0).Select(k => k.Ondalik("ek_iskonto")).DefaultIfEmpty(0m).Max();
             if (en > pl.Ondalik("max_ek_iskonto") + 0.0001m)
@@ -84,10 +84,10 @@ public static partial class SalesRules
         // 6) Fiyat / cihaz farkı — cihazdaki fiyat listesi sürümü eskiyse ya da çevrimdışı cihaz toplamı sunucu
         // toplamından ayrışıyorsa müdür onayı.
         var tarih = DatePart(s.Metin("tarih_saat"));
-        var sunucuTalep = MusteriFiyatlari(app, m, tarih.Length > 0 ? tarih : null).Surum;
+        var sunucuSurum = MusteriFiyatlari(app, m, tarih.Length > 0 ? tarih : null).Surum;
         var fyNot = new List<string>();
-        if (s["fiyat_listesi_surum"] is not null && s.Tam("fiyat_listesi_surum") < sunucuTalep)
-            fyNot.Add($"cihazdaki fiyat listesi sürümü {s.Tam("fiyat_listesi_surum")}, güncel sürüm {sunucuTalep}");
+        if (s["fiyat_listesi_surum"] is not null && s.Tam("fiyat_listesi_surum") < sunucuSurum)
+            fyNot.Add($"cihazdaki fiyat listesi sürümü {s.Tam("fiyat_listesi_surum")}, güncel sürüm {sunucuSurum}");
         if (s.Tam("cevrimdisi") != 0 && s["cihaz_genel_toplam"] is not null && Math.Abs(genel - s.Ondalik("cihaz_genel_toplam")) > 0.01m)
             fyNot.Add($"cihaz toplamı {Tr.ParaBicim(s["cihaz_genel_toplam"])}, sunucu {Tr.ParaBicim(genel)} (fark {Tr.ParaBicim(genel - s.Ondalik("cihaz_genel_toplam"))})");
         if (fyNot.Count > 0) liste.Add(new Ihlal("fiyat_farki", "satis_muduru", Tr.TrBasBuyuk(string.Join("; ", fyNot))));
@@ -103,16 +103,16 @@ public static partial class SalesRules
     public static (string Durum, string Ozet) OnayEsitle(Uygulama app, Kayit s, List<Ihlal> ihlaller)
     {
         var sid = s.Id;
-        var taleplar = app.Listele("onay_talebi", new() { ["siparis_id"] = sid }, "id ASC");
+        var talepler = app.Listele("onay_talebi", new() { ["siparis_id"] = sid }, "id ASC");
         var gereken = new List<string>();
         var ozet = new List<string>();
         foreach (var ih in ihlaller)
         {
             // Zaten 'onaylandi' bir kayıt varsa yetki seviyesi artmadığı sürece aynı karar geçerlidir — tekrar
             // 'bekliyor'a çekmek her onaylanmış kilidi boşa düşürürdü.
-            if (taleplar.Any(t => t.Metin("tur") == ih.Tur && t.Metin("durum") == "onaylandi"
+            if (talepler.Any(t => t.Metin("tur") == ih.Tur && t.Metin("durum") == "onaylandi"
                 && RolSira(t.Metin("gereken_rol")) >= RolSira(ih.Rol))) continue;
-            var bek = taleplar.FirstOrDefault(t => t.Metin("tur") == ih.Tur && t.Metin("durum") == "bekliyor");
+            var bek = talepler.FirstOrDefault(t => t.Metin("tur") == ih.Tur && t.Metin("durum") == "bekliyor");
             if (bek is not null)
             {
                 var rol = RolSira(bek.Metin("gereken_rol")) >= RolSira(ih.Rol) ? bek.Metin("gereken_rol") : ih.Rol;
@@ -134,7 +134,7 @@ public static partial class SalesRules
             ozet.Add(Etiket(OnayTurleri, ih.Tur) + ": " + ih.Deger);
         }
         // Koşul gitmiş: bekleyen talepler geçersiz olur.
-        foreach (var bek in taleplar)
+        foreach (var bek in talepler)
             if (bek.Metin("durum") == "bekliyor" && !gereken.Contains(bek.Metin("tur")))
                 app.Db.Guncelle("onay_talebi", new Kayit { ["durum"] = "gecersiz", ["karar_notu"] = "Sipariş değişti; koşul ortadan kalktı.", ["karar_zamani"] = Tr.Simdi() }, bek.Id);
         return (gereken.Count > 0 ? "onay_bekliyor" : "onaylandi", string.Join(" · ", ozet));
@@ -147,11 +147,11 @@ public static partial class SalesRules
         var p = new List<object?> { m.Id };
         var sql = "SELECT COALESCE(SUM(`genel_toplam`), 0) FROM `siparis` WHERE `musteri_id` = ? AND `durum` IN ('onaylandi', 'toplaniyor', 'sevk_edildi')";
         if (haricSiparis is > 0) { sql += " AND `id` <> ?"; p.Add(haricSiparis.Value); }
-        var acikSipariş = app.Db.DegerOndalik(sql, p.ToArray());
+        var acikSiparis = app.Db.DegerOndalik(sql, p.ToArray());
         var acikCek = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`), 0) FROM `cek_senet` WHERE `ciranta_musteri_id` = ? AND `durum` IN ('plasiyerde', 'portfoyde', 'bankada_tahsilde', 'teminatta', 'ciro_edildi') AND `vade_tarihi` >= ?", m.Id, Tr.Bugun());
-        var kullanim = RoundMoney(m.Ondalik("bakiye") + acikSipariş + acikCek + yeni, 2);
+        var kullanim = RoundMoney(m.Ondalik("bakiye") + acikSiparis + acikCek + yeni, 2);
         var limit = m.Ondalik("risk_limiti");
-        return new RiskBilgisi(m.Ondalik("bakiye"), acikSipariş, acikCek, yeni, kullanim, limit, limit > 0m ? RoundMoney(kullanim / limit * 100m, 2) : null);
+        return new RiskBilgisi(m.Ondalik("bakiye"), acikSiparis, acikCek, yeni, kullanim, limit, limit > 0m ? RoundMoney(kullanim / limit * 100m, 2) : null);
     }
 
     /// <summary>Tüm müşteriler için açık sipariş ve vadesi geçmemiş açık çek toplamı.</summary>

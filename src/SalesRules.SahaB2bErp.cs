@@ -47,8 +47,7 @@ public static partial class SalesRules
             konum = new(RoundMoney(Cevir.Ondalik(v["enlem"]), 6), RoundMoney(Cevir.Ondalik(v["boylam"]), 6),
                        Cevir.SayisalMi(v["dogruluk"]) ? (long)RoundMoney(Cevir.Ondalik(v["dogruluk"]), 0) : null);
 
-        var dosyalarRaw = meta["dosyalar"];
-        var dosyalar = dosyalarRaw as IReadOnlyDictionary<string, string>;
+        var dosyalar = meta["dosyalar"] as IReadOnlyDictionary<string, string>;
 
         SahaSonucu sonuc;
         try
@@ -59,13 +58,12 @@ public static partial class SalesRules
                 {
                     var kalemler = PostSatirlar(v, Math.Min(100m, Math.Max(0, ToDecimal(v["ek_iskonto"]))));
                     if (kalemler.Count == 0) throw new Hata("Siparişte miktar girilmiş ürün yok.");
-                    var imzaArg = MetinAl(v, "imza", 2000000);
-                    var imzaUrl = DataUrlKaydet(app, imzaArg, "siparis", "imza-" + cid[..8]);
+                    var imzaUrl = DataUrlKaydet(app, MetinAl(v, "imza", 2000000), "siparis", "imza-" + cid[..8]);
                     var odeme = MetinAl(v, "odeme_sekli");
                     odeme = odeme is not null && Odeme.ContainsKey(odeme) ? odeme : (musteri.Bos("odeme_sekli") ? "vadeli" : musteri.Metin("odeme_sekli"));
                     var teslim = Alan.TarihCoz(MetinAl(v, "teslim_tarihi")) ?? Tr.TarihEkle(Tr.Bugun(), 1);
                     var vade = MetinAl(v, "vade_gun");
-                    var fiyat = MetinAl(v, "cihaz_toplam");
+                    var cihazToplam = MetinAl(v, "cihaz_toplam");
                     var surum = MetinAl(v, "surum");
                     var sid = app.Kaydet("siparis", new Kayit
                     {
@@ -75,8 +73,8 @@ public static partial class SalesRules
                         ["teslim_tarihi"] = teslim, ["durum"] = "onaylandi", ["aciklama"] = MetinAl(v, "aciklama", 1000),
                         ["enlem"] = konum.Enlem, ["boylam"] = konum.Boylam,
                         ["cihaz_kayit_id"] = cid, ["cevrimdisi"] = cevrimdisi ? 1L : 0L,
-                        ["cihaz_genel_toplam"] = fiyat is not null && Cevir.SayisalMi(fiyat) ? RoundMoney(Cevir.Ondalik(fiyat), 2) : null,
-                        ["fiyat_listesi_surum"] = surum is not null && System.Linq.Enumerable.All(surum, char.IsAsciiDigit) ? Cevir.Tam(surum) : null,
+                        ["cihaz_genel_toplam"] = cihazToplam is not null && Cevir.SayisalMi(cihazToplam) ? RoundMoney(Cevir.Ondalik(cihazToplam), 2) : null,
+                        ["fiyat_listesi_surum"] = surum is not null && surum.All(char.IsAsciiDigit) ? Cevir.Tam(surum) : null,
                         ["musteri_imza"] = imzaUrl,
                     }, null, kalemler);
                     var ziyaretId = SahaZiyaret(app, pid, musteri.Id, zaman, "siparis_alindi", konum, cevrimdisi);
@@ -127,8 +125,8 @@ public static partial class SalesRules
                     ["aciklama"] = MetinAl(v, "aciklama", 1000), ["cihaz_kayit_id"] = cid,
                     ["cevrimdisi_olusturuldu"] = cevrimdisi ? 1L : 0L, ["senkron_zamani"] = cevrimdisi ? Tr.Simdi() : null,
                 }, null, null, KaydetSecenek.SessizSecenek);
-                var kayit2 = app.Bul("ziyaret", zid)!;
-                return new("alindi", kayit2.Metin("ziyaret_no") + " · " + Etiket(ZiyaretSonuc, kayit2.Metin("sonuc")) + (kayit2.Tam("supheli") != 0 ? " (şüpheli konum)" : string.Empty), kayit2.Metin("ziyaret_no"));
+                var ziyaret = app.Bul("ziyaret", zid)!;
+                return new("alindi", ziyaret.Metin("ziyaret_no") + " · " + Etiket(ZiyaretSonuc, ziyaret.Metin("sonuc")) + (ziyaret.Tam("supheli") != 0 ? " (şüpheli konum)" : string.Empty), ziyaret.Metin("ziyaret_no"));
             });
         }
         catch (DogrulamaHatasi e) { return new("hata", string.Join(" ", e.Hatalar.Values), null); }

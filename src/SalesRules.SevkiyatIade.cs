@@ -9,7 +9,7 @@ namespace SahaDefter;
 
 public static partial class SalesRules
 {
-    // ================================================================== 1. CSV okuma
+    // ================================================================== CSV okuma
 
     /// <summary>Noktalı virgül veya virgüllü, tırnaklı CSV — ERP exportları karışık gelebiliyor.</summary>
     public static List<List<string>> CsvOku(string icerik)
@@ -233,7 +233,7 @@ public static partial class SalesRules
         return no;
     }
 
-    // ================================================================== 4. Toplama listesi (planlama)
+    // ================================================================== Toplama listesi (planlama)
 
     public static List<ToplamaSatiri> ToplamaListesi(Uygulama app, IEnumerable<long> siparisIdler)
     {
@@ -255,7 +255,7 @@ public static partial class SalesRules
         return satirlar.OrderBy(l => l.Raf == 0 ? 9999 : l.Raf).ThenBy(l => l.Urun.Metin("ad"), StringComparer.Ordinal).ToList();
     }
 
-    // ================================================================== 5. İadeler & onay
+    // ================================================================== İadeler & onay
 
     public static Kayit IadeOnce(Kayit i, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
@@ -292,16 +292,16 @@ public static partial class SalesRules
         long id = i.Id;
         if (kalemler is not null)
         {
-            bool d = false;
+            bool degisti = false;
             foreach (var k in app.Kalemler("iade", id))
             {
                 if (k.Ondalik("birim_fiyat") > 0) continue;
                 decimal fiyat = SonNetFiyat(app, i.Tam("musteri_id"), k.Tam("urun_id"))
                     ?? app.Bul("urun", k.Tam("urun_id"))?.Ondalik("liste_fiyati") ?? 0;
                 app.Db.Guncelle("iade_kalem", new Kayit { ["birim_fiyat"] = fiyat, ["tutar"] = RoundMoney(fiyat * k.Ondalik("miktar"), 2) }, k.Id);
-                d = true;
+                degisti = true;
             }
-            if (d) app.Db.Guncelle("iade", new Kayit { ["toplam"] = RoundMoney(app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`), 0) FROM `iade_kalem` WHERE `iade_id` = ?", id), 2) }, id);
+            if (degisti) app.Db.Guncelle("iade", new Kayit { ["toplam"] = RoundMoney(app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`), 0) FROM `iade_kalem` WHERE `iade_id` = ?", id), 2) }, id);
             i = app.Bul("iade", id) ?? i;
         }
 
@@ -320,11 +320,11 @@ public static partial class SalesRules
                 app.Db.Guncelle("onay_talebi", new Kayit { ["durum"] = i.Metin("durum"), ["karar_veren_id"] = app.Kimlik.KullaniciId, ["karar_zamani"] = Tr.Simdi(), ["karar_notu"] = "İade kaydından karar verildi." }, t.Id);
 
         CariEsitle(app, "iade", i, eski, "musteri_id", i.Metin("durum") == "onaylandi" ? -i.Ondalik("toplam") : 0);
-        bool stokuAyarSonrasiEtkile = i.Metin("durum") == "onaylandi" && i.Metin("neden") is "satilmadi" or "yanlis_urun";
-        if (stokuAyarSonrasiEtkile != (i.Tam("stok_islendi") != 0))
+        bool stokIslenmeli = i.Metin("durum") == "onaylandi" && i.Metin("neden") is "satilmadi" or "yanlis_urun";
+        if (stokIslenmeli != (i.Tam("stok_islendi") != 0))
         {
-            foreach (var k in app.Kalemler("iade", id)) StokEkle(app, k.Tam("urun_id"), (stokuAyarSonrasiEtkile ? 1 : -1) * k.Ondalik("miktar"));
-            app.Db.Guncelle("iade", new Kayit { ["stok_islendi"] = stokuAyarSonrasiEtkile ? 1 : 0 }, id);
+            foreach (var k in app.Kalemler("iade", id)) StokEkle(app, k.Tam("urun_id"), (stokIslenmeli ? 1 : -1) * k.Ondalik("miktar"));
+            app.Db.Guncelle("iade", new Kayit { ["stok_islendi"] = stokIslenmeli ? 1 : 0 }, id);
         }
         MusteriYenile(app, i.Tam("musteri_id"));
     }

@@ -54,7 +54,7 @@ public static partial class SalesRules
                 ? new FiyatSecimi(s.Ondalik("birim_fiyat"), s.Ondalik("iskonto1"), s.Ondalik("iskonto2"), null, "Elle fiyat", 0)
                 : FiyatBul(fiyatlar, urun, miktar);
             decimal birim = RoundMoney(fiyat.BirimFiyat, 2);
-            decimal i1 = fiyat.FirstRate, i2 = fiyat.SecondRate;
+            decimal i1 = fiyat.Iskonto1, i2 = fiyat.Iskonto2;
             decimal ek = Math.Min(100m, Math.Max(0m, s.Ondalik("ek_iskonto")));
             decimal carpan = (1 - i1 / 100) * (1 - i2 / 100) * (1 - genel / 100);
             decimal brut = miktar * birim;
@@ -153,17 +153,17 @@ public static partial class SalesRules
     /// sırasından bağımsızdır.</summary>
     public static string KalemImzasi(IEnumerable<Kayit> satirlar)
     {
-        var pay = new List<string>();
+        var parcalar = new List<string>();
         foreach (var r in satirlar)
             if (!r.Bos("urun_id"))
             {
                 long elle = r.Tam("fiyat_elle");
-                pay.Add(string.Join("|", r.Tam("urun_id").ToString(Inv), r.Tam("koli").ToString(Inv),
+                parcalar.Add(string.Join("|", r.Tam("urun_id").ToString(Inv), r.Tam("koli").ToString(Inv),
                     r.Tam("adet").ToString(Inv), FormatFixed(r.Ondalik("ek_iskonto"), 2),
                     elle.ToString(Inv), elle != 0 ? FormatFixed(r.Ondalik("birim_fiyat"), 2) : "0"));
             }
-        pay.Sort(StringComparer.Ordinal);
-        return string.Join(";", pay);
+        parcalar.Sort(StringComparer.Ordinal);
+        return string.Join(";", parcalar);
     }
 
     #endregion
@@ -204,8 +204,8 @@ public static partial class SalesRules
     /// <summary>Katalog ürününün koli içi miktarına düşen kademe fiyatı ve iskontolu net fiyatı.</summary>
     public static (decimal birim, decimal net, bool iskonto) KatalogFiyat(KatalogUrunu u, decimal genel)
     {
-        decimal brut = u.ListFactor; decimal i1 = 0, i2 = 0;
-        foreach (var k in u.PriceTiers) if (k.Min <= u.PackSize + 0.0001m) { (brut, i1, i2) = (k.Fiyat, k.FirstRate, k.Iskonto2); break; }
+        decimal brut = u.ListeFiyati; decimal i1 = 0, i2 = 0;
+        foreach (var k in u.PriceTiers) if (k.Min <= u.PackSize + 0.0001m) { (brut, i1, i2) = (k.Fiyat, k.Iskonto1, k.Iskonto2); break; }
         decimal net = brut * (1 - i1 / 100) * (1 - i2 / 100) * (1 - genel / 100);
         return (brut, net, i1 > 0 || i2 > 0 || genel > 0);
     }
@@ -216,7 +216,7 @@ public static partial class SalesRules
         string b = k.Birim == "adet" ? "adet" : "koli";
         return k.Type == "b"
             ? Tr.SayiKisa(k.Kosul, 4) + " " + b + " alana " + Tr.SayiKisa(k.Bedava, 4) + " " + b + " bedava"
-            : "%" + Tr.SayiKisa(k.Amount, 2) + " kampanya" + (k.Kosul > 0 ? " (" + Tr.SayiKisa(k.Kosul, 4) + " " + b + " ve üzeri)" : "");
+            : "%" + Tr.SayiKisa(k.IskontoYuzde, 2) + " kampanya" + (k.Kosul > 0 ? " (" + Tr.SayiKisa(k.Kosul, 4) + " " + b + " ve üzeri)" : "");
     }
 
     #endregion
@@ -270,9 +270,9 @@ public static partial class SalesRules
     }
 
     /// <summary>Ürün id → değer sözlüğü; id olmayan anahtarlar atlanır.</summary>
-    static System.Collections.Generic.OrderedDictionary<long, object?> UrunSozlugu(object? d)
+    static OrderedDictionary<long, object?> UrunSozlugu(object? d)
     {
-        var sonuc = new System.Collections.Generic.OrderedDictionary<long, object?>();
+        var sonuc = new OrderedDictionary<long, object?>();
         if (d is not System.Collections.IDictionary s) return sonuc;
         foreach (System.Collections.DictionaryEntry giris in s)
             if (long.TryParse(Cevir.Metin(giris.Key), System.Globalization.NumberStyles.Integer, Inv, out long id))
@@ -290,15 +290,15 @@ public static partial class SalesRules
         var koliler = UrunSozlugu(v.TryGetValue("koli", out var ko) ? ko : null);
         var adetler = UrunSozlugu(v.TryGetValue("adet", out var ad) ? ad : null);
         var urunIds = koliler.Keys.Concat(adetler.Keys.Where(x => !koliler.ContainsKey(x))).ToList();
-        var pay = new List<Kayit>();
+        var satirlar = new List<Kayit>();
         foreach (var id in urunIds)
         {
             long koli = Math.Max(0, Math.Min(9999, (long)decimal.Truncate(ToDecimal(koliler.TryGetValue(id, out var kv) ? kv : 0))));
             long adet = Math.Max(0, Math.Min(99999, (long)decimal.Truncate(ToDecimal(adetler.TryGetValue(id, out var av) ? av : 0))));
             if (id > 0 && (koli != 0 || adet != 0) && (izinliUrunler == null || izinliUrunler.Contains(id)))
-                pay.Add(new Kayit { ["urun_id"] = id, ["koli"] = koli, ["adet"] = adet, ["ek_iskonto"] = ekIskonto });
+                satirlar.Add(new Kayit { ["urun_id"] = id, ["koli"] = koli, ["adet"] = adet, ["ek_iskonto"] = ekIskonto });
         }
-        return pay;
+        return satirlar;
     }
 
     #region ZİYARET — sonuç birleştirme

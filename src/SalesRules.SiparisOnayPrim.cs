@@ -7,12 +7,12 @@ namespace SahaDefter;
 
 public static partial class SalesRules
 {
-    public static CY.Veri.Kayit OnayOnce(CY.Veri.Kayit t, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+    public static Kayit OnayOnce(Kayit t, Kayit eski, Uygulama app)
     {
         if (eski == null)
         {
             t["durum"] = t.MetinVeyaNull("durum") ?? "bekliyor";
-            t["talep_zamani"] = t.MetinVeyaNull("talep_zamani") ?? CY.Veri.Tr.Simdi();
+            t["talep_zamani"] = t.MetinVeyaNull("talep_zamani") ?? Tr.Simdi();
             return t;
         }
         var yeni = t.MetinVeyaNull("durum") ?? eski.Metin("durum");
@@ -22,22 +22,22 @@ public static partial class SalesRules
         }
         if (eski.Metin("durum") != "bekliyor")
         {
-            throw new CY.Veri.Hata("Karar verilmiş talep yeniden değiştirilemez.");
+            throw new Hata("Karar verilmiş talep yeniden değiştirilemez.");
         }
         if (yeni is "onaylandi" or "reddedildi")
         {
             if (!OnayYetkili(app, t))
             {
-                throw new CY.Veri.Hata("Bu talebe karar verme yetkiniz yok (gereken: " +
+                throw new Hata("Bu talebe karar verme yetkiniz yok (gereken: " +
                     (t.Metin("gereken_rol") == "yonetici" ? "Yönetici" : "Satış müdürü") + ").");
             }
             t["karar_veren_id"] = app.Kimlik.KullaniciId;
-            t["karar_zamani"] = CY.Veri.Tr.Simdi();
+            t["karar_zamani"] = Tr.Simdi();
         }
         return t;
     }
 
-    public static void OnaySonra(CY.Veri.Kayit t, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+    public static void OnaySonra(Kayit t, Kayit eski, Uygulama app)
     {
         if (eski == null || eski.Metin("durum") != "bekliyor"
             || t.Metin("durum") is not ("onaylandi" or "reddedildi"))
@@ -53,24 +53,24 @@ public static partial class SalesRules
                 {
                     var neden = "Reddedildi — " + Etiket(OnayTurleri, t.Metin("tur")) +
                         (!t.Bos("karar_notu") ? ": " + t.Metin("karar_notu") : string.Empty);
-                    app.Kaydet("siparis", new CY.Veri.Kayit { ["durum"] = "iptal", ["onay_nedeni"] = CY.Veri.Tr.Kisalt(neden, 250) }, p.Id, null, CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("siparis", new Kayit { ["durum"] = "iptal", ["onay_nedeni"] = Tr.Kisalt(neden, 250) }, p.Id, null, KaydetSecenek.SessizSecenek);
                 }
                 else
                 {
-                    app.Kaydet("siparis", new CY.Veri.Kayit { ["durum"] = "onaylandi" }, p.Id, null, CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("siparis", new Kayit { ["durum"] = "onaylandi" }, p.Id, null, KaydetSecenek.SessizSecenek);
                 }
             }
         }
         if (!t.Bos("iade_id") && app.Bul("iade", t.Tam("iade_id")) is { } r
             && r.Metin("durum") is "talep" or "onay_bekliyor" or "depoya_ulasti")
         {
-            app.Kaydet("iade", new CY.Veri.Kayit { ["durum"] = t.Metin("durum") == "onaylandi" ? "onaylandi" : "reddedildi" },
-                r.Id, null, CY.Veri.KaydetSecenek.SessizSecenek);
+            app.Kaydet("iade", new Kayit { ["durum"] = t.Metin("durum") == "onaylandi" ? "onaylandi" : "reddedildi" },
+                r.Id, null, KaydetSecenek.SessizSecenek);
         }
     }
 
     /// <summary>Talebin sonucunu plasiyere iletmek için WhatsApp bağlantısı; telefon yoksa null.</summary>
-    public static string OnayWa(CY.Veri.Uygulama app, CY.Veri.Kayit t)
+    public static string OnayWa(Uygulama app, Kayit t)
     {
         var p = t.Bos("plasiyer_id") ? null : app.Bul("plasiyer", t.Tam("plasiyer_id"));
         if (p == null || p.Bos("telefon"))
@@ -82,32 +82,32 @@ public static partial class SalesRules
         var durum = t.Metin("durum") switch { "onaylandi" => "ONAYLANDI", "reddedildi" => "REDDEDİLDİ", _ => "bekliyor" };
         var metin = belge + " — " + Etiket(OnayTurleri, t.Metin("tur")) + ": " + durum +
             (!t.Bos("karar_notu") ? "\nNot: " + t.Metin("karar_notu") : string.Empty);
-        return "https://wa.me/" + CY.Veri.Tr.TelefonUluslararasi(p.Metin("telefon")) + "?text=" + System.Uri.EscapeDataString(metin);
+        return "https://wa.me/" + Tr.TelefonUluslararasi(p.Metin("telefon")) + "?text=" + Uri.EscapeDataString(metin);
     }
 
     // ---------------- planlama / prim ----------------
 
     /// <summary>Dönem seçici: gelecek yıl, bu yıl ve önceki iki yıl, yeniden eskiye, YYYY-AA.</summary>
-    public static System.Collections.Generic.OrderedDictionary<string, string> Donemler()
+    public static OrderedDictionary<string, string> Donemler()
     {
-        var d = new System.Collections.Generic.OrderedDictionary<string, string>(System.StringComparer.Ordinal);
-        var yil = CY.Veri.Saat.Simdi.Year;
+        var d = new OrderedDictionary<string, string>(StringComparer.Ordinal);
+        var yil = Saat.Simdi.Year;
         for (var y = yil + 1; y >= yil - 2; y--)
         {
             for (var ay = 12; ay >= 1; ay--)
             {
-                d[y.ToString("0000", Inv) + "-" + ay.ToString("00", Inv)] = CY.Veri.Tr.AyAdi(ay) + " " + y.ToString(Inv);
+                d[y.ToString("0000", Inv) + "-" + ay.ToString("00", Inv)] = Tr.AyAdi(ay) + " " + y.ToString(Inv);
             }
         }
         return d;
     }
 
     /// <summary>Dönemin gerçekleşmesi: ciro/iade/tahsilat/ziyaret/yeni müşteri.</summary>
-    public static PrimGerceklesme PrimGerceklesen(CY.Veri.Uygulama app, long plasiyerId, string donem)
+    public static PrimGerceklesme PrimGerceklesen(Uygulama app, long plasiyerId, string donem)
     {
         var bas = donem + "-01";
-        var tarih = CY.Veri.Tr.TarihCoz(bas) ?? CY.Veri.Saat.Bugun;
-        var son = new System.DateTime(tarih.Year, tarih.Month, System.DateTime.DaysInMonth(tarih.Year, tarih.Month))
+        var tarih = Tr.TarihCoz(bas) ?? Saat.Bugun;
+        var son = new DateTime(tarih.Year, tarih.Month, DateTime.DaysInMonth(tarih.Year, tarih.Month))
             .ToString("yyyy-MM-dd", Inv);
         var db = app.Db;
         return new PrimGerceklesme(
@@ -133,7 +133,7 @@ public static partial class SalesRules
         return tahsilatGerceklesme <= 100 ? 1m : 1.2m;
     }
 
-    public static CY.Veri.Kayit PrimOnce(CY.Veri.Kayit h, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+    public static Kayit PrimOnce(Kayit h, Kayit eski, Uygulama app)
     {
         var pid = h.Tam("plasiyer_id");
         var donem = h.Metin("donem");
@@ -142,7 +142,7 @@ public static partial class SalesRules
             if (app.Db.DegerTam("SELECT COUNT(*) FROM `hedef_prim` WHERE `plasiyer_id` = ? AND `donem` = ? AND `id` <> ?",
                     new object[] { pid, donem, eski?.Id ?? 0L }) > 0)
             {
-                throw new CY.Veri.Hata("Bu plasiyerin " + (Donemler().TryGetValue(donem, out var etk) ? etk : donem) + " dönemi için hedef kaydı zaten var.");
+                throw new Hata("Bu plasiyerin " + (Donemler().TryGetValue(donem, out var etk) ? etk : donem) + " dönemi için hedef kaydı zaten var.");
             }
             h["prim_orani"] ??= app.Bul("plasiyer", pid)?.Ondalik("prim_orani") ?? 0m;
             // taslakken gerçekleşme her kayıtta yeniden çekilir; onaydan sonra dokunulmaz
@@ -158,14 +158,14 @@ public static partial class SalesRules
         }
         if (eski != null && eski.Metin("onay_durumu") == "odendi" && h.Metin("onay_durumu") != "odendi")
         {
-            throw new CY.Veri.Hata("Ödenmiş prim kaydı geri alınamaz.");
+            throw new Hata("Ödenmiş prim kaydı geri alınamaz.");
         }
         return h;
     }
 
     // ---------------- siparişler ----------------
 
-    public static CY.Veri.Kayit SiparisOnce(CY.Veri.Kayit s, CY.Veri.Kayit eski, CY.Veri.Uygulama app, System.Collections.Generic.List<CY.Veri.Kayit> kalemler)
+    public static Kayit SiparisOnce(Kayit s, Kayit eski, Uygulama app, List<Kayit> kalemler)
     {
         var rol = CurrentRole(app);
 
@@ -177,15 +177,15 @@ public static partial class SalesRules
             var ben = AktifPlasiyerId(app);
             if (ben == 0)
             {
-                throw new CY.Veri.Hata("Kullanıcınız bir plasiyer kartına bağlı değil; yöneticinizden eşleştirme isteyin.");
+                throw new Hata("Kullanıcınız bir plasiyer kartına bağlı değil; yöneticinizden eşleştirme isteyin.");
             }
             if (eski != null && eski.Tam("plasiyer_id") != ben)
             {
-                throw new CY.Veri.Hata("Başka bir plasiyerin siparişini değiştiremezsiniz.");
+                throw new Hata("Başka bir plasiyerin siparişini değiştiremezsiniz.");
             }
             if (cari != null && cari.Tam("plasiyer_id") != ben)
             {
-                throw new CY.Veri.Hata("Bu müşteri size atanmamış; siparişi satış müdürünüz girebilir.");
+                throw new Hata("Bu müşteri size atanmamış; siparişi satış müdürünüz girebilir.");
             }
             s["plasiyer_id"] = ben;
         }
@@ -206,7 +206,7 @@ public static partial class SalesRules
             }
             if (eski == null && cari.Metin("durum") == "pasif")
             {
-                throw new CY.Veri.Hata("Pasif müşteriye sipariş açılamaz.");
+                throw new Hata("Pasif müşteriye sipariş açılamaz.");
             }
         }
         if (s.Bos("kaynak"))
@@ -219,7 +219,7 @@ public static partial class SalesRules
         var eskiD = eski?.MetinVeyaNull("durum");
         if (eski == null && yeniD is not ("taslak" or "onay_bekliyor" or "onaylandi"))
         {
-            throw new CY.Veri.Hata("Yeni sipariş «Taslak» ya da «Onaylandı» olarak açılır; toplama, sevk ve teslim durumları sevkiyattan gelir.");
+            throw new Hata("Yeni sipariş «Taslak» ya da «Onaylandı» olarak açılır; toplama, sevk ve teslim durumları sevkiyattan gelir.");
         }
         if (eski != null && yeniD != eskiD)
         {
@@ -228,24 +228,24 @@ public static partial class SalesRules
                 : (eskiD != null && SiparisGecisleri.TryGetValue(eskiD, out var g) ? g : Array.Empty<string>());
             if (!izinli.Contains(yeniD))
             {
-                throw new CY.Veri.Hata("Sipariş «" + Etiket(SiparisDurum, eskiD) + "» durumundayken «" + Etiket(SiparisDurum, yeniD) + "» yapılamaz.");
+                throw new Hata("Sipariş «" + Etiket(SiparisDurum, eskiD) + "» durumundayken «" + Etiket(SiparisDurum, yeniD) + "» yapılamaz.");
             }
             // sevk planına düşmüş sipariş iptal edilemez: önce sevkiyattan çıkarılır
             if (yeniD == "iptal" && app.Db.DegerTam("SELECT COUNT(*) FROM `sevkiyat_kalem` WHERE `siparis_id` = ?", new object[] { eski.Id }) > 0)
             {
-                throw new CY.Veri.Hata("Sevkiyat planındaki sipariş iptal edilemez; önce sevkiyattan çıkarın.");
+                throw new Hata("Sevkiyat planındaki sipariş iptal edilemez; önce sevkiyattan çıkarın.");
             }
         }
         if (yeniD == "teslim_edildi" && s.Bos("teslim_zamani"))
         {
-            s["teslim_zamani"] = CY.Veri.Tr.Simdi();
+            s["teslim_zamani"] = Tr.Simdi();
         }
 
         if (kalemler != null)
         {
             if (!kalemler.Any(r => r.Tam("koli") > 0 || r.Tam("adet") > 0))
             {
-                throw new CY.Veri.Hata("Siparişte koli ya da adet girilmiş en az bir ürün olmalı.");
+                throw new Hata("Siparişte koli ya da adet girilmiş en az bir ürün olmalı.");
             }
             if (eski != null)
             {
@@ -258,23 +258,23 @@ public static partial class SalesRules
                 BayrakYaz(app, "sp_degisti_" + eski.Id, degisti);
                 if (degisti && eskiD is "sevk_edildi" or "teslim_edildi")
                 {
-                    throw new CY.Veri.Hata("Sevk edilmiş siparişin kalemleri değiştirilemez; fark için iade kaydı açın.");
+                    throw new Hata("Sevk edilmiş siparişin kalemleri değiştirilemez; fark için iade kaydı açın.");
                 }
                 if (degisti && eskiD is "onaylandi" or "toplaniyor" && !YoneticiVeyaSistem(app))
                 {
-                    throw new CY.Veri.Hata("Onaylanmış siparişin kalemlerini yalnız yönetici değiştirebilir.");
+                    throw new Hata("Onaylanmış siparişin kalemlerini yalnız yönetici değiştirebilir.");
                 }
             }
         }
         return s;
     }
 
-    public static void SiparisSonra(CY.Veri.Kayit s, CY.Veri.Kayit eski, CY.Veri.Uygulama app, System.Collections.Generic.List<CY.Veri.Kayit> kalemler)
+    public static void SiparisSonra(Kayit s, Kayit eski, Uygulama app, List<Kayit> kalemler)
     {
         var id = s.Id;
         if (kalemler != null)
         {
-            var degisti = eski == null || CY.Veri.Cevir.Bool(Bayrak(app, "sp_degisti_" + id));
+            var degisti = eski == null || Cevir.Bool(Bayrak(app, "sp_degisti_" + id));
             // yeni, taslak/onayda/iptal sipariş ya da kalemi değişen sipariş yeniden fiyatlanır
             if (eski == null || eski.Metin("durum") is "taslak" or "onay_bekliyor" or "iptal" || degisti)
             {
@@ -283,7 +283,7 @@ public static partial class SalesRules
             else
             {
                 // değişmediyse olduğu gibi geri yüklenir — siparişi gezmek kaydı şişirmez
-                SiparisKalemGeriYukle(app, id, Bayrak(app, "sp_onceki_" + id) as System.Collections.Generic.List<CY.Veri.Kayit> ?? new System.Collections.Generic.List<CY.Veri.Kayit>());
+                SiparisKalemGeriYukle(app, id, Bayrak(app, "sp_onceki_" + id) as List<Kayit> ?? new List<Kayit>());
             }
             s = app.Bul("siparis", id) ?? s;
         }
@@ -296,10 +296,10 @@ public static partial class SalesRules
             var (yeni, neden) = OnayEsitle(app, s, SiparisDenetimleri(app, s));
             if (yeni != s.Metin("durum") || s.Metin("onay_nedeni") != neden)
             {
-                app.Db.Guncelle("siparis", new CY.Veri.Kayit
+                app.Db.Guncelle("siparis", new Kayit
                 {
                     ["durum"] = yeni,
-                    ["onay_nedeni"] = neden != string.Empty ? CY.Veri.Tr.Kisalt(neden, 250) : null
+                    ["onay_nedeni"] = neden != string.Empty ? Tr.Kisalt(neden, 250) : null
                 }, id);
                 s = app.Bul("siparis", id) ?? s;
             }
@@ -322,7 +322,7 @@ public static partial class SalesRules
             {
                 StokEkle(app, k.Tam("urun_id"), (artik ? -1m : 1m) * k.Ondalik("miktar"));
             }
-            app.Db.Guncelle("siparis", new CY.Veri.Kayit { ["stok_dusuldu"] = artik ? 1L : 0L }, id);
+            app.Db.Guncelle("siparis", new Kayit { ["stok_dusuldu"] = artik ? 1L : 0L }, id);
         }
 
         // teslim edilen borç yazılır; iptal/geri çekilme geri alır
@@ -334,12 +334,12 @@ public static partial class SalesRules
         }
     }
 
-    public static void SiparisSilOnce(CY.Veri.Kayit s, CY.Veri.Uygulama app)
+    public static void SiparisSilOnce(Kayit s, Uygulama app)
     {
         var d = s.Metin("durum");
         if (d is not ("taslak" or "onay_bekliyor" or "iptal"))
         {
-            throw new CY.Veri.Hata("Onaylanmış sipariş silinemez; gerekiyorsa durumunu «İptal» yapın.");
+            throw new Hata("Onaylanmış sipariş silinemez; gerekiyorsa durumunu «İptal» yapın.");
         }
         app.Db.Sorgu("DELETE FROM `onay_talebi` WHERE `siparis_id` = ?", new object[] { s.Id });
     }
@@ -349,7 +349,7 @@ public static partial class SalesRules
     /// <summary>Siparişin ücretli kalemlerini tarihe ve müşteriye göre yeniden fiyatlar; ücretsiz satırlar
     /// silinip hesaptan yeniden eklenir, ardından toplamlar güncellenir. Güncellenen kalemlerin
     /// `olusturan_id`'sine dokunulmaz.</summary>
-    public static void SiparisFiyatla(CY.Veri.Uygulama app, CY.Veri.Kayit s)
+    public static void SiparisFiyatla(Uygulama app, Kayit s)
     {
         var id = s.Id;
         var cari = app.Bul("musteri", s.Tam("musteri_id"));
@@ -363,8 +363,8 @@ public static partial class SalesRules
             && s.Metin("kaynak") is not ("saha" or "b2b");
 
         var h = SiparisHesapla(app, cari, normal, s.Metin("kaynak"),
-            DatePart(s.Metin("tarih_saat")) is { Length: > 0 } g ? g : CY.Veri.Tr.Bugun(), ofisFiyati);
-        var simdi = CY.Veri.Tr.Simdi();
+            DatePart(s.Metin("tarih_saat")) is { Length: > 0 } g ? g : Tr.Bugun(), ofisFiyati);
+        var simdi = Tr.Simdi();
         foreach (var k in kalemler)
         {
             if (k.Tam("bedava_mi") != 0)
@@ -380,12 +380,12 @@ public static partial class SalesRules
         {
             if (k.Tam("id") != 0)
             {
-                app.Db.Guncelle("siparis_kalem", KalemDb(k).Birlestir(new CY.Veri.Kayit { ["guncelleme"] = simdi }), k.Tam("id"));
+                app.Db.Guncelle("siparis_kalem", KalemDb(k).Birlestir(new Kayit { ["guncelleme"] = simdi }), k.Tam("id"));
             }
         }
         foreach (var k in h.Bedava)
         {
-            app.Db.Ekle("siparis_kalem", KalemDb(k).Birlestir(new CY.Veri.Kayit
+            app.Db.Ekle("siparis_kalem", KalemDb(k).Birlestir(new Kayit
             {
                 ["siparis_id"] = id,
                 ["olusturma"] = simdi,
@@ -396,16 +396,16 @@ public static partial class SalesRules
         SiparisToplamlari(app, id);
         if (s["fiyat_listesi_surum"] == null)
         {
-            app.Db.Guncelle("siparis", new CY.Veri.Kayit { ["fiyat_listesi_surum"] = h.Surum }, id);
+            app.Db.Guncelle("siparis", new Kayit { ["fiyat_listesi_surum"] = h.Surum }, id);
         }
     }
 
     /// <summary>Kalemleri düzenlemeden önceki kümeye geri getirir: önceki kümede olmayan satırlar
     /// silinir, hâlâ var olanlar güncellenir, kaybolanlar aynı id ile yeniden eklenir.</summary>
-    public static void SiparisKalemGeriYukle(CY.Veri.Uygulama app, long id, System.Collections.Generic.List<CY.Veri.Kayit> onceki)
+    public static void SiparisKalemGeriYukle(Uygulama app, long id, List<Kayit> onceki)
     {
-        var simdi = CY.Veri.Tr.Simdi();
-        var onceId = new System.Collections.Generic.OrderedDictionary<long, CY.Veri.Kayit>();
+        var simdi = Tr.Simdi();
+        var onceId = new OrderedDictionary<long, Kayit>();
         foreach (var k in onceki)
         {
             onceId[k.Id] = k;
@@ -424,11 +424,11 @@ public static partial class SalesRules
             if (kalan.Contains(eskiId))
             {
                 // aynı id hâlâ duruyor: satır güncellenir, yeni kayıt açılmaz
-                app.Db.Guncelle("siparis_kalem", alan.Birlestir(new CY.Veri.Kayit { ["guncelleme"] = simdi }), eskiId);
+                app.Db.Guncelle("siparis_kalem", alan.Birlestir(new Kayit { ["guncelleme"] = simdi }), eskiId);
             }
             else
             {
-                app.Db.Ekle("siparis_kalem", alan.Birlestir(new CY.Veri.Kayit
+                app.Db.Ekle("siparis_kalem", alan.Birlestir(new Kayit
                 {
                     ["id"] = eskiId,
                     ["siparis_id"] = id,
@@ -441,13 +441,13 @@ public static partial class SalesRules
         SiparisToplamlari(app, id);
     }
 
-    public static void SiparisToplamlari(CY.Veri.Uygulama app, long id)
+    public static void SiparisToplamlari(Uygulama app, long id)
     {
         var o = app.Db.Satir("SELECT COALESCE(SUM(`brut_tutar`), 0) AS ara, COALESCE(SUM(`net_tutar`), 0) AS net, COALESCE(SUM(`kdv_tutar`), 0) AS kdv FROM `siparis_kalem` WHERE `siparis_id` = ?", new object[] { id });
         var ara = RoundMoney(o?.Ondalik("ara") ?? 0m, 2);
         var net = RoundMoney(o?.Ondalik("net") ?? 0m, 2);
         var kdv = RoundMoney(o?.Ondalik("kdv") ?? 0m, 2);
-        app.Db.Guncelle("siparis", new CY.Veri.Kayit
+        app.Db.Guncelle("siparis", new Kayit
         {
             ["ara_toplam"] = ara,
             ["net_toplam"] = net,

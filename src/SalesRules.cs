@@ -151,10 +151,10 @@ public static partial class SalesRules
             app.Db.Q(veri) + " WHERE `id` = ?", id), 2);
         hedef = RoundMoney(hedef, 2);
         var yeni = kayit.Tam(musteriAlan);
-        var elki = eski?.Tam(musteriAlan) ?? yeni;
-        if (elki != 0 && elki != yeni)
+        var onceki = eski?.Tam(musteriAlan) ?? yeni;
+        if (onceki != 0 && onceki != yeni)
         {
-            BakiyeEkle(app, elki, -su);
+            BakiyeEkle(app, onceki, -su);
             BakiyeEkle(app, yeni, hedef);
         }
         else if (Math.Abs(hedef - su) >= 0.005m)
@@ -227,10 +227,10 @@ public static partial class SalesRules
                (z.Bos("baslangic") || Karsilastir(z.Metin("baslangic"), tarih) <= 0) &&
                (z.Bos("bitis") || Karsilastir(z.Metin("bitis"), tarih) >= 0);
 
-        void Ekle(Kayit by)
+        void Ekle(Kayit liste)
         {
-            if (Gecerli(by) && !sira.ContainsKey(by.Id))
-                sira[by.Id] = by;
+            if (Gecerli(liste) && !sira.ContainsKey(liste.Id))
+                sira[liste.Id] = liste;
         }
 
         var musteriId = musteri.Tam("id");
@@ -293,7 +293,7 @@ public static partial class SalesRules
         if (fiyatlar.Kademeler.TryGetValue(urun.Id, out var d))
             foreach (var k in d)
                 if (k.Min <= miktar + 0.0001m)
-                    return new FiyatSecimi(k.Fiyat, k.FirstRate, k.Iskonto2, k.ListeId, k.ListeAd, k.Surum);
+                    return new FiyatSecimi(k.Fiyat, k.Iskonto1, k.Iskonto2, k.ListeId, k.ListeAd, k.Surum);
 
         return new FiyatSecimi(urun.Ondalik("liste_fiyati"), 0m, 0m, null, "Ürün liste fiyatı", 0);
     }

@@ -403,7 +403,7 @@ public static partial class SdBelgeler
         }
         foreach (var e in katalog.Esik)
         {
-            b.Not("Sipariş kampanyası: " + e.Min.ParaBicim("₺") + " ve üzeri (KDV hariç, kampanyasız ürünlerde) %" + e.Amount.SayiKisa(2) + " ek iskonto — " + e.Ad + ".");
+            b.Not("Sipariş kampanyası: " + e.Min.ParaBicim("₺") + " ve üzeri (KDV hariç, kampanyasız ürünlerde) %" + e.IskontoYuzde.SayiKisa(2) + " ek iskonto — " + e.Ad + ".");
         }
         b.Not("Net birim: 1 koli alımda liste iskontoları ve genel iskonto sonrası fiyat. Miktara bağlı kademeli fiyatlar ve kampanyalar sipariş anında otomatik uygulanır. Fiyatlar haber verilmeksizin değişebilir.");
     }

@@ -48,7 +48,7 @@ public class BelgeTestleri
             "cari-ekstre" => [k.Metin("unvan"), "Toplam", k["bakiye"].ParaBicim()],
             "mutabakat" => [k["bakiye"].ParaBicim() + " (yalnız " + k["bakiye"].Yaziyla() + ")"],
             "musteri-katalog" => [k.Metin("unvan") + " — size özel fiyat listesi", .. katalog!.Urunler.Take(3)
-                .Select(u => u.Ad + " " + u.Marka + " " + u.PackSize + " " + u.ListFactor.ParaBicim() + " " + SalesRules.KatalogFiyat(u, katalog.Genel).net.ParaBicim())],
+                .Select(u => u.Ad + " " + u.Marka + " " + u.PackSize + " " + u.ListeFiyati.ParaBicim() + " " + SalesRules.KatalogFiyat(u, katalog.Genel).net.ParaBicim())],
             "iade-tutanagi" => [k.Metin("iade_no"), "Toplam (KDV hariç) " + k["toplam"].ParaBicim()],
             _ => [Tr.AyAdi(int.Parse(k.Metin("donem")[5..])) + " " + k.Metin("donem")[..4], "Hesaplanan prim " + k["hesaplanan_prim"].ParaBicim(),
                 "Tahsilat çarpanı " + k.Metin("carpan")],
