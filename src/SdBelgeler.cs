@@ -74,7 +74,7 @@ public static partial class SdBelgeler
             .ThenBy(k => k.Tam("bedava_mi"))
             .ThenBy(k => k.Id)
             .ToList();
-        var sira_no = 1;
+        var siraNo = 1;
         var satirlar = new List<IReadOnlyList<string>>();
         foreach (var k in kalemler)
         {
@@ -87,7 +87,7 @@ public static partial class SdBelgeler
                     : string.Empty);
             satirlar.Add(new[]
             {
-                (sira_no++).ToString(Inv),
+                (siraNo++).ToString(Inv),
                 urun?.Metin("kod") ?? string.Empty,
                 ad,
                 k.Tam("koli").ToString(Inv),
@@ -191,7 +191,7 @@ public static partial class SdBelgeler
         var evraklar = new List<(decimal, string)>();
         var satirlar = new List<IReadOnlyList<string>>();
         var fotolar = new List<(string, byte[], byte[])>();
-        var sira_no = 1;
+        var siraNo = 1;
         foreach (var tahsilat in tahsilatlar)
         {
             var vade = tahsilat.Bos("evrak_vade") ? alis : tahsilat.Metin("evrak_vade");
@@ -200,11 +200,11 @@ public static partial class SdBelgeler
             var arka = ResimBaytlari(app, tahsilat.MetinVeyaNull("evrak_arka_foto"));
             if (on is not null || arka is not null)
             {
-                fotolar.Add(((sira_no) + ". " + SalesRules.Etiket(SalesRules.TahsilatTur, tahsilat.Metin("tur")) + " " + tahsilat.Metin("evrak_seri_no"), on, arka));
+                fotolar.Add((siraNo + ". " + SalesRules.Etiket(SalesRules.TahsilatTur, tahsilat.Metin("tur")) + " " + tahsilat.Metin("evrak_seri_no"), on, arka));
             }
             satirlar.Add(new[]
             {
-                (sira_no++).ToString(Inv),
+                (siraNo++).ToString(Inv),
                 SalesRules.Etiket(SalesRules.TahsilatTur, tahsilat.Metin("tur")),
                 tahsilat.Metin("evrak_seri_no"),
                 (tahsilat.Metin("evrak_banka") + " " + tahsilat.Metin("evrak_sube")).Trim(),
@@ -314,8 +314,8 @@ public static partial class SdBelgeler
             });
         }
 
-        var unvan = kayit.Bos("vkn_tckn") ? string.Empty : "VKN/TCKN " + kayit.Metin("vkn_tckn");
-        var vergi = (unvan + " " + (kayit.Bos("vergi_dairesi") ? string.Empty : kayit.Metin("vergi_dairesi") + " V.D.")).Trim();
+        var vkn = kayit.Bos("vkn_tckn") ? string.Empty : "VKN/TCKN " + kayit.Metin("vkn_tckn");
+        var vergi = (vkn + " " + (kayit.Bos("vergi_dairesi") ? string.Empty : kayit.Metin("vergi_dairesi") + " V.D.")).Trim();
         b.Kutu(kayit.Metin("unvan"),
             "Cari kodu: " + kayit.Metin("kod") + (vergi.Length > 0 ? " · " + vergi : string.Empty),
             "Dönem: " + Tr.TarihBicim(baslangic) + " – " + Tr.TarihBicim(bugun) + " · Vade: " + kayit.Tam("vade_gun") + " gün · Risk limiti: " + kayit["risk_limiti"].ParaBicim("₺"));

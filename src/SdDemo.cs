@@ -9,12 +9,12 @@ namespace SahaDefter;
 public static class SdDemo
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    internal static string FormatTime(long a, long b) => a.ToString("00", Inv) + ":" + b.ToString("00", Inv);
+    internal static string FormatTime(long saat, long dakika) => saat.ToString("00", Inv) + ":" + dakika.ToString("00", Inv);
 
     /// <summary>4 plasiyer, 22 ürün, 24 müşteri; geçmiş siparişler, sevkiyatlar (biri yolda), tahsilatlar, iadeler, hedefler.</summary>
-    public static void Yukle(CY.Veri.Uygulama app)
+    public static void Yukle(Uygulama app)
     {
-        var bugun = CY.Veri.Tr.Bugun();
+        var bugun = Tr.Bugun();
         string DayOffset(int n) => Tr.TarihEkle(bugun, n, "day");
         string DateTimeAt(int n, string saat) => Tr.TarihEkle(bugun, n, "day") + " " + saat + ":00";
 
@@ -24,8 +24,8 @@ public static class SdDemo
         app.AyarYaz("firma_telefon", "02245550100");
         app.AyarYaz("firma_eposta", "siparis@uludaggida.example");
         app.AyarYaz("firma_vergi_dairesi", "Ertuğrulgazi");
-        app.AyarYaz("firma_vergi_no", CY.Veri.Demo.Vkn());
-        app.AyarYaz("firma_iban", CY.Veri.Demo.Iban());
+        app.AyarYaz("firma_vergi_no", Demo.Vkn());
+        app.AyarYaz("firma_iban", Demo.Iban());
         app.AyarYaz("belge_alt_notu", "Uludağ Gıda Dağıtım · Bölge distribütörü · Sipariş hattı 0224 555 01 00");
         app.AyarYaz("sektor_gida_kayit_no", "TR-16-K-004512");
         // Çek fotoğrafı zorunluluğu yükleme sonunda yeniden açılır.
@@ -92,10 +92,10 @@ public static class SdDemo
         var urunBilgi = app.Listele("urun").ToDictionary(r => r.Metin("kod"), StringComparer.Ordinal);
 
         // ---- Fiyat listeleri: tümü geçerli (bugüne kapsıyor) ----
-        string g = Saat.Simdi.Year.ToString(Inv);
+        string yil = Saat.Simdi.Year.ToString(Inv);
         app.Kaydet("fiyat_listesi", new Kayit
         {
-            ["ad"] = "Genel liste " + g, ["kanal"] = "tumu", ["baslangic"] = g + "-01-01", ["bitis"] = g + "-12-31",
+            ["ad"] = "Genel liste " + yil, ["kanal"] = "tumu", ["baslangic"] = yil + "-01-01", ["bitis"] = yil + "-12-31",
             ["aktif"] = 1, ["aciklama"] = "Tüm kanallar için taban liste."
         }, kalemler: urunBilgi.Values.Select(r => new Kayit
         {
@@ -105,11 +105,11 @@ public static class SdDemo
         {
             ["urun_id"] = urunBilgi[k].Id, ["birim_fiyat"] = urunBilgi[k]["liste_fiyati"], ["iskonto1"] = i1, ["iskonto2"] = i2
         }).ToList();
-        var cayOzel = new[] { "CAY1", "SEK5", "PRN2", "MKR5", "MRC1", "BLG1", "AYC5", "SLC8", "ZYT1", "MDS6", "KLA2", "VSN1", "AYR2", "GFR3", "BSK3", "FND1", "DTJ6", "BLS1", "CMS4", "TVK3", "HVL1", "SMP5" };
+        var tumKodlar = new[] { "CAY1", "SEK5", "PRN2", "MKR5", "MRC1", "BLG1", "AYC5", "SLC8", "ZYT1", "MDS6", "KLA2", "VSN1", "AYR2", "GFR3", "BSK3", "FND1", "DTJ6", "BLS1", "CMS4", "TVK3", "HVL1", "SMP5" };
         app.Kaydet("fiyat_listesi", new Kayit { ["ad"] = "Bakkal kanalı", ["kanal"] = "bakkal",
             ["baslangic"] = DayOffset(-120), ["bitis"] = DayOffset(150), ["aktif"] = 1 },
             kalemler: BuildPriceLines(new[] { "CAY1", "SEK5", "PRN2", "MKR5", "MRC1", "AYC5", "SLC8", "KLA2", "GFR3", "BSK3", "BLS1", "CMS4" }, 3));
-        var marketKalemler = BuildPriceLines(cayOzel, 5, 2);
+        var marketKalemler = BuildPriceLines(tumKodlar, 5, 2);
         marketKalemler.Add(new Kayit
         {
             ["urun_id"] = urunBilgi["CAY1"].Id, ["birim_fiyat"] = 279, ["iskonto1"] = 5, ["iskonto2"] = 2,
@@ -123,7 +123,7 @@ public static class SdDemo
         app.Kaydet("fiyat_listesi", new Kayit { ["ad"] = "Zincir market sözleşmesi", ["kanal"] = "zincir_market",
             ["baslangic"] = DayOffset(-200), ["bitis"] = DayOffset(5), ["aktif"] = 1,
             ["aciklama"] = "Yıllık sözleşme; yenileme görüşmesi yapılacak."
-        }, kalemler: BuildPriceLines(cayOzel, 8, 3));
+        }, kalemler: BuildPriceLines(tumKodlar, 8, 3));
         long horecaListeId = app.Kaydet("fiyat_listesi", new Kayit { ["ad"] = "HoReCa listesi", ["kanal"] = "horeca",
             ["baslangic"] = DayOffset(-90), ["bitis"] = DayOffset(270), ["aktif"] = 1
         }, kalemler: BuildPriceLines(new[] { "AYC5", "SLC8", "PRN2", "CAY1", "SEK5", "MKR5", "BLG1", "MRC1", "DTJ6", "BLS1", "HVL1" }, 4));
@@ -189,16 +189,16 @@ public static class SdDemo
         };
         for (var i = 0; i < musteriPlan.Length; i++)
         {
-            var (unvan, yetkili, kanal, plInd, ilce, limit, vade, iskonto, odeme, horeca, izin, durum) = musteriPlan[i];
+            var (unvan, yetkili, kanal, plInd, ilce, limit, vade, iskonto, odeme, kurumsal, izin, durum) = musteriPlan[i];
             var (la, lo) = koor[ilce];
             var kayit = new Kayit
                 {
                     ["unvan"] = unvan, ["yetkili"] = yetkili, ["telefon"] = Demo.Telefon(),
-                    ["eposta"] = horeca ? Demo.Eposta(unvan) : null,
+                    ["eposta"] = kurumsal ? Demo.Eposta(unvan) : null,
                     ["kanal"] = kanal, ["plasiyer_id"] = plasiyerler[plInd],
                     ["durum"] = durum,
-                    ["vkn_tckn"] = unvan == "Hilal Bakkal" || unvan == "Kampüs Kantin" ? null : horeca ? Demo.Vkn() : Demo.Tckn(),
-                    ["vergi_dairesi"] = horeca ? Demo.Sec(new[] { "Ertuğrulgazi", "Nilüfer", "Yıldırım", "Osmangazi", "İnegöl" }) : null,
+                    ["vkn_tckn"] = unvan == "Hilal Bakkal" || unvan == "Kampüs Kantin" ? null : kurumsal ? Demo.Vkn() : Demo.Tckn(),
+                    ["vergi_dairesi"] = kurumsal ? Demo.Sec(new[] { "Ertuğrulgazi", "Nilüfer", "Yıldırım", "Osmangazi", "İnegöl" }) : null,
                     ["il"] = "Bursa", ["ilce"] = ilce, ["adres"] = Demo.Sec(mahalle) + " " + Demo.Sec(sokak) + " No:" + Demo.Sayi(1, 140).ToString(Inv),
                     ["enlem"] = unvan == "Esen Bakkal" ? null : SalesRules.RoundMoney(la + Demo.Ondalik(-0.012m, 0.012m, 6), 6),
                     ["boylam"] = unvan == "Esen Bakkal" ? null : SalesRules.RoundMoney(lo + Demo.Ondalik(-0.014m, 0.014m, 6), 6),
@@ -222,7 +222,7 @@ public static class SdDemo
             CustomerIds[unvan] = app.Kaydet("musteri", kayit, secenek: KaydetSecenek.SessizSecenek);
         }
         var CustomerRecords = app.Listele("musteri").ToDictionary(r => r.Id);
-        string Once(int gun) => Saat.Bugun.AddDays(gun).ToString("dd.MM.yyyy", Inv);
+        string ErpTarihi(int gun) => Saat.Bugun.AddDays(gun).ToString("dd.MM.yyyy", Inv);
 
         // ---- Kardelen Market Zinciri'ne özel fiyat listesi ----
         app.Kaydet("fiyat_listesi", new Kayit { ["ad"] = "Kardelen Market özel fiyat", ["kanal"] = "tumu",
@@ -240,10 +240,10 @@ public static class SdDemo
         string CustomerCode(string ad) => CustomerRecords[CustomerIds[ad]].Metin("kod");
         SalesRules.ErpBakiyeIce(app,
             "CARI_KODU;BAKIYE;VADESI_GECMIS;EN_ESKI_VADE\n" +
-            CustomerCode("Hilal Bakkal") + ";8400,00;8400,00;" + Once(-80) + "\n" +
-            CustomerCode("Akdeniz Market") + ";12750,50;0;" + Once(6) + "\n" +
-            CustomerCode("Saray Otel Mutfağı") + ";9300,00;4100,00;" + Once(-40) + "\n" +
-            CustomerCode("Ata Bakkal") + ";10900,00;10900,00;" + Once(-95));
+            CustomerCode("Hilal Bakkal") + ";8400,00;8400,00;" + ErpTarihi(-80) + "\n" +
+            CustomerCode("Akdeniz Market") + ";12750,50;0;" + ErpTarihi(6) + "\n" +
+            CustomerCode("Saray Otel Mutfağı") + ";9300,00;4100,00;" + ErpTarihi(-40) + "\n" +
+            CustomerCode("Ata Bakkal") + ";10900,00;10900,00;" + ErpTarihi(-95));
 
         // ---- Müşteri rotaları ----
         foreach (var r in app.Listele("musteri"))
@@ -300,14 +300,14 @@ public static class SdDemo
 
         long CreateOrder(long mid, string zaman, List<Kayit> kalemler, Kayit ek = null)
         {
-            var a = new Kayit
+            var siparis = new Kayit
             {
                 ["tarih_saat"] = zaman, ["musteri_id"] = mid, ["plasiyer_id"] = CustomerRecords[mid]["plasiyer_id"],
                 ["kaynak"] = "saha", ["teslim_tarihi"] = Tr.TarihEkle(SalesRules.DatePart(zaman), 1, "day"), ["durum"] = "onaylandi"
             };
             if (ek != null)
-                a.Birlestir(ek);
-            return app.Kaydet("siparis", a, kalemler: kalemler, secenek: KaydetSecenek.SessizSecenek);
+                siparis.Birlestir(ek);
+            return app.Kaydet("siparis", siparis, kalemler: kalemler, secenek: KaydetSecenek.SessizSecenek);
         }
         // Siparişin bekleyen onay talepleri onaylanır.
         void ApproveOrderRequests(long sid, string @not = "Müşteri ödeme planı teyit edildi.")
@@ -333,20 +333,20 @@ public static class SdDemo
         {
             var dizi = sids.Where(s => app.Bul("siparis", s)?.Metin("durum") == "onaylandi").ToList();
             if (dizi.Count == 0) return null;
-            var sid = app.Kaydet("sevkiyat", new Kayit
+            var sevkiyatId = app.Kaydet("sevkiyat", new Kayit
             {
                 ["tarih"] = tarih, ["arac_plaka"] = Demo.Sec(new[] { "16 ADS 214", "16 KR 377", "16 BV 905" }),
                 ["sofor_adi"] = Demo.Sec(soforler), ["sofor_tckn"] = Demo.Tckn(), ["durum"] = "planlandi"
             }, kalemler: dizi.Select(s => new Kayit { ["siparis_id"] = s, ["teslim_durumu"] = "bekliyor" }).ToList());
-            foreach (var a in new[] { "toplaniyor", "yuklendi", "yolda", "tamamlandi" })
+            foreach (var durum in new[] { "toplaniyor", "yuklendi", "yolda", "tamamlandi" })
             {
-                app.Kaydet("sevkiyat", new Kayit { ["durum"] = a }, sid);
-                if (a == sonDurum) break;
+                app.Kaydet("sevkiyat", new Kayit { ["durum"] = durum }, sevkiyatId);
+                if (durum == sonDurum) break;
             }
             if (sonDurum == "tamamlandi")
                 foreach (var s in dizi)
                     app.Db.Guncelle("siparis", new Kayit { ["teslim_zamani"] = tarih + " " + FormatTime(Demo.Sayi(10, 17), Demo.Sayi(0, 59)) + ":00" }, s);
-            return sid;
+            return sevkiyatId;
         }
         void RecordPayment(long mid, string zaman, string tur, decimal tutar)
         {
@@ -372,7 +372,7 @@ public static class SdDemo
         for (var h = 0; h < haftaOfset.Length; h++)
         {
             var ofset = haftaOfset[h];
-            var bu = new List<long>();
+            var haftaninSiparisleri = new List<long>();
             var n = h % 3 == 0 ? 4 : 3;
             for (var i = 0; i < n; i++)
             {
@@ -380,20 +380,20 @@ public static class SdDemo
                 var zaman = DateTimeAt(ofset, FormatTime(Demo.Sayi(9, 15), Demo.Sayi(0, 59)));
                 var kalemler = BuildOrderLines(mid, Demo.Sayi(3, 6));
                 var ek = Demo.Olasilik(20) ? new Kayit { ["kaynak"] = Demo.Sec(new[] { "telefon", "ofis" }) } : null;
-                var kayit = CreateOrder(mid, zaman, kalemler, ek);
+                var siparisId = CreateOrder(mid, zaman, kalemler, ek);
                 RecordVisit(mid, zaman, "siparis_alindi", h == 4 && i == 1);
-                ApproveOrderRequests(kayit, "");
-                bu.Add(kayit);
+                ApproveOrderRequests(siparisId, "");
+                haftaninSiparisleri.Add(siparisId);
             }
             if (Demo.Olasilik(60))
             {
-                var uzak = Demo.Sec(aktifMust);
-                var zz = DateTimeAt(ofset, "16:" + Demo.Sayi(10, 50).ToString(Inv));
-                RecordVisit(uzak, zz, Demo.Sec(new[] { "siparis_yok", "isyeri_kapali", "yetkili_yok" }));
+                var ziyaretEdilen = Demo.Sec(aktifMust);
+                var zaman = DateTimeAt(ofset, "16:" + Demo.Sayi(10, 50).ToString(Inv));
+                RecordVisit(ziyaretEdilen, zaman, Demo.Sec(new[] { "siparis_yok", "isyeri_kapali", "yetkili_yok" }));
             }
             var teslim = DayOffset(ofset + 1);
-            CreateShipment(bu, teslim);
-            foreach (var s in bu)
+            CreateShipment(haftaninSiparisleri, teslim);
+            foreach (var s in haftaninSiparisleri)
                 siparisler.Add((s, ofset + 1));
         }
 
@@ -406,8 +406,8 @@ public static class SdDemo
             var tahsilOfset = (int)Math.Min(-1L, ofset + Demo.Sayi(10, 35));
             if (i % 7 != 6) // bir kısmı borçlu kalır
             {
-                var kural = CustomerRecords[sip.Tam("musteri_id")].Metin("odeme_sekli");
-                var tur = kural == "cek" ? "cek" : Demo.Sec(new[] { "nakit", "nakit", "nakit", "cek", "havale_eft", "kredi_karti" });
+                var odemeSekli = CustomerRecords[sip.Tam("musteri_id")].Metin("odeme_sekli");
+                var tur = odemeSekli == "cek" ? "cek" : Demo.Sec(new[] { "nakit", "nakit", "nakit", "cek", "havale_eft", "kredi_karti" });
                 // Yuvarlı rakam: ondalıkları tahsil edilmeden kalmış gibi okunmasın.
                 var t = i % 5 == 3 ? Math.Round(sip.Ondalik("genel_toplam") * 0.5m / 10, MidpointRounding.AwayFromZero) * 10 : sip.Ondalik("genel_toplam");
                 var zaman = DateTimeAt(tahsilOfset, FormatTime(Demo.Sayi(10, 17), Demo.Sayi(0, 59)));
@@ -441,34 +441,34 @@ public static class SdDemo
         var portfoy = app.Listele("cek_senet", new Kosul { ["durum"] = "portfoyde" }, orderBy: "alis_tarihi ASC");
         for (var i = 0; i < portfoy.Count; i++)
         {
-            var cz = portfoy[i];
+            var evrak = portfoy[i];
             var d = new Kayit();
             if (i % 3 != 2)
             {
                 d["karekod_kaydi_yapildi"] = 1;
-                d["karekod_kayit_tarihi"] = Tr.TarihEkle(cz["alis_tarihi"], 1, "day");
+                d["karekod_kayit_tarihi"] = Tr.TarihEkle(evrak["alis_tarihi"], 1, "day");
             }
-            if (SalesRules.Karsilastir(cz.Metin("vade_tarihi"), bugun) < 0)
+            if (SalesRules.Karsilastir(evrak.Metin("vade_tarihi"), bugun) < 0)
             {
                 d["durum"] = i == 1 ? "karsiliksiz" : "tahsil_edildi";
-                if (i == 1) { d["karsiliksiz_tarihi"] = cz["vade_tarihi"]; d["aciklama"] = "Bankadan karşılıksız döndü; müşteriyle görüşüldü."; }
+                if (i == 1) { d["karsiliksiz_tarihi"] = evrak["vade_tarihi"]; d["aciklama"] = "Bankadan karşılıksız döndü; müşteriyle görüşüldü."; }
             }
             else if (i % 4 == 0) d["durum"] = "bankada_tahsilde";
             else if (i % 5 == 3) { d["durum"] = "ciro_edildi"; d["ciro_edilen"] = "Kardelen Gıda Üretim A.Ş. (tedarikçi)"; }
-            if (d.Count > 0) app.Kaydet("cek_senet", d, cz.Id, secenek: KaydetSecenek.DenetimsizSecenek);
+            if (d.Count > 0) app.Kaydet("cek_senet", d, evrak.Id, secenek: KaydetSecenek.DenetimsizSecenek);
         }
 
         // ---- Son iki günün siparişleri; sevkiyatlardan biri yolda ----
-        var ac = new List<long>();
+        var yoldakiler = new List<long>();
         foreach (var mu in new[] { CustomerIds["Kardeşler Market"], CustomerIds["Bereket Market"], CustomerIds["Kuzey Market"] })
         {
             var z = DateTimeAt(-2, FormatTime(Demo.Sayi(10, 15), Demo.Sayi(0, 59)));
             var sid = CreateOrder(mu, z, BuildOrderLines(mu, 4));
             RecordVisit(mu, z, "siparis_alindi");
             ApproveOrderRequests(sid, "");
-            ac.Add(sid);
+            yoldakiler.Add(sid);
         }
-        CreateShipment(ac, DayOffset(-1), "yolda");                  // sevkiyat hareket halinde
+        CreateShipment(yoldakiler, DayOffset(-1), "yolda");                  // sevkiyat hareket halinde
         foreach (var mu in new[] { CustomerIds["Öz Ege Şarküteri"], CustomerIds["Ekin Market"], CustomerIds["Birlik Gıda"], CustomerIds["Lezzet Lokantası"] })
         {
             var z = DateTimeAt(-1, FormatTime(Demo.Sayi(10, 16), Demo.Sayi(0, 59)));
@@ -596,13 +596,13 @@ public static class SdDemo
         // ---- Hedef/prim: önceki ay onaylı, bu ay taslak ----
         var buAy = Saat.Simdi.ToString("yyyy-MM", Inv);
         var oncekiAy = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(-1).ToString("yyyy-MM", Inv);
-        int[] da1 = { 60000, 55000, 45000, 35000 }, da2 = { 55000, 50000, 40000, 30000 }, dc1 = { 65000, 60000, 48000, 38000 }, dc2 = { 60000, 52000, 42000, 32000 };
+        int[] oncekiCiro = { 60000, 55000, 45000, 35000 }, oncekiTahsilat = { 55000, 50000, 40000, 30000 }, buAyCiro = { 65000, 60000, 48000, 38000 }, buAyTahsilat = { 60000, 52000, 42000, 32000 };
         for (var i = 0; i < plasiyerler.Count; i++)
         {
             var pid = plasiyerler[i];
             app.Kaydet("hedef_prim", new Kayit
                 {
-                    ["donem"] = oncekiAy, ["plasiyer_id"] = pid, ["ciro_hedefi"] = da1[i], ["tahsilat_hedefi"] = da2[i],
+                    ["donem"] = oncekiAy, ["plasiyer_id"] = pid, ["ciro_hedefi"] = oncekiCiro[i], ["tahsilat_hedefi"] = oncekiTahsilat[i],
                     ["ziyaret_hedefi"] = 60, ["yeni_musteri_hedefi"] = 2, ["onay_durumu"] = "taslak"
                 });
             var kayitId = app.Db.DegerTam("SELECT `id` FROM `hedef_prim` WHERE `plasiyer_id` = ? AND `donem` = ?",
@@ -611,7 +611,7 @@ public static class SdDemo
                 kayitId);
             app.Kaydet("hedef_prim", new Kayit
                 {
-                    ["donem"] = buAy, ["plasiyer_id"] = pid, ["ciro_hedefi"] = dc1[i], ["tahsilat_hedefi"] = dc2[i],
+                    ["donem"] = buAy, ["plasiyer_id"] = pid, ["ciro_hedefi"] = buAyCiro[i], ["tahsilat_hedefi"] = buAyTahsilat[i],
                     ["ziyaret_hedefi"] = 64, ["yeni_musteri_hedefi"] = 2, ["onay_durumu"] = "taslak"
                 });
         }

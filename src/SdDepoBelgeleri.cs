@@ -14,12 +14,12 @@ public static class SdDepoBelgeleri
     public static void KasaTutanagi(BelgeYazici b, Kayit kayit, Uygulama app)
     {
         var plasiyer = app.Bul("plasiyer", kayit.Tam("plasiyer_id"));
-        var tah = kayit.Metin("durum") == "acik"
+        var tahsilatlar = kayit.Metin("durum") == "acik"
             ? SalesRules.GunSonuOzet(app, kayit.Tam("plasiyer_id"), kayit.Metin("tarih"), kayit.Id).Tahsilatlar
             : app.Db.Satirlar("SELECT * FROM `tahsilat` WHERE `gun_sonu_id` = ? ORDER BY `tarih_saat` ASC", kayit.Id);
 
         int n = 1;
-        var rows = tah.Select(t =>
+        var rows = tahsilatlar.Select(t =>
         {
             string evrak = SalesRules.Etiket(SalesRules.TahsilatTur, t.Metin("tur"))
                 + (t.Metin("tur") is "cek" or "senet" ? " " + t.Metin("evrak_seri_no") + " · " + Tr.TarihBicim(t["evrak_vade"]) : "");
@@ -178,8 +178,8 @@ public static class SdDepoBelgeleri
     public static void PrimBordrosu(BelgeYazici b, Kayit kayit, Uygulama app)
     {
         var plasiyer = app.Bul("plasiyer", kayit.Tam("plasiyer_id"));
-        string zHedef = kayit.Tam("ziyaret_hedefi") > 0 ? "%" + Tr.SayiKisa(kayit.Tam("gerceklesen_ziyaret") / (decimal)kayit.Tam("ziyaret_hedefi") * 100, 1) : "—";
-        string mHedef = kayit.Tam("yeni_musteri_hedefi") > 0 ? "%" + Tr.SayiKisa(kayit.Tam("gerceklesen_yeni_musteri") / (decimal)kayit.Tam("yeni_musteri_hedefi") * 100, 1) : "—";
+        string ziyaretGerceklesme = kayit.Tam("ziyaret_hedefi") > 0 ? "%" + Tr.SayiKisa(kayit.Tam("gerceklesen_ziyaret") / (decimal)kayit.Tam("ziyaret_hedefi") * 100, 1) : "—";
+        string yeniMusteriGerceklesme = kayit.Tam("yeni_musteri_hedefi") > 0 ? "%" + Tr.SayiKisa(kayit.Tam("gerceklesen_yeni_musteri") / (decimal)kayit.Tam("yeni_musteri_hedefi") * 100, 1) : "—";
         var donemler = SalesRules.Donemler();
 
         b.Kutular(
@@ -192,8 +192,8 @@ public static class SdDepoBelgeleri
         {
             new[] { "Net ciro (teslim − iade)", Tr.ParaBicim(kayit["ciro_hedefi"]), Tr.ParaBicim(kayit["ciro_net"]), "%" + Tr.SayiKisa(kayit["ciro_gerceklesme"], 1) },
             new[] { "Tahsilat", Tr.ParaBicim(kayit["tahsilat_hedefi"]), Tr.ParaBicim(kayit["gerceklesen_tahsilat"]), "%" + Tr.SayiKisa(kayit["tahsilat_gerceklesme"], 1) },
-            new[] { "Ziyaret", kayit.Tam("ziyaret_hedefi").ToString(Inv), kayit.Tam("gerceklesen_ziyaret").ToString(Inv), zHedef },
-            new[] { "Yeni müşteri", kayit.Tam("yeni_musteri_hedefi").ToString(Inv), kayit.Tam("gerceklesen_yeni_musteri").ToString(Inv), mHedef },
+            new[] { "Ziyaret", kayit.Tam("ziyaret_hedefi").ToString(Inv), kayit.Tam("gerceklesen_ziyaret").ToString(Inv), ziyaretGerceklesme },
+            new[] { "Yeni müşteri", kayit.Tam("yeni_musteri_hedefi").ToString(Inv), kayit.Tam("gerceklesen_yeni_musteri").ToString(Inv), yeniMusteriGerceklesme },
         }, sayisal: [1, 2, 3]);
 
         b.Toplamlar(new (string, string)[]
