@@ -31,7 +31,7 @@ public static class B2bSayfasi
             + "\nBu bağlantı yalnız size özeldir, lütfen paylaşmayın.";
 
         bool acik = SalesRules.B2bUrl(app, "x") != null;
-        var yanik = new System.Collections.Generic.Dictionary<long, Kayit>();
+        var sonB2bSiparis = new System.Collections.Generic.Dictionary<long, Kayit>();
 
         var ic = Ui.Dikey(16);
         if (!acik) ic.Children.Add(Ui.Uyari(
@@ -74,19 +74,19 @@ public static class B2bSayfasi
 
         // Son B2B siparişi: siparis.kaynak='b2b' olanların musteri_id başına son tarih+adet; plasiyer: musteri.plasiyer_id.
         foreach (var r in app.Db.Satirlar("SELECT `musteri_id`, MAX(`tarih_saat`) AS son, COUNT(*) AS n FROM `siparis` WHERE `kaynak` = 'b2b' GROUP BY `musteri_id`"))
-            yanik[r.Tam("musteri_id")] = r;
+            sonB2bSiparis[r.Tam("musteri_id")] = r;
         var musteriler = app.Listele("musteri", new Kosul { ["durum !="] = "pasif" }, "unvan ASC", 2000);
         var satirlar = musteriler.Select(mm => {
-            bool var = !mm.Bos("b2b_token") && mm.Tam("b2b_aktif") != 0;
-            var url = var ? SalesRules.B2bUrl(app, mm.Metin("b2b_token")) : null;
-            yanik.TryGetValue(mm.Id, out var son);
+            bool linkAcik = !mm.Bos("b2b_token") && mm.Tam("b2b_aktif") != 0;
+            var url = linkAcik ? SalesRules.B2bUrl(app, mm.Metin("b2b_token")) : null;
+            sonB2bSiparis.TryGetValue(mm.Id, out var son);
             var tel = mm.Metin("telefon");
             var paylas = url != null && tel.Length > 0 ? Ui.SimgeButon("whatsapp", "WhatsApp ile gönder", () => Ileti.Baglanti(
                     "https://wa.me/" + Tr.TelefonUluslararasi(tel) + "?text=" + Uri.EscapeDataString(BuildInviteText(mm, url)))) : null;
             return new object[] { mm.Metin("durum") == "bloke"
                 ? Ui.Yatay(6, Ui.Yazi(mm.Metin("unvan"), false, 12.8), Ui.Rozet("Bloke", "kirmizi"))
                 : mm.Metin("unvan"), app.GorunumAdi("plasiyer", mm.Tam("plasiyer_id")),
-                var ? Ui.Rozet("Açık", "yesil") : Ui.Rozet("Yok", "gri"),
+                linkAcik ? Ui.Rozet("Açık", "yesil") : Ui.Rozet("Yok", "gri"),
                 mm.Tam("kvkk_onay") != 0 ? Ui.Rozet("Var", "yesil") : Ui.Rozet("Yok", "sari"),
                 son == null ? Ui.Yazi("—", true) : SdArayuz.IkiSatir(Tr.TarihBicim(son["son"]), son.Tam("n") + " sipariş"),
                 paylas };
@@ -142,11 +142,11 @@ public static class B2bSayfasi
         ust.Children.Add(baslik);
         if (plasiyer != null && !plasiyer.Bos("telefon")) {
             var tel = plasiyer.Metin("telefon");
-            var tel_dugmesi = Ui.Buton("Temsilciniz: " + plasiyer.Metin("ad_soyad"), "basari", "whatsapp",
+            var telDugmesi = Ui.Buton("Temsilciniz: " + plasiyer.Metin("ad_soyad"), "basari", "whatsapp",
                 () => Ileti.Baglanti("https://wa.me/" + Tr.TelefonUluslararasi(tel)));
-            tel_dugmesi.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            System.Windows.Controls.Grid.SetColumn(tel_dugmesi, 1);
-            ust.Children.Add(tel_dugmesi);
+            telDugmesi.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            System.Windows.Controls.Grid.SetColumn(telDugmesi, 1);
+            ust.Children.Add(telDugmesi);
         }
 
         var satirlar = veri.Urunler.Select(u => {
@@ -160,23 +160,23 @@ public static class B2bSayfasi
             }
             rozetler.Children.Add(Ui.Rozet(u.Stok == "yok" ? "Stokta yok" : u.Stok == "az" ? "Stok az" : "Stokta",
                 u.Stok == "yok" ? "kirmizi" : u.Stok == "az" ? "sari" : "yesil"));
-            var urun_hucresi = Ui.Dikey(2, Ui.Yazi(u.Ad, false, 12.8, true),
+            var urunHucresi = Ui.Dikey(2, Ui.Yazi(u.Ad, false, 12.8, true),
                 Ui.Yazi(SdArayuz.Birlestir(new[] { u.Kod, u.Marka }, " · ") + " · koli " + u.PackSize + " " + (u.Birim.Length > 0 ? u.Birim : "adet")
                         + " · KDV %" + Tr.SayiKisa(u.VatRate, 4), true, 11.5));
 
-            var fiyat_hucresi = Ui.Dikey(1);
-            fiyat_hucresi.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            var fiyatHucresi = Ui.Dikey(1);
+            fiyatHucresi.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             var birim = Ui.Yazi(Tr.ParaBicim(fiyat.net), false, 12.8, true);
             birim.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-            fiyat_hucresi.Children.Add(birim);
+            fiyatHucresi.Children.Add(birim);
             if (fiyat.iskonto) {
                 var eski = Ui.Yazi(Tr.ParaBicim(fiyat.birim), true, 11.5);
                 eski.TextDecorations = System.Windows.TextDecorations.Strikethrough;
                 eski.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-                fiyat_hucresi.Children.Add(eski);
+                fiyatHucresi.Children.Add(eski);
             }
 
-            return new object[] { urun_hucresi, rozetler, fiyat_hucresi, Tr.ParaBicim(fiyat.net * u.PackSize) };
+            return new object[] { urunHucresi, rozetler, fiyatHucresi, Tr.ParaBicim(fiyat.net * u.PackSize) };
         }).ToList();
 
         var min = app.SektorAyarOndalik("b2b_min_tutar", 1500m);

@@ -108,7 +108,7 @@ public static class ErpSayfasi
             "Bakiye dosyasını yükle", "ana", "yukle",
             () => BakiyeIce(app, b));
         bakiyeAl.IsEnabled = app.Kimlik.Izin("musteri", "yaz");
-        Border icer = Ui.Kart(Ui.Dikey(12,
+        Border iceAktarimKarti = Ui.Kart(Ui.Dikey(12,
             LedgerPage.Cubuk(bakiyeAl, Ui.Buton("Şablonu indir", "hayalet", "indir", () => BakiyeSablonu(app))),
             Ui.ZenginYazi(
                 "Kolonlar: cari kodu; bakiye; vadesi geçmiş; en eski vade (başlık satırı olabilir, ; ya da , ayraçlı). " +
@@ -127,7 +127,7 @@ public static class ErpSayfasi
             () => EirsaliyeDisa(app, b));
         eIrsDisa.IsEnabled = eirsaliye > 0 && app.Kimlik.Izin("sevkiyat", "oku");
         eIrsDisa.HorizontalAlignment = HorizontalAlignment.Left;
-        Border ik = Ui.Kart(Ui.Dikey(12,
+        Border eirsaliyeKarti = Ui.Kart(Ui.Dikey(12,
             Ui.Istatistik("Hazır sevkiyat", eirsaliye.ToString(Inv), "belge", eirsaliye > 0 ? "sari" : "gri",
                 "alıcı VKN, adres, plaka ve şoför bilgisi tam"),
             eIrsDisa,
@@ -147,7 +147,7 @@ public static class ErpSayfasi
                     }, onizlemeSatirlari,
                     onSatir: i => Gezgin.Ac("siparis", onizlemeKayit[i].Id), bos: "Aktarılmamış sipariş yok."),
                 "Sıradaki siparişler (ilk 10)"),
-            Ui.Izgara(new[] { icer, ik }, 2));
+            Ui.Izgara(new[] { iceAktarimKarti, eirsaliyeKarti }, 2));
     }
 
     private static string? CsvKaydet(List<List<string>> satirlar, string varsayilanAd)
@@ -211,8 +211,8 @@ public static class ErpSayfasi
     /// <summary>Son «aktarıldı» işaretlemesini geri al: aynı anda işaretlenen kayıtlar erp_aktarim_tarihi ile birlikte çözülür.</summary>
     private static void GeriAl(Uygulama app, SayfaBaglami b, string tur)
     {
-        string bit = app.Ayar("sd_son_erp_" + tur, string.Empty) ?? string.Empty;
-        if (bit.Length == 0)
+        string sonDamga = app.Ayar("sd_son_erp_" + tur, string.Empty) ?? string.Empty;
+        if (sonDamga.Length == 0)
         {
             return;
         }
@@ -221,10 +221,10 @@ public static class ErpSayfasi
         {
             return;
         }
-        long n = app.Db.DegerTam("SELECT COUNT(*) FROM " + app.Db.Q(tur) + " WHERE `erp_aktarim_tarihi` = ?", bit);
-        app.Db.Sorgu("UPDATE " + app.Db.Q(tur) + " SET `erp_aktarildi` = 0, `erp_aktarim_tarihi` = NULL WHERE `erp_aktarim_tarihi` = ?", bit);
+        long n = app.Db.DegerTam("SELECT COUNT(*) FROM " + app.Db.Q(tur) + " WHERE `erp_aktarim_tarihi` = ?", sonDamga);
+        app.Db.Sorgu("UPDATE " + app.Db.Q(tur) + " SET `erp_aktarildi` = 0, `erp_aktarim_tarihi` = NULL WHERE `erp_aktarim_tarihi` = ?", sonDamga);
         app.AyarYaz("sd_son_erp_" + tur, null);
-        app.KayitEkle("guncelle", tur, null, "Son ERP aktarımı geri alındı (" + n + " kayıt, " + Tr.TarihSaatBicim(bit) + ")");
+        app.KayitEkle("guncelle", tur, null, "Son ERP aktarımı geri alındı (" + n + " kayıt, " + Tr.TarihSaatBicim(sonDamga) + ")");
         app.Bildir("basari", n + " kaydın «aktarıldı» işareti kaldırıldı.");
         LedgerPage.Duyur(tur);
         b.Yenile();
@@ -233,12 +233,12 @@ public static class ErpSayfasi
     /// <summary>Aktarım kartının alt satırı: son aktarımı geri alma bağı ya da «yok».</summary>
     private static System.Windows.UIElement CreateUndoBar(Uygulama app, SayfaBaglami b, string tur)
     {
-        string bit = app.Ayar("sd_son_erp_" + tur, string.Empty) ?? string.Empty;
-        if (bit.Length == 0)
+        string sonDamga = app.Ayar("sd_son_erp_" + tur, string.Empty) ?? string.Empty;
+        if (sonDamga.Length == 0)
         {
             return Ui.Yazi("Geri alınacak aktarım yok.", soluk: true, boyut: 12);
         }
-        Button geri = Ui.Buton("Son aktarımı geri al (" + Tr.TarihSaatBicim(bit) + ")", "hayalet", "geri",
+        Button geri = Ui.Buton("Son aktarımı geri al (" + Tr.TarihSaatBicim(sonDamga) + ")", "hayalet", "geri",
             () => GeriAl(app, b, tur));
         geri.HorizontalAlignment = HorizontalAlignment.Left;
         return geri;

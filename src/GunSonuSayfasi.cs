@@ -60,10 +60,10 @@ public static class GunSonuSayfasi
 
         if (mevcut != null && mevcut.Metin("durum") != "acik")
         {
-            var mid = mevcut.Id;
+            var tutanakId = mevcut.Id;
             return new SayfaIcerigi(Ui.Dikey(16, filtre,
                 Ui.Uyari("Bu plasiyerin " + Tr.TarihBicim(tarih) + " gün sonu alınmış: " + mevcut.Metin("gun_sonu_no") + " (" + app.Goster("gun_sonu", "durum", mevcut["durum"]) + ").", "bilgi"),
-                SdArayuz.Dugmeler(Ui.Buton("Tutanağı aç", "ana", "belge", () => Gezgin.Ac("gun_sonu", mid)), Ui.Buton("Yazdır", "hayalet", "yazdir", () => Gezgin.Yazdir("gun_sonu", mid, "kasa-tutanagi")))))
+                SdArayuz.Dugmeler(Ui.Buton("Tutanağı aç", "ana", "belge", () => Gezgin.Ac("gun_sonu", tutanakId)), Ui.Buton("Yazdır", "hayalet", "yazdir", () => Gezgin.Yazdir("gun_sonu", tutanakId, "kasa-tutanagi")))))
             { AltBaslik = plasiyer.Metin("ad_soyad") + " · " + Tr.TarihBicim(tarih) };
         }
 
@@ -104,10 +104,10 @@ public static class GunSonuSayfasi
             footer: nakitTablo.Count > 0 ? new object[] { "Toplam", null, null, null, Tr.ParaBicim(oz.SistemNakit) } : null,
             onSatir: i => Gezgin.Ac("tahsilat", nakitId[i]), bos: "Nakit tahsilat yok."), "Nakit"));
 
-        var cSaga = Ui.Dikey(10);
-        if (cekKutulari.Count > 1) cSaga.Children.Add(LedgerPage.TumunuSec("Tümünü teslim aldım", cekKutulari));
-        cSaga.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Teslim", genislik: "78"), new TabloSutunu("Makbuz"), new TabloSutunu("Müşteri", genislik: "*"), new TabloSutunu("Evrak"), new TabloSutunu("Banka / vade", genislik: "*"), new TabloSutunu("Fotoğraf"), new TabloSutunu("Tutar", true) }, cekTablo, bos: "Çek / senet yok."));
-        sayfa.Children.Add(Ui.Kart(cSaga, "Çek / senet — elden teslim alınanları işaretleyin"));
+        var cekGovde = Ui.Dikey(10);
+        if (cekKutulari.Count > 1) cekGovde.Children.Add(LedgerPage.TumunuSec("Tümünü teslim aldım", cekKutulari));
+        cekGovde.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Teslim", genislik: "78"), new TabloSutunu("Makbuz"), new TabloSutunu("Müşteri", genislik: "*"), new TabloSutunu("Evrak"), new TabloSutunu("Banka / vade", genislik: "*"), new TabloSutunu("Fotoğraf"), new TabloSutunu("Tutar", true) }, cekTablo, bos: "Çek / senet yok."));
+        sayfa.Children.Add(Ui.Kart(cekGovde, "Çek / senet — elden teslim alınanları işaretleyin"));
 
         if (digerTablo.Count > 0)
             sayfa.Children.Add(Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Makbuz"), new TabloSutunu("Müşteri", genislik: "*"), new TabloSutunu("Tür"), new TabloSutunu("Referans", genislik: "*"), new TabloSutunu("Tutar", true) }, digerTablo,
@@ -121,13 +121,13 @@ public static class GunSonuSayfasi
         var farkYazi = Ui.ZenginYazi("Nakit farkı: ", ("—", true), " · Çek: ", (oz.SistemCekAdet + " / 0", true));
         void HesapYaz()
         {
-            var sayilan = teslimNakit.Deger - oz.SistemNakit; var cok = cekKutulari.Count(k => k.IsChecked == true);
+            var nakitFarki = teslimNakit.Deger - oz.SistemNakit; var isaretliCek = cekKutulari.Count(k => k.IsChecked == true);
             farkYazi.Inlines.Clear(); farkYazi.Inlines.Add(new Run("Nakit farkı: "));
-            var r = new Run(sayilan == null ? "—" : Tr.ParaBicim(sayilan.Value)) { FontWeight = FontWeights.SemiBold };
-            if (sayilan != null && Math.Abs(sayilan.Value) >= 0.005m) r.SetResourceReference(TextElement.ForegroundProperty, "DangerBrush");
+            var r = new Run(nakitFarki == null ? "—" : Tr.ParaBicim(nakitFarki.Value)) { FontWeight = FontWeights.SemiBold };
+            if (nakitFarki != null && Math.Abs(nakitFarki.Value) >= 0.005m) r.SetResourceReference(TextElement.ForegroundProperty, "DangerBrush");
             farkYazi.Inlines.Add(r); farkYazi.Inlines.Add(new Run(" · Çek: "));
-            var rc = new Run(oz.SistemCekAdet + " / " + cok) { FontWeight = FontWeights.SemiBold };
-            if (cok != oz.SistemCekAdet) rc.SetResourceReference(TextElement.ForegroundProperty, "WarnBrush");
+            var rc = new Run(oz.SistemCekAdet + " / " + isaretliCek) { FontWeight = FontWeights.SemiBold };
+            if (isaretliCek != oz.SistemCekAdet) rc.SetResourceReference(TextElement.ForegroundProperty, "WarnBrush");
             farkYazi.Inlines.Add(rc);
         }
         teslimNakit.Degisti += (k, b2) => HesapYaz();

@@ -10,10 +10,10 @@ public static class LedgerPage
 {
     static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
-    public static long Tam(CY.Veri.SayfaBaglami b, string ad)
+    public static long Tam(SayfaBaglami b, string ad)
     {
         string? t = b.Al(ad);
-        return t != null && CY.Veri.Cevir.SayisalMi(t) ? CY.Veri.Cevir.Tam(t) : 0;
+        return t != null && Cevir.SayisalMi(t) ? Cevir.Tam(t) : 0;
     }
 
     public static DateTime Tarih(string t) =>
@@ -60,7 +60,7 @@ public static class LedgerPage
         kutular.Where(k => (k.IsChecked ?? false) && k.Tag is long).Select(k => (long)k.Tag!).ToList();
 
     /// <summary>Tablonun üstüne konan "tümünü seç" kutusu; değişince tüm kutuları aynı duruma getirir.</summary>
-    public static CY.Arayuz.OnayAlani TumunuSec(string metin, IReadOnlyList<CheckBox> kutular)
+    public static OnayAlani TumunuSec(string metin, IReadOnlyList<CheckBox> kutular)
     {
         var hepsi = Ui.OnayKutusu(metin, kutular.Count > 0 && kutular.All(k => k.IsChecked ?? false));
         hepsi.Degisti += delegate
@@ -80,7 +80,7 @@ public static class LedgerPage
 
     public static void Duyur(params string[] varliklar)
     {
-        foreach (var v in varliklar) CY.Arayuz.KayitIslemleri.Duyur(v);
+        foreach (var v in varliklar) KayitIslemleri.Duyur(v);
     }
 
 }

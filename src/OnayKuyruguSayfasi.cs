@@ -15,11 +15,11 @@ public static class OnayKuyruguSayfasi
 {
     static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
-    public static object Ciz(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami b)
+    public static object Ciz(Uygulama app, SayfaBaglami b)
     {
         long odak = b.Varlik == "siparis" ? (b.Id ?? 0L) : 0L;
         var bekleyen = app.Listele("onay_talebi",
-            new CY.Veri.Kosul { ["durum"] = "bekliyor" },
+            new Kosul { ["durum"] = "bekliyor" },
             "talep_zamani ASC", 300);
         if (odak != 0) bekleyen = bekleyen.OrderByDescending(t => t.Tam("siparis_id") == odak).ToList(); // odak talebi en üstte
 
@@ -30,8 +30,8 @@ public static class OnayKuyruguSayfasi
 
         foreach (var t in bekleyen)
         {
-            DateTime? zaman = CY.Veri.Cevir.Tarih(t["talep_zamani"]);
-            long sure = zaman is { } z ? (long)Math.Floor((CY.Veri.Saat.Simdi - z).TotalMinutes) : 0;
+            DateTime? zaman = Cevir.Tarih(t["talep_zamani"]);
+            long sure = zaman is { } z ? (long)Math.Floor((Saat.Simdi - z).TotalMinutes) : 0;
             if (sure < 0) sure = 0;
             enUzun = Math.Max(enUzun, sure);
 
@@ -60,8 +60,8 @@ public static class OnayKuyruguSayfasi
             UIElement musteriIcerik = Ui.Yazi("");
             if (musteri != null)
             {
-                decimal riskPct = musteri.Ondalik("bakiye") + SalesRules.RiskEk(maruz, musteri.Id);
-                decimal? oran = musteri.Ondalik("risk_limiti") > 0m ? SalesRules.RoundMoney(riskPct / musteri.Ondalik("risk_limiti") * 100m, 2) : null;
+                decimal kullanim = musteri.Ondalik("bakiye") + SalesRules.RiskEk(maruz, musteri.Id);
+                decimal? oran = musteri.Ondalik("risk_limiti") > 0m ? SalesRules.RoundMoney(kullanim / musteri.Ondalik("risk_limiti") * 100m, 2) : null;
                 var yas = SalesRules.Yaslandirma(app, musteri);
                 musteriIcerik = Ui.Dikey(2, SdArayuz.YuzdeRozet(oran),
                     Ui.Yazi("vadesi geçmiş " + Tr.ParaBicim(yas.VadesiGecmis), true, 11.5));
@@ -140,12 +140,12 @@ public static class OnayKuyruguSayfasi
 
         // --- Son 7 günde verilen kararlar
         var sonKararlar = app.Listele("onay_talebi",
-            new CY.Veri.Kosul { ["durum"] = new[] { "onaylandi", "reddedildi" }, ["karar_zamani >="] = ":-7gun" },
+            new Kosul { ["durum"] = new[] { "onaylandi", "reddedildi" }, ["karar_zamani >="] = ":-7gun" },
             "karar_zamani DESC", 15);
         var sonSatirlar = sonKararlar.Select(t =>
         {
             string? wa = SalesRules.OnayWa(app, t);
-            UIElement? bildirim = wa == null ? null : Ui.SimgeButon("whatsapp", "Plasiyere WhatsApp ile bildir", () => CY.Arayuz.Ileti.Baglanti(wa));
+            UIElement? bildirim = wa == null ? null : Ui.SimgeButon("whatsapp", "Plasiyere WhatsApp ile bildir", () => Ileti.Baglanti(wa));
             UIElement belge = t.Bos("siparis_id") ? (t.Bos("iade_id") ? Ui.Yazi("")
                 : SdArayuz.RecordLink(app, "iade", t.Tam("iade_id"), null)) : SdArayuz.RecordLink(app, "siparis", t.Tam("siparis_id"), null);
             return new object[]
@@ -156,21 +156,20 @@ public static class OnayKuyruguSayfasi
         }).ToList();
 
         // --- Konum önerisi: konumu olmayan müşteriye ziyarette alınan GPS
-        var konumTaslak = app.Db.Satirlar(
+        var konumluZiyaretler = app.Db.Satirlar(
             "SELECT z.* FROM `ziyaret` z JOIN `musteri` m ON m.`id` = z.`musteri_id` "
             + "WHERE (m.`enlem` IS NULL OR m.`enlem` = 0) AND z.`enlem` IS NOT NULL AND z.`enlem` <> 0 "
             + "ORDER BY z.`tarih_saat` DESC LIMIT 20");
         bool musteriYaz = app.Kimlik.Izin("musteri", "yaz");
-        var konumSatirlar = konumTaslak.Select(z =>
+        var konumSatirlar = konumluZiyaretler.Select(z =>
         {
-            long zid = z.Id;
             UIElement konum = SdArayuz.HaritaLink(z.OndalikVeyaNull("enlem"), z.OndalikVeyaNull("boylam"), "haritada gör") ?? (UIElement)Ui.Yazi("—", true);
             return new object[]
             {
                 app.GorunumAdi("musteri", z.Tam("musteri_id")),
                 SdArayuz.TopBottom(SdArayuz.RecordLink(app, "ziyaret", z.Id, z.Metin("ziyaret_no")), Tr.TarihSaatBicim(z["tarih_saat"])),
                 Ui.Yatay(6, konum, Ui.Yazi("±" + (z["konum_dogrulugu_m"] != null ? Tr.SayiBicim(z["konum_dogrulugu_m"], 0) : "?") + " m", true, 11.5)),
-                musteriYaz ? Ui.Buton("Müşteri konumu yap", "ikincil", "konum", () => KonumYap(app, b, zid)) : null,
+                musteriYaz ? Ui.Buton("Müşteri konumu yap", "ikincil", "konum", () => KonumYap(app, b, z.Id)) : null,
             };
         }).ToList();
 
@@ -198,26 +197,26 @@ public static class OnayKuyruguSayfasi
             if (karar == "reddedildi" && gerekce.Length == 0) { app.Bildir("hata", "Red için gerekçe yazın; not plasiyere iletilir."); return; }
 
             int tamam = 0;
-            var bekleyenNot = new List<string>();
+            var atlanan = new List<string>();
             foreach (long id in secili)
             {
                 var t = app.Bul("onay_talebi", id);
                 if (t == null || t.Metin("durum") != "bekliyor") continue; // zaten kararlanmış
-                if (!SalesRules.OnayYetkili(app, t)) { bekleyenNot.Add(app.GorunumAdi("onay_talebi", t.Id) + " (yönetici onayı gerekir)"); continue; }
+                if (!SalesRules.OnayYetkili(app, t)) { atlanan.Add(app.GorunumAdi("onay_talebi", t.Id) + " (yönetici onayı gerekir)"); continue; }
                 try
                 {
-                    app.Kaydet("onay_talebi", new CY.Veri.Kayit
+                    app.Kaydet("onay_talebi", new Kayit
                     {
                         ["durum"] = karar,
                         ["karar_notu"] = gerekce.Length > 0 ? Tr.Kisalt(gerekce, 1000) : null,
                     }, id);
                     tamam++;
                 }
-                catch (CY.Veri.DogrulamaHatasi e) { bekleyenNot.Add(string.Join(" ", e.Hatalar.Values)); }
-                catch (CY.Veri.Hata e) { bekleyenNot.Add(e.Message); }
+                catch (DogrulamaHatasi e) { atlanan.Add(string.Join(" ", e.Hatalar.Values)); }
+                catch (Hata e) { atlanan.Add(e.Message); }
             }
             if (tamam > 0) app.Bildir("basari", tamam + " talep " + (karar == "onaylandi" ? "onaylandı" : "reddedildi") + ". Kararlar siparişlere / iadelere işlendi.");
-            if (bekleyenNot.Count > 0) app.Bildir("uyari", "Atlanan: " + string.Join("; ", bekleyenNot.Take(5)));
+            if (atlanan.Count > 0) app.Bildir("uyari", "Atlanan: " + string.Join("; ", atlanan.Take(5)));
             LedgerPage.Duyur("onay_talebi", "siparis", "iade", "musteri");
             b.Parametreler.Clear();
             b.Yenile();
@@ -225,13 +224,13 @@ public static class OnayKuyruguSayfasi
     }
 
     /// <summary>Ziyarette alınan GPS'i müşteri kaydının konumuna yazar; kayıt hatası Dene ile gösterilir.</summary>
-    static void KonumYap(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami b, long ziyaretId)
+    static void KonumYap(Uygulama app, SayfaBaglami b, long ziyaretId)
     {
         var z = app.Bul("ziyaret", ziyaretId);
         var m = z != null ? app.Bul("musteri", z.Tam("musteri_id")) : null;
         if (z == null || m == null || z["enlem"] == null || z["boylam"] == null || z.Ondalik("enlem") == 0m) return;
-        if (!SdArayuz.Dene(app, () => app.Kaydet("musteri", new CY.Veri.Kayit { ["enlem"] = z["enlem"], ["boylam"] = z["boylam"] }, m.Id,
-                null, CY.Veri.KaydetSecenek.SessizSecenek)))
+        if (!SdArayuz.Dene(app, () => app.Kaydet("musteri", new Kayit { ["enlem"] = z["enlem"], ["boylam"] = z["boylam"] }, m.Id,
+                null, KaydetSecenek.SessizSecenek)))
             return;
         app.Bildir("basari", m.Metin("unvan") + " konumu " + z.Metin("ziyaret_no") + " ziyaretinin konumuyla kaydedildi.");
         LedgerPage.Duyur("musteri");

@@ -25,15 +25,15 @@ public static class SahaFormlari
     const string ResimFiltresi = "Resim dosyaları (*.jpg; *.jpeg; *.png; *.webp)|*.jpg;*.jpeg;*.png;*.webp";
 
     /// <summary>Gönderimin üst bilgisi: cihaz kayıt kimliği, cihaz adı ve varsa dosyalar.</summary>
-    static CY.Veri.Kayit Meta(string cid, IReadOnlyDictionary<string, string>? dosyalar = null)
+    static Kayit Meta(string cid, IReadOnlyDictionary<string, string>? dosyalar = null)
     {
-        var m = new CY.Veri.Kayit { ["cihaz_kayit_id"] = cid, ["cihaz"] = "SahaDefter masaüstü (" + Environment.MachineName + ")" };
+        var m = new Kayit { ["cihaz_kayit_id"] = cid, ["cihaz"] = "SahaDefter masaüstü (" + Environment.MachineName + ")" };
         if (dosyalar != null) m["dosyalar"] = dosyalar;
         return m;
     }
 
     /// <summary>Sonucu bildirir; hata değilse değişen varlıkları duyurup ekranı yeniler.</summary>
-    static void Sonuclandir(CY.Veri.Uygulama app, SalesRules.SahaSonucu sonuc, Action yenile, params string[] varliklar)
+    static void Sonuclandir(Uygulama app, SalesRules.SahaSonucu sonuc, Action yenile, params string[] varliklar)
     {
         app.Bildir(sonuc.Durum == "hata" ? "hata" : sonuc.Durum == "onaya_dustu" ? "uyari" : "basari", sonuc.Mesaj);
         if (sonuc.Durum == "hata") return;
@@ -94,7 +94,7 @@ public static class SahaFormlari
     }
 
     /// <summary>Sipariş formu: kalemler solda, canlı özet sağda; kesin tutar kayıtta yeniden hesaplanır.</summary>
-    public static UIElement Siparis(CY.Veri.Uygulama app, CY.Veri.Kayit plasiyer, CY.Veri.Kayit Customer,
+    public static UIElement Siparis(Uygulama app, Kayit plasiyer, Kayit Customer,
         IReadOnlyDictionary<long, (long Koli, long Adet)> LastOrderQuantities, Action yenile)
     {
         const int IskontoTavan = 100;
@@ -109,10 +109,10 @@ public static class SahaFormlari
         var genelT = Ui.Yazi("0,00 ₺", false, 18, true);
         var notT = Ui.Yazi(string.Empty, true, 12.0, false, true);
 
-        var toplayici = Ui.Dikey(4, Ui.UstBaslik("Sipariş özeti"),
+        var ozet = Ui.Dikey(4, Ui.UstBaslik("Sipariş özeti"),
             CreateSummaryRow("Ara toplam", SubtotalText), CreateSummaryRow("İskonto", DiscountText), CreateSummaryRow("KDV", VatText), Ui.Ayrac(4, 4), CreateSummaryRow("Genel toplam", genelT, true), notT);
         foreach (var e in veri.Esik.OrderBy(e => e.Min))
-            toplayici.Children.Add(Ui.Yazi("• " + e.Min.ParaBicim() + " üzeri siparişe %" + e.IskontoYuzde.SayiKisa(2) + " (" + e.Ad + ")", true, 11.5, false, true));
+            ozet.Children.Add(Ui.Yazi("• " + e.Min.ParaBicim() + " üzeri siparişe %" + e.IskontoYuzde.SayiKisa(2) + " (" + e.Ad + ")", true, 11.5, false, true));
         var ExtraDiscount = Ui.Sayi("Ek iskonto %", null, 1, "%", false, "Yetkiniz %" + plasiyer["max_ek_iskonto"].SayiKisa(2) + "; üstü onaya düşer.", null, 0, IskontoTavan);
         var odeme = Ui.Secim("Ödeme", SalesRules.Odeme, Customer.Bos("odeme_sekli") ? "vadeli" : Customer.Metin("odeme_sekli"));
         var vade = Ui.Sayi("Vade (gün)", Customer.Tam("vade_gun"), 0, null, false, null, null, 0, VadeTavan);
@@ -123,7 +123,7 @@ public static class SahaFormlari
         {
             zamanlayici.Stop();
             var ekIsk = Math.Min(IskontoTavan, Math.Max(0m, ExtraDiscount.Deger ?? 0));
-            var kalemler = satirlar.Where(s => s.Sepette).Select(s => new CY.Veri.Kayit
+            var kalemler = satirlar.Where(s => s.Sepette).Select(s => new Kayit
             { ["urun_id"] = s.Urun.Id, ["koli"] = s.KoliDeger, ["adet"] = s.AdetDeger, ["ek_iskonto"] = ekIsk }).ToList();
             if (kalemler.Count == 0)
             {
@@ -137,7 +137,7 @@ public static class SahaFormlari
             {
                 var odenen = h.Odenen.FirstOrDefault(r => r.Tam("urun_id") == s.Urun.Id);
                 var bedava = h.Bedava.Where(r => r.Tam("urun_id") == s.Urun.Id).Sum(r => r.Ondalik("miktar"));
-                s.Tutar.Text = odenen == null ? string.Empty : (odenen["net_tutar"]).ParaBicim();
+                s.Tutar.Text = odenen == null ? string.Empty : odenen["net_tutar"].ParaBicim();
                 s.Bedava.Text = bedava > 0 ? "+" + bedava.SayiKisa(4) + " bedava" : string.Empty;
             }
             SubtotalText.Text = h.AraToplam.ParaBicim(); DiscountText.Text = h.IskontoToplam.ParaBicim();
@@ -162,13 +162,13 @@ public static class SahaFormlari
         void ResetRecalcTimer() { zamanlayici.Stop(); zamanlayici.Start(); }
         void OnExtraDiscountChanged(object? a, EventArgs b) => ResetRecalcTimer();
 
-        var kataloguCiz = Ui.Dikey(0, KatalogBasligi());
+        var katalog = Ui.Dikey(0, KatalogBasligi());
         foreach (var u in veri.Urunler)
         {
             var satir = UrunSatiriOlustur(u, veri.Genel, ResetRecalcTimer);
-            satirlar.Add(satir); kataloguCiz.Children.Add(satir.Kok);
+            satirlar.Add(satir); katalog.Children.Add(satir.Kok);
         }
-        if (veri.Urunler.Count == 0) kataloguCiz.Children.Add(Ui.Bos("Satışa açık ürün yok.", "kutu"));
+        if (veri.Urunler.Count == 0) katalog.Children.Add(Ui.Bos("Satışa açık ürün yok.", "kutu"));
 
         // Süzme çubuğu: ad/marka/kod/barkod araması + kategori + yalnız sepettekiler. Süzme yalnız görünümü değiştirir; hesap ve kayıt tüm satırları gezer.
         var SearchBox = Ui.Metin(null, null, "Ürün ara: ad, marka, kod, barkod", false, null, null, 0);
@@ -218,14 +218,14 @@ public static class SahaFormlari
         var kaydet = TamDugme("Siparişi kaydet", "ana", "kaydet", () =>
         {
             Recalculate();
-            var kaloli = new Dictionary<string, object?>();
-            var kadet = new Dictionary<string, object?>();
-            foreach (var s in satirlar.Where(s => s.Sepette)) { kaloli[s.Urun.Id.ToString(Inv)] = s.KoliDeger; kadet[s.Urun.Id.ToString(Inv)] = s.AdetDeger; }
-            var kayit = new CY.Veri.Kayit
+            var koliler = new Dictionary<string, object?>();
+            var adetler = new Dictionary<string, object?>();
+            foreach (var s in satirlar.Where(s => s.Sepette)) { koliler[s.Urun.Id.ToString(Inv)] = s.KoliDeger; adetler[s.Urun.Id.ToString(Inv)] = s.AdetDeger; }
+            var kayit = new Kayit
             {
                 ["musteri_id"] = Customer.Id, ["cihaz_kayit_id"] = RecordId,
-                ["koli"] = kaloli,
-                ["adet"] = kadet,
+                ["koli"] = koliler,
+                ["adet"] = adetler,
                 ["ek_iskonto"] = ExtraDiscount.Deger ?? 0,
                 ["odeme_sekli"] = odeme.SeciliDeger,
                 ["vade_gun"] = vade.Deger is null ? null : ((long)vade.Deger.Value).ToString(Inv),
@@ -238,17 +238,17 @@ public static class SahaFormlari
             Sonuclandir(app, SalesRules.SahaIsle(app, plasiyer, "siparis", kayit, Meta(RecordId)), yenile, "siparis", "ziyaret", "onay_talebi", "plasiyer");
         });
 
-        var sag = Ui.Dikey(10, cubuk, kataloguCiz); // arama/filtre en üstte; özet her zaman sağda erişilebilir
-        var toplayiciKart = new System.Windows.Controls.Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 12, 14, 14), Child = toplayici, VerticalAlignment = System.Windows.VerticalAlignment.Top };
-        toplayiciKart.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "CardAltBrush");
-        toplayiciKart.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineBrush");
+        var sol = Ui.Dikey(10, cubuk, katalog); // arama/filtre en üstte; özet her zaman sağda erişilebilir
+        var ozetKart = new System.Windows.Controls.Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 12, 14, 14), Child = ozet, VerticalAlignment = System.Windows.VerticalAlignment.Top };
+        ozetKart.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "CardAltBrush");
+        ozetKart.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineBrush");
         var iki = new Grid();
         iki.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 520 });
         iki.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(16) });
         iki.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(300) });
-        iki.Children.Add(sag);
-        Grid.SetColumn(toplayiciKart, 2);
-        iki.Children.Add(toplayiciKart);
+        iki.Children.Add(sol);
+        Grid.SetColumn(ozetKart, 2);
+        iki.Children.Add(ozetKart);
 
         ExtraDiscount.Degisti += OnExtraDiscountChanged;
         zamanlayici.Tick += OnRecalcTick;
@@ -403,7 +403,7 @@ public static class SahaFormlari
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>Tahsilat formu: tür seçimine göre çek/senet bölümü (evrak fotoğrafları, karekod) ya da kart/havale referansı açılır; çek/senet dışındaki türlerde evrak alanları gönderilmez.</summary>
-    public static UIElement Tahsilat(CY.Veri.Uygulama app, CY.Veri.Kayit plasiyer, CY.Veri.Kayit Customer, Action yenile)
+    public static UIElement Tahsilat(Uygulama app, Kayit plasiyer, Kayit Customer, Action yenile)
     {
         var RecordId = SalesRules.NewUuid();
         var TypeBox = Ui.Secim("Tür", SalesRules.TahsilatTur, "nakit");
@@ -419,11 +419,11 @@ public static class SahaFormlari
         var karekod = Ui.Metin("Karekod verisi", null, "Karekod okutulduysa metni", false, null, null, 500);
         var aciklama = Ui.Metin("Açıklama", null, null, false, null, null, 250);
 
-        string? FrontPhotoPath = null, arkaYol = null;
+        string? onYol = null, arkaYol = null;
         var evrakBolum = Ui.Dikey(10, Ui.UstBaslik("Çek / senet"),
             Ui.Form((seri, AlanGenisligi.Yarim), (banka, AlanGenisligi.Yarim), (sube, AlanGenisligi.Yarim), (kesideci, AlanGenisligi.Genis),
                 (kesideciVkn, AlanGenisligi.Yarim), (evrakVade, AlanGenisligi.Yarim), (karekod, AlanGenisligi.Genis)),
-            Ui.Izgara(new[] { CreatePhotoPicker("Ön yüz fotoğrafı", y => FrontPhotoPath = y), CreatePhotoPicker("Arka yüz fotoğrafı", y => arkaYol = y) }, 2, 16, 220),
+            Ui.Izgara(new[] { CreatePhotoPicker("Ön yüz fotoğrafı", y => onYol = y), CreatePhotoPicker("Arka yüz fotoğrafı", y => arkaYol = y) }, 2, 16, 220),
             SdArayuz.Not("Çekte ön ve arka fotoğraf zorunludur. Karekodlu çeki ofis Karekod Okutma ve Bilgi Paylaşım Sistemi'ne kaydeder; kayıt yapılmazsa ertesi gün hatırlatılır."));
         var refBolum = Ui.Form((bankaRef, AlanGenisligi.Tam));
         void UpdateSections()
@@ -437,7 +437,7 @@ public static class SahaFormlari
 
         var kaydet = TamDugme("Tahsilatı kaydet", "basari", "para", () =>
         {
-            var kayit = new CY.Veri.Kayit
+            var kayit = new Kayit
             {
                 ["musteri_id"] = Customer.Id, ["cihaz_kayit_id"] = RecordId, ["tur"] = TypeBox.SeciliDeger,
                 ["tutar"] = tutar.Deger ?? 0, ["makbuz_no"] = makbuz.Deger, ["banka_ref"] = bankaRef.Deger,
@@ -449,7 +449,7 @@ public static class SahaFormlari
                 foreach (var alan in new[] { "evrak_seri_no", "evrak_banka", "evrak_sube", "evrak_kesideci", "evrak_kesideci_vkn", "evrak_vade", "evrak_karekod" })
                     kayit[alan] = null;
             var dosyalar = TypeBox.SeciliDeger is "cek" or "senet"
-                ? new Dictionary<string, string?> { ["on_foto"] = FrontPhotoPath, ["arka_foto"] = arkaYol }
+                ? new Dictionary<string, string?> { ["on_foto"] = onYol, ["arka_foto"] = arkaYol }
                 : null;
             Sonuclandir(app, SalesRules.SahaIsle(app, plasiyer, "tahsilat", kayit, Meta(RecordId, dosyalar)), yenile, "tahsilat", "ziyaret", "cek_senet", "musteri", "plasiyer");
         });
@@ -459,7 +459,7 @@ public static class SahaFormlari
     }
 
     /// <summary>Ziyaret formu: tek sonuç yelpazesi + not; sipariş almadan uğrayan durak. Sipariş/tahsilat kaydı ziyareti kendiliğinden işler — burası yalnız siparişsiz müşteri ziyaretleri içindir.</summary>
-    public static UIElement Ziyaret(CY.Veri.Uygulama app, CY.Veri.Kayit plasiyer, CY.Veri.Kayit m, Action yenile)
+    public static UIElement Ziyaret(Uygulama app, Kayit plasiyer, Kayit m, Action yenile)
     {
         var cid = SalesRules.NewUuid();
         var secili = "siparis_yok";
@@ -467,11 +467,10 @@ public static class SahaFormlari
         var secenekler = new WrapPanel();
         foreach (var (anahtar, etiket) in new[] { ("siparis_yok", "Sipariş yok"), ("isyeri_kapali", "İşyeri kapalı"), ("yetkili_yok", "Yetkili yok"), ("iade_alindi", "İade alındı") })
         {
-            var dügme = new System.Windows.Controls.RadioButton { Content = etiket, GroupName = grup, IsChecked = anahtar == secili, Margin = new Thickness(0, 0, 4, 4) };
-            dügme.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "SegmentToggle");
-            var sonuc = anahtar;
-            dügme.Checked += (_, _) => secili = sonuc;
-            secenekler.Children.Add(dügme);
+            var dugme = new System.Windows.Controls.RadioButton { Content = etiket, GroupName = grup, IsChecked = anahtar == secili, Margin = new Thickness(0, 0, 4, 4) };
+            dugme.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "SegmentToggle");
+            dugme.Checked += (_, _) => secili = anahtar;
+            secenekler.Children.Add(dugme);
         }
         // Seçenek kabuğu: zemin ve sınır renkleri etkin temanın kaynaklarından gelir.
         var temaKabugu = new System.Windows.Controls.Border { Child = secenekler, CornerRadius = new CornerRadius(9), Padding = new Thickness(3), BorderThickness = new Thickness(1), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
@@ -480,7 +479,7 @@ public static class SahaFormlari
         var not = Ui.Metin("Not", null, "Rakip ürün, raf durumu, müşteri talebi…", false, null, null, 1000);
         var kaydet = TamDugme("Ziyareti kaydet", "ikincil", "konum", () =>
         {
-            var kayit = new CY.Veri.Kayit { ["musteri_id"] = m.Id, ["cihaz_kayit_id"] = cid, ["sonuc"] = secili, ["aciklama"] = not.Deger };
+            var kayit = new Kayit { ["musteri_id"] = m.Id, ["cihaz_kayit_id"] = cid, ["sonuc"] = secili, ["aciklama"] = not.Deger };
             Sonuclandir(app, SalesRules.SahaIsle(app, plasiyer, "ziyaret", kayit, Meta(cid)), yenile, "ziyaret", "plasiyer");
         });
         return Ui.Dikey(14, Ui.UstBaslik("Ziyaret sonucu"), temaKabugu, Ui.Form((not, AlanGenisligi.Tam)), kaydet, SdArayuz.Not("Sipariş ya da tahsilat kaydı ziyareti kendiliğinden işler; bu form yalnız siparişsiz ziyaretler içindir."));

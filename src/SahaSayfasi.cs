@@ -187,9 +187,9 @@ public static class SahaSayfasi
             Ui.Yazi(SdArayuz.Birlestir(altSatir, " · "), true, 11.5));
         var rozetler = new WC.WrapPanel();
         if (m.Ondalik("bakiye") > 0)
-            Eklerozet("Bakiye " + Tr.ParaBicim(m["bakiye"]), "gri");
-        if (m.Metin("durum") == "bloke") Eklerozet("Bloke", "kirmizi");
-        if (SalesRules.UyuyanMu(app, m)) Eklerozet("Uyuyan", "sari");
+            RozetEkle("Bakiye " + Tr.ParaBicim(m["bakiye"]), "gri");
+        if (m.Metin("durum") == "bloke") RozetEkle("Bloke", "kirmizi");
+        if (SalesRules.UyuyanMu(app, m)) RozetEkle("Uyuyan", "sari");
         if (rozetler.Children.Count > 0) orta.Children.Add(rozetler);
         WC.Grid.SetColumn(orta, 1);
         izgara.Children.Add(orta);
@@ -215,7 +215,7 @@ public static class SahaSayfasi
         kart.MouseLeave += (_, _) => kart.SetResourceReference(WC.Border.BorderBrushProperty, "LineBrush");
         return kart;
 
-        void Eklerozet(string metin, string renk)
+        void RozetEkle(string metin, string renk)
         {
             var rozet = Ui.Rozet(metin, renk, true);
             rozet.Margin = new W.Thickness(0, 2, 6, 0);
@@ -236,18 +236,18 @@ public static class SahaSayfasi
 
         // üst bilgi uyarıları
         var uyarilar = new WC.WrapPanel();
-        void Eklerozet(string metin, string renk)
+        void RozetEkle(string metin, string renk)
         {
             var rozet = Ui.Rozet(metin, renk, true);
             rozet.Margin = new W.Thickness(0, 0, 6, 6);
             uyarilar.Children.Add(rozet);
         }
-        if (m.Metin("durum") == "bloke") Eklerozet("Bloke müşteri — sipariş yönetici onayına düşer", "kirmizi");
-        if (risk.Oran is { } oran && oran > 100) Eklerozet($"Risk %{Tr.SayiKisa(risk.Oran)}", oran > RiskBasi ? "kirmizi" : "turuncu");
-        else if (risk.Oran == null) Eklerozet("Risk limiti yok: peşin / kart", "sari");
-        if (yas.VadesiGecmis > 0.009m) Eklerozet($"Vadesi geçmiş {Tr.ParaBicim(yas.VadesiGecmis)} · {yas.GecikmeGun} gün", yas.GecikmeGun > tolerans ? "kirmizi" : "sari");
-        if (m.Tam("karsiliksiz_sayisi_12ay") > 0) Eklerozet(m.Tam("karsiliksiz_sayisi_12ay") + " karşılıksız çek (12 ay)", "kirmizi");
-        if (!m.Bos("ruhsat_bitis") && SalesRules.Karsilastir(m.Metin("ruhsat_bitis"), bugun) < 0) Eklerozet("Ruhsat / satış belgesi süresi dolmuş", "kirmizi");
+        if (m.Metin("durum") == "bloke") RozetEkle("Bloke müşteri — sipariş yönetici onayına düşer", "kirmizi");
+        if (risk.Oran is { } oran && oran > 100) RozetEkle($"Risk %{Tr.SayiKisa(risk.Oran)}", oran > RiskBasi ? "kirmizi" : "turuncu");
+        else if (risk.Oran == null) RozetEkle("Risk limiti yok: peşin / kart", "sari");
+        if (yas.VadesiGecmis > 0.009m) RozetEkle($"Vadesi geçmiş {Tr.ParaBicim(yas.VadesiGecmis)} · {yas.GecikmeGun} gün", yas.GecikmeGun > tolerans ? "kirmizi" : "sari");
+        if (m.Tam("karsiliksiz_sayisi_12ay") > 0) RozetEkle(m.Tam("karsiliksiz_sayisi_12ay") + " karşılıksız çek (12 ay)", "kirmizi");
+        if (!m.Bos("ruhsat_bitis") && SalesRules.Karsilastir(m.Metin("ruhsat_bitis"), bugun) < 0) RozetEkle("Ruhsat / satış belgesi süresi dolmuş", "kirmizi");
 
         // son siparişler (en yeni 5)
         var sonSiparisler = app.Listele("siparis",

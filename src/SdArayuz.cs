@@ -240,8 +240,7 @@ public static class SdArayuz
         oranMetni.Children.Add(Ui.Yazi("%" + Tr.SayiKisa(yuzde, 1), false, 12.8, true, false));
         if (!string.IsNullOrWhiteSpace(aciklama))
         {
-            var not = Ui.Yazi("  " + aciklama, true, 12.0, false, false);
-            oranMetni.Children.Add(not);
+            oranMetni.Children.Add(Ui.Yazi("  " + aciklama, true, 12.0, false, false));
         }
         Grid.SetColumn(oranMetni, 2);
         satir.Children.Add(oranMetni);
@@ -297,7 +296,7 @@ public static class SdArayuz
         {
             var uyum = SalesRules.ZiyaretUyumu(app, p.Id, bugun);
             var ozet = SalesRules.GunSonuOzet(app, p.Id, bugun);
-            var gebe = app.Topla("tahsilat", "tutar", new Kosul { ["plasiyer_id"] = p.Id, ["tarih_saat >="] = bugun + " 00:00:00" });
+            var bugunTahsilat = app.Topla("tahsilat", "tutar", new Kosul { ["plasiyer_id"] = p.Id, ["tarih_saat >="] = bugun + " 00:00:00" });
             var son = Cevir.Tarih(p["son_senkron"]) is not { } t ? Ui.Yazi("hiç", true, 12.5, false, false)
                 : t < Saat.Simdi.AddHours(-12) ? (UIElement)Ui.Rozet(Tr.TarihSaatBicim(p["son_senkron"]), "kirmizi")
                 : Ui.Yazi(Tr.TarihSaatBicim(p["son_senkron"]), false, 12.0, false, false);
@@ -307,7 +306,7 @@ public static class SdArayuz
                     uyum.RotaDisi > 0 ? Ui.Yazi("+" + uyum.RotaDisi + " dışı", true, 11.5, false, false) : null),
                 uyum.Uyum is { } y ? UyumRozeti(y) : Ui.Yazi("—", true, 13.0, false, false),
                 uyum.Supheli <= 0 ? "0" : Ui.Rozet(uyum.Supheli.ToString(Inv), "kirmizi"),
-                Tr.ParaBicim(ozet.SiparisTutar), Tr.ParaBicim(gebe),
+                Tr.ParaBicim(ozet.SiparisTutar), Tr.ParaBicim(bugunTahsilat),
                 ozet.Gec > 0 ? Ui.Rozet(Tr.ParaBicim(ozet.Uzerinde), "kirmizi") : Tr.ParaBicim(ozet.Uzerinde),
                 son]);
             idler.Add(p.Id);
@@ -333,13 +332,13 @@ public static class SdArayuz
         var bloke = 0;
         var uyuyan = 0;
         var gecikenMusteri = 0;
-        var carpan = app.SektorAyarTam("vade_tolerans_gun", 15L);
+        var tolerans = app.SektorAyarTam("vade_tolerans_gun", 15L);
         var yas = SalesRules.YaslandirmaTumu(app, musteriler);
         foreach (var m in musteriler)
         {
             if (m.Metin("durum") == "bloke") bloke++;
             if (SalesRules.UyuyanMu(app, m)) uyuyan++;
-            if (yas.TryGetValue(m.Id, out var s) && s.VadesiGecmis > 0.009m && s.GecikmeGun > carpan) gecikenMusteri++;
+            if (yas.TryGetValue(m.Id, out var s) && s.VadesiGecmis > 0.009m && s.GecikmeGun > tolerans) gecikenMusteri++;
             var limit = m.Ondalik("risk_limiti");
             if (limit <= 0) continue;
             var kullanim = m.Ondalik("bakiye") + SalesRules.RiskEk(riskTop, m.Id);
@@ -348,14 +347,14 @@ public static class SdArayuz
         }
         riskli = riskli.OrderByDescending(x => x.Oran).ToList();
         var acikCek = app.Say("cek_senet", new Kosul { ["evrak_tur"] = "cek", ["karekod_kaydi_yapildi"] = 0, ["durum"] = new[] { "plasiyerde", "portfoyde" } });
-        var sapkali = app.Say("plasiyer", new Kosul { ["aktif"] = 1, ["son_senkron <"] = Saat.Simdi.AddHours(-12).ToString("yyyy-MM-dd HH:mm:ss", Inv) });
+        var senkronuGeciken = app.Say("plasiyer", new Kosul { ["aktif"] = 1, ["son_senkron <"] = Saat.Simdi.AddHours(-12).ToString("yyyy-MM-dd HH:mm:ss", Inv) });
         var liste = Ui.Dikey(0, new UIElement?[]
         {
             CountRow(riskli.Count, "turuncu", "risk doluluğu %90 üstü müşteri ·" , null, null, bloke, "kirmizi", "bloke"),
-            CountRow(gecikenMusteri, "kirmizi", $"müşteride vadesi {carpan} günden fazla geçmiş bakiye", "yaşlandırma", () => Gezgin.Rapor("risk-yaslandirma")),
+            CountRow(gecikenMusteri, "kirmizi", $"müşteride vadesi {tolerans} günden fazla geçmiş bakiye", "yaşlandırma", () => Gezgin.Rapor("risk-yaslandirma")),
             CountRow(acikCek, "kirmizi", "çekin karekod kaydı yapılmadı", "listele", () => Gezgin.Liste("cek_senet", new { karekod_kaydi_yapildi = "0" })),
             CountRow(uyuyan, "sari", "uyuyan müşteri", "rapor", () => Gezgin.Rapor("uyuyan-musteriler")),
-            CountRow(sapkali, "kirmizi", "plasiyer 12 saattir kayıt göndermedi")
+            CountRow(senkronuGeciken, "kirmizi", "plasiyer 12 saattir kayıt göndermedi")
         });
         if (riskli.Count == 0) return liste;
         var ilk = riskli.Take(6).ToList();
@@ -531,8 +530,7 @@ public static class SdArayuz
         }, 2, 10, 0);
         var tablo = Ui.Tablo(new[] { new TabloSutunu("#", false, "Auto"), new TabloSutunu("Müşteri", false, "1.6*"), new TabloSutunu("Rota", false, "*"), new TabloSutunu("Bugün", false, "Auto") },
             satirlar, null, i => Gezgin.Ac("musteri", musteriIdler[i]), "Bugün için planlı rota yok.");
-        var icerik = Ui.Dikey(12, ist, tablo);
-        return Ui.Bolum("Bugünkü durum", icerik);
+        return Ui.Bolum("Bugünkü durum", Ui.Dikey(12, ist, tablo));
     }
 
     public static UIElement GunSonuDetay(Kayit g, Uygulama app)

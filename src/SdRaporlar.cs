@@ -79,9 +79,9 @@ public static class SdRaporlar
             basG = Ui.Tarih(null, TarihNesnesi(bas));
             basG.Width = 150;
             oge.Add(basG);
-            var ayiraç = Ui.Yazi("–", soluk: true, boyut: 13);
-            ayiraç.VerticalAlignment = VerticalAlignment.Center;
-            oge.Add(ayiraç);
+            var ayrac = Ui.Yazi("–", soluk: true, boyut: 13);
+            ayrac.VerticalAlignment = VerticalAlignment.Center;
+            oge.Add(ayrac);
             bitG = Ui.Tarih(null, TarihNesnesi(bit));
             bitG.Width = 150;
             oge.Add(bitG);
@@ -213,7 +213,7 @@ public static class SdRaporlar
                 zsat = ziyaret?.Tam("s") ?? 0, zsup = ziyaret?.Tam("sup") ?? 0;
             Kayit? hedef = app.Db.Satir("SELECT `ciro_hedefi`, `tahsilat_hedefi` FROM " +
                 "`hedef_prim` WHERE `plasiyer_id` = ? AND `donem` = ?", pid, bas[..7]);
-            var net = Tr.ParaBicim(iade) + (ciro > 0 ? " %" + Tr.SayiKisa(iade / ciro * 100) : string.Empty);
+            var iadeMetni = Tr.ParaBicim(iade) + (ciro > 0 ? " %" + Tr.SayiKisa(iade / ciro * 100) : string.Empty);
             UIElement iadeGor = ciro > 0
                 ? Ui.Yatay(4, Ui.Yazi(Tr.ParaBicim(iade), boyut: 12.8), Ui.Yazi("%" + Tr.SayiKisa(iade / ciro * 100), soluk: true, boyut: 11.5))
                 : Ui.Yazi(Tr.ParaBicim(iade), boyut: 12.8);
@@ -221,7 +221,7 @@ public static class SdRaporlar
                 Para(adet > 0 ? ciro / adet : 0), Para(tahsilat), zadet.ToString(Inv),
                 zadet > 0 ? "%" + Tr.SayiKisa((decimal)zsat / zadet * 100) : "—",
                 zsup > 0 ? Rozet(zsup.ToString(Inv), "kirmizi") : (ReportCell)"0",
-                yeni.ToString(Inv), new ReportCell(net, iadeGor),
+                yeni.ToString(Inv), new ReportCell(iadeMetni, iadeGor),
                 hedef != null && hedef.Ondalik("ciro_hedefi") > 0
                     ? "%" + Tr.SayiKisa((ciro - iade) / hedef.Ondalik("ciro_hedefi") * 100) : "—"]);
             idler.Add(pid);
@@ -363,10 +363,10 @@ public static class SdRaporlar
 
     private static ReportCell MusteriOzeti(ReportCell[] r)
     {
-        var birinciPanelde = r[0].Gorunum as UIElement ?? Ui.Yazi(r[0].Metin);
-        string ikinciPanel = SdArayuz.Birlestir([r[1].Metin, r[2].Metin], " · ");
-        return new(r[0].Metin, ikinciPanel.Length > 0
-            ? SdArayuz.TopBottom(birinciPanelde, ikinciPanel) : birinciPanelde);
+        var ust = r[0].Gorunum as UIElement ?? Ui.Yazi(r[0].Metin);
+        string alt = SdArayuz.Birlestir([r[1].Metin, r[2].Metin], " · ");
+        return new(r[0].Metin, alt.Length > 0
+            ? SdArayuz.TopBottom(ust, alt) : ust);
     }
 
     /// <summary>Çek/senet portföyü: durum dağılımı, vade takvimi, yaşlandırılmış listesi.</summary>
@@ -379,11 +379,11 @@ public static class SdRaporlar
                 new object[] { SdArayuz.SecimRozeti(app, "cek_senet", "durum", r["durum"]), r.Tam("n").ToString(Inv),
                     Tr.ParaBicim(r["t"]) }).ToList();
         // Haftalık vade dağılımı: bu haftanın başından itibaren 8 hafta (çıktıda grafik yazılmaz)
-        string bugun = Tr.Bugun(), bashafta = Tr.HaftaBasi();
+        string bugun = Tr.Bugun(), haftaBasi = Tr.HaftaBasi();
         List<(string Ad, double Deger)> vade = [];
         for (int hafta = 0; hafta < 8; hafta++)
         {
-            string hb = Tr.TarihEkle(bashafta, hafta * 7), hbit = Tr.TarihEkle(hb, 6);
+            string hb = Tr.TarihEkle(haftaBasi, hafta * 7), hbit = Tr.TarihEkle(hb, 6);
             decimal toplam = app.Db.DegerOndalik(
                 "SELECT COALESCE(SUM(`tutar`), 0) FROM `cek_senet` WHERE `durum` IN " +
                 "('plasiyerde', 'portfoyde', 'bankada_tahsilde', 'teminatta') " +
@@ -435,17 +435,17 @@ public static class SdRaporlar
         Kosul kosul = new() { ["durum"] = "aktif" };
         if (plasiyer != 0) kosul["plasiyer_id"] = plasiyer;
         string bugun = Tr.Bugun();
-        string sonUc = Tr.TarihEkle(bugun, -90), enAz = Tr.TarihEkle(bugun, -180);
+        string ucAyOnce = Tr.TarihEkle(bugun, -90), altiAyOnce = Tr.TarihEkle(bugun, -180);
         List<ReportCell[]> satirlar = [];
         List<long> idler = [];
         foreach (var m in app.Listele("musteri", kosul, "son_siparis_tarihi ASC", 5000))
         {
             decimal son = app.Db.DegerOndalik("SELECT COALESCE(SUM(`net_toplam`), 0) FROM `siparis` " +
                 "WHERE `musteri_id` = ? AND `durum` NOT IN ('iptal', 'taslak') AND `tarih_saat` >= ?",
-                m.Id, sonUc + " 00:00:00");
+                m.Id, ucAyOnce + " 00:00:00");
             decimal onceki = app.Db.DegerOndalik("SELECT COALESCE(SUM(`net_toplam`), 0) FROM `siparis` " +
                 "WHERE `musteri_id` = ? AND `durum` NOT IN ('iptal', 'taslak') AND `tarih_saat` >= ? " +
-                "AND `tarih_saat` < ?", m.Id, enAz + " 00:00:00", sonUc + " 00:00:00");
+                "AND `tarih_saat` < ?", m.Id, altiAyOnce + " 00:00:00", ucAyOnce + " 00:00:00");
             bool uyuyan = SalesRules.UyuyanMu(app, m);
             decimal dusus = onceki > 0 ? (onceki - son) / onceki * 100 : 0;
             if (!uyuyan && dusus < 50) continue;
@@ -482,9 +482,9 @@ public static class SdRaporlar
         var (bas, bit) = TarihAraligi(b, Tr.AyBasi(Tr.SureEkle(Saat.Simdi, -2, "month")));
         long plasiyer = PlasiyerFiltresi(app, b);
         bool kategoriBazinda = b.Al("grup") == "kategori";
-        var conds = new List<object?> { bas + " 00:00:00", bit + " 23:59:59" };
+        var parametreler = new List<object?> { bas + " 00:00:00", bit + " 23:59:59" };
         string plasiyerKosulu = string.Empty;
-        if (plasiyer != 0) { plasiyerKosulu = " AND s.`plasiyer_id` = ?"; conds.Add(plasiyer); }
+        if (plasiyer != 0) { plasiyerKosulu = " AND s.`plasiyer_id` = ?"; parametreler.Add(plasiyer); }
         var kalemler = app.Db.Satirlar(
             "SELECT k.`urun_id`, SUM(CASE WHEN k.`bedava_mi` = 0 THEN k.`miktar` ELSE 0 END) AS miktar, " +
             "SUM(CASE WHEN k.`bedava_mi` = 1 THEN k.`miktar` ELSE 0 END) AS bedava, " +
@@ -494,7 +494,7 @@ public static class SdRaporlar
             "COALESCE(k.`kampanya_iskonto`, 0) / 100) AS kamp " +
             "FROM `siparis_kalem` k JOIN `siparis` s ON s.`id` = k.`siparis_id` " +
             "WHERE s.`durum` NOT IN ('iptal', 'taslak') AND s.`tarih_saat` BETWEEN ? AND ?" +
-            plasiyerKosulu + " GROUP BY k.`urun_id`", conds.ToArray());
+            plasiyerKosulu + " GROUP BY k.`urun_id`", parametreler.ToArray());
         Dictionary<string, UrunToplami> toplu = new(StringComparer.Ordinal);
         List<string> sira = [];
         foreach (var r in kalemler)
