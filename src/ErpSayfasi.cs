@@ -231,7 +231,7 @@ public static class ErpSayfasi
     }
 
     /// <summary>Aktarım kartının alt satırı: son aktarımı geri alma bağı ya da «yok».</summary>
-    private static System.Windows.UIElement CreateUndoBar(Uygulama app, SayfaBaglami b, string tur)
+    private static UIElement CreateUndoBar(Uygulama app, SayfaBaglami b, string tur)
     {
         string sonDamga = app.Ayar("sd_son_erp_" + tur, string.Empty) ?? string.Empty;
         if (sonDamga.Length == 0)

@@ -80,7 +80,7 @@ public static class OnayKuyruguSayfasi
             }
             else
             {
-                var kilit = new System.Windows.Controls.Border { Child = Ui.SimgeKarosu("kilit", "gri", 24) };
+                var kilit = new Border { Child = Ui.SimgeKarosu("kilit", "gri", 24) };
                 kilit.ToolTip = "Bu talebi yalnız yönetici onaylayabilir";
                 secim = kilit;
             }

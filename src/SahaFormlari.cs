@@ -42,24 +42,24 @@ public static class SahaFormlari
     }
 
     /// <summary>Tam genişlikte form düğmesi.</summary>
-    static System.Windows.Controls.Button TamDugme(string etiket, string tur, string simge, Action tikla)
+    static Button TamDugme(string etiket, string tur, string simge, Action tikla)
     {
         var d = Ui.Buton(etiket, tur, simge, tikla);
-        d.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+        d.HorizontalAlignment = HorizontalAlignment.Stretch;
         d.MinHeight = 40;
         return d;
     }
 
     /// <summary>Özet satırı: etiket solda, değer sağda.</summary>
-    internal static UIElement CreateSummaryRow(string etiket, System.Windows.Controls.TextBlock deger, bool vurgu = false)
+    internal static UIElement CreateSummaryRow(string etiket, TextBlock deger, bool vurgu = false)
     {
-        var g = new System.Windows.Controls.Grid { Margin = new Thickness(0, vurgu ? 8 : 2, 0, 2) };
-        g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-        g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+        var g = new Grid { Margin = new Thickness(0, vurgu ? 8 : 2, 0, 2) };
+        g.ColumnDefinitions.Add(new ColumnDefinition());
+        g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var a = Ui.Yazi(etiket, !vurgu, vurgu ? 14 : 13, vurgu); a.VerticalAlignment = VerticalAlignment.Center;
         g.Children.Add(a);
-        deger.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-        System.Windows.Controls.Grid.SetColumn(deger, 1);
+        deger.HorizontalAlignment = HorizontalAlignment.Right;
+        Grid.SetColumn(deger, 1);
         g.Children.Add(deger);
         return g;
     }
@@ -67,7 +67,7 @@ public static class SahaFormlari
     /// <summary>Fotoğraf seçme satırı: düğme + dosya adı + önizleme; seçilen yol <paramref name="yaz"/>'a verilir.</summary>
     internal static UIElement CreatePhotoPicker(string etiket, Action<string> yaz)
     {
-        var resim = new System.Windows.Controls.Image { Height = 64, Stretch = Stretch.Uniform, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Visibility = Visibility.Collapsed };
+        var resim = new Image { Height = 64, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left, Visibility = Visibility.Collapsed };
         var ad = Ui.Yazi("Fotoğraf seçilmedi", true, 12, false, true);
         var b = Ui.Buton(etiket, "ikincil", "resim", () =>
         {
@@ -89,7 +89,7 @@ public static class SahaFormlari
             catch (Exception e) when (e is IOException or NotSupportedException or UriFormatException or ArgumentException or InvalidOperationException)
             { resim.Visibility = Visibility.Collapsed; ad.Text = Path.GetFileName(yol) + " (önizleme açılamadı)"; }
         });
-        b.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        b.HorizontalAlignment = HorizontalAlignment.Left;
         return Ui.Dikey(6, b, ad, resim);
     }
 
@@ -197,7 +197,7 @@ public static class SahaFormlari
         OnlyInCartBox.Degisti += OnOnlyInCartChanged;
 
         var cubuk = LedgerPage.Cubuk(SearchBox, kategori, OnlyInCartBox);
-        if (LastOrderQuantities.Count > 0) cubuk.Children.Insert(0, new System.Windows.Controls.Border { Margin = new Thickness(0, 4, 10, 4), Child = Ui.Buton("Son siparişi kopyala", "ikincil", "kopyala", () =>
+        if (LastOrderQuantities.Count > 0) cubuk.Children.Insert(0, new Border { Margin = new Thickness(0, 4, 10, 4), Child = Ui.Buton("Son siparişi kopyala", "ikincil", "kopyala", () =>
         {
             foreach (var s in satirlar)
             {
@@ -207,12 +207,12 @@ public static class SahaFormlari
             Recalculate(); ApplyFilters();
         }, "Son siparişteki ürün ve miktarları sepete koyar") });
 
-        var SignatureCanvas = new System.Windows.Controls.InkCanvas { Height = 150, Background = Brushes.White, Cursor = System.Windows.Input.Cursors.Pen };
+        var SignatureCanvas = new InkCanvas { Height = 150, Background = Brushes.White, Cursor = System.Windows.Input.Cursors.Pen };
         SignatureCanvas.DefaultDrawingAttributes = new DrawingAttributes { Color = Color.FromRgb(30, 41, 59), Width = 2.4, Height = 2.4, FitToCurve = true };
-        var imzaCercevesi = new System.Windows.Controls.Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Child = SignatureCanvas, ClipToBounds = true };
-        imzaCercevesi.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineStrongBrush");
+        var imzaCercevesi = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Child = SignatureCanvas, ClipToBounds = true };
+        imzaCercevesi.SetResourceReference(Border.BorderBrushProperty, "LineStrongBrush");
         var imzaTemizle = Ui.Buton("Temizle", "hayalet", "sil", () => SignatureCanvas.Strokes.Clear());
-        imzaTemizle.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        imzaTemizle.HorizontalAlignment = HorizontalAlignment.Left;
         var imzaSol = Ui.Dikey(6, Ui.UstBaslik("Müşteri imzası"), imzaCercevesi, imzaTemizle);
 
         var kaydet = TamDugme("Siparişi kaydet", "ana", "kaydet", () =>
@@ -239,13 +239,13 @@ public static class SahaFormlari
         });
 
         var sol = Ui.Dikey(10, cubuk, katalog); // arama/filtre en üstte; özet her zaman sağda erişilebilir
-        var ozetKart = new System.Windows.Controls.Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 12, 14, 14), Child = ozet, VerticalAlignment = System.Windows.VerticalAlignment.Top };
-        ozetKart.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "CardAltBrush");
-        ozetKart.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineBrush");
+        var ozetKart = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 12, 14, 14), Child = ozet, VerticalAlignment = VerticalAlignment.Top };
+        ozetKart.SetResourceReference(Border.BackgroundProperty, "CardAltBrush");
+        ozetKart.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         var iki = new Grid();
-        iki.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 520 });
-        iki.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(16) });
-        iki.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(300) });
+        iki.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 520 });
+        iki.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
+        iki.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) });
         iki.Children.Add(sol);
         Grid.SetColumn(ozetKart, 2);
         iki.Children.Add(ozetKart);
@@ -259,17 +259,17 @@ public static class SahaFormlari
     }
 
     /// <summary>İmzayı beyaz zeminli PNG olarak data URL'ye çevirir; tuval çok küçükse null döner.</summary>
-    private static string? ImzaDataUrl(System.Windows.Controls.InkCanvas imza)
+    private static string? ImzaDataUrl(InkCanvas imza)
     {
         var w = (int)Math.Max(1, Math.Round(imza.ActualWidth)); var h = (int)Math.Max(1, Math.Round(imza.ActualHeight));
         if (w < 10 || h < 10) return null;
         var gorsel = new DrawingVisual();
         using (var dc = gorsel.RenderOpen())
         {
-            dc.DrawRectangle(Brushes.White, null, new System.Windows.Rect(0, 0, w, h));
+            dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, w, h));
             imza.Strokes.Draw(dc);
         }
-        var bmp = new RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var bmp = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
         bmp.Render(gorsel);
         var kod = new PngBitmapEncoder();
         kod.Frames.Add(BitmapFrame.Create(bmp));
@@ -279,12 +279,12 @@ public static class SahaFormlari
     }
 
     /// <summary>Katalog listesindeki gibi üst başlık satırı (Ürün / Fiyat / Koli / Adet / Tutar).</summary>
-    private static System.Windows.UIElement KatalogBasligi()
+    private static UIElement KatalogBasligi()
     {
         var izgara = SatirIzgarasi();
         izgara.Margin = new Thickness(0, 0, 0, 2);
-        (string Ad, System.Windows.HorizontalAlignment Hiza)[] basliklar =
-        [ ("Ürün", System.Windows.HorizontalAlignment.Left), ("Fiyat (KDV hariç)", System.Windows.HorizontalAlignment.Right), ("Koli", System.Windows.HorizontalAlignment.Left), ("Adet", System.Windows.HorizontalAlignment.Left), ("Tutar", System.Windows.HorizontalAlignment.Right) ];
+        (string Ad, HorizontalAlignment Hiza)[] basliklar =
+        [ ("Ürün", HorizontalAlignment.Left), ("Fiyat (KDV hariç)", HorizontalAlignment.Right), ("Koli", HorizontalAlignment.Left), ("Adet", HorizontalAlignment.Left), ("Tutar", HorizontalAlignment.Right) ];
         for (var i = 0; i < basliklar.Length; i++)
         {
             var yazi = Ui.Yazi(basliklar[i].Ad.ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR")), true, 11, true);
@@ -292,20 +292,20 @@ public static class SahaFormlari
             yazi.Margin = new Thickness(i == 0 ? 2 : 6, 0, 6, 0);
             Grid.SetColumn(yazi, i); izgara.Children.Add(yazi);
         }
-        var kap = new System.Windows.Controls.Border { BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 6, 0, 6), Child = izgara };
-        kap.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineBrush");
+        var kap = new Border { BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 6, 0, 6), Child = izgara };
+        kap.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         return kap;
     }
 
     /// <summary>Beş sütunlu satır ızgarası: Ürün (esnek), Fiyat 130, Koli 84, Adet 84, Tutar 118; başlık ve satırlar aynı ızgarayı kullanır.</summary>
-    private static System.Windows.Controls.Grid SatirIzgarasi()
+    private static Grid SatirIzgarasi()
     {
-        var izgara = new System.Windows.Controls.Grid();
-        izgara.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 200 });
-        izgara.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(130) });
-        izgara.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(84) });
-        izgara.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(84) });
-        izgara.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(118) });
+        var izgara = new Grid();
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 200 });
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(130) });
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(84) });
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(84) });
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118) });
         return izgara;
     }
 
@@ -318,7 +318,7 @@ public static class SahaFormlari
         var ilk = Ui.Yazi(u.Ad, false, 13, true, true);
         var alt = Ui.Yazi(SdArayuz.Birlestir([u.Kod, u.Marka], " · ") + " · koli " + u.PackSize + " " + (u.Birim.Length > 0 ? u.Birim : "adet") + " · KDV %" + u.VatRate.SayiKisa(4), true, 11.5, false, true);
         var ilkSutun = Ui.Dikey(2, ilk, alt);
-        var rozetler = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 3, 0, 0) };
+        var rozetler = new WrapPanel { Margin = new Thickness(0, 3, 0, 0) };
         foreach (var kmp in u.Campaigns)
         {
             var r = Ui.Rozet(SalesRules.KampanyaMetni(kmp), kmp.Type == "b" ? "pembe" : "mor", true);
@@ -335,20 +335,20 @@ public static class SahaFormlari
 
         // Fiyat sütunu: geçerli fiyat kalın; kampanya varsa liste fiyatı altında üstü çizili.
         var fiyatSutun = Ui.Dikey(1);
-        fiyatSutun.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        fiyatSutun.HorizontalAlignment = HorizontalAlignment.Right;
         fiyatSutun.Margin = new Thickness(6, 0, 6, 0);
         var fiyat = Ui.Yazi(satis.ParaBicim(), false, 13, true);
-        fiyat.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        fiyat.HorizontalAlignment = HorizontalAlignment.Right;
         fiyatSutun.Children.Add(fiyat);
         if (indirimli)
         {
             var eski = Ui.Yazi(liste.ParaBicim(), true, 11.5);
-            eski.TextDecorations = System.Windows.TextDecorations.Strikethrough;
-            eski.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            eski.TextDecorations = TextDecorations.Strikethrough;
+            eski.HorizontalAlignment = HorizontalAlignment.Right;
             fiyatSutun.Children.Add(eski);
         }
         var koliFiyati = Ui.Yazi("koli " + (satis * u.PackSize).ParaBicim(), true, 11.5);
-        koliFiyati.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        koliFiyati.HorizontalAlignment = HorizontalAlignment.Right;
         fiyatSutun.Children.Add(koliFiyati);
         Grid.SetColumn(fiyatSutun, 1);
         izgara.Children.Add(fiyatSutun);
@@ -368,17 +368,17 @@ public static class SahaFormlari
         izgara.Children.Add(adet);
 
         var tutar = Ui.Yazi(string.Empty, false, 13, true);
-        tutar.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-        var bedava = Ui.Yazi(string.Empty, false, 11.5); bedava.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-        bedava.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "OkBrush");
+        tutar.HorizontalAlignment = HorizontalAlignment.Right;
+        var bedava = Ui.Yazi(string.Empty, false, 11.5); bedava.HorizontalAlignment = HorizontalAlignment.Right;
+        bedava.SetResourceReference(TextBlock.ForegroundProperty, "OkBrush");
         var tutarSutun = Ui.Dikey(1, tutar, bedava);
-        tutarSutun.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        tutarSutun.VerticalAlignment = VerticalAlignment.Center;
         tutarSutun.Margin = new Thickness(6, 0, 2, 0);
         Grid.SetColumn(tutarSutun, 4);
         izgara.Children.Add(tutarSutun);
 
-        var kok = new System.Windows.Controls.Border { BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 8, 0, 8), Child = izgara, Background = Brushes.Transparent };
-        kok.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineBrush");
+        var kok = new Border { BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 8, 0, 8), Child = izgara, Background = Brushes.Transparent };
+        kok.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
 
         koli.Degisti += (_, _) => degisti();
         adet.Degisti += (_, _) => degisti();
@@ -391,9 +391,9 @@ public static class SahaFormlari
         public required SalesRules.KatalogUrunu Urun { get; init; }
         public required SayiAlani Koli { get; init; }
         public required SayiAlani Adet { get; init; }
-        public required System.Windows.Controls.TextBlock Tutar { get; init; }
-        public required System.Windows.Controls.TextBlock Bedava { get; init; }
-        public required System.Windows.FrameworkElement Kok { get; init; }
+        public required TextBlock Tutar { get; init; }
+        public required TextBlock Bedava { get; init; }
+        public required FrameworkElement Kok { get; init; }
         public required string Ara { get; init; }
         public long KoliDeger => (long)Math.Max(0m, Math.Min(9999, decimal.Truncate(Koli.Deger ?? 0)));
         public long AdetDeger => (long)Math.Max(0m, Math.Min(99999, decimal.Truncate(Adet.Deger ?? 0)));
@@ -467,15 +467,15 @@ public static class SahaFormlari
         var secenekler = new WrapPanel();
         foreach (var (anahtar, etiket) in new[] { ("siparis_yok", "Sipariş yok"), ("isyeri_kapali", "İşyeri kapalı"), ("yetkili_yok", "Yetkili yok"), ("iade_alindi", "İade alındı") })
         {
-            var dugme = new System.Windows.Controls.RadioButton { Content = etiket, GroupName = grup, IsChecked = anahtar == secili, Margin = new Thickness(0, 0, 4, 4) };
-            dugme.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "SegmentToggle");
+            var dugme = new RadioButton { Content = etiket, GroupName = grup, IsChecked = anahtar == secili, Margin = new Thickness(0, 0, 4, 4) };
+            dugme.SetResourceReference(FrameworkElement.StyleProperty, "SegmentToggle");
             dugme.Checked += (_, _) => secili = anahtar;
             secenekler.Children.Add(dugme);
         }
         // Seçenek kabuğu: zemin ve sınır renkleri etkin temanın kaynaklarından gelir.
-        var temaKabugu = new System.Windows.Controls.Border { Child = secenekler, CornerRadius = new CornerRadius(9), Padding = new Thickness(3), BorderThickness = new Thickness(1), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        temaKabugu.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "HeaderBrush");
-        temaKabugu.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "LineBrush");
+        var temaKabugu = new Border { Child = secenekler, CornerRadius = new CornerRadius(9), Padding = new Thickness(3), BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Left };
+        temaKabugu.SetResourceReference(Border.BackgroundProperty, "HeaderBrush");
+        temaKabugu.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         var not = Ui.Metin("Not", null, "Rakip ürün, raf durumu, müşteri talebi…", false, null, null, 1000);
         var kaydet = TamDugme("Ziyareti kaydet", "ikincil", "konum", () =>
         {

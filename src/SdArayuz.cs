@@ -13,7 +13,7 @@ public static class SdArayuz
 {
     static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
-    internal static UIElement CountRow(int sayi, string renk, string metin, string? baglanti = null, System.Action? tikla = null,
+    internal static UIElement CountRow(int sayi, string renk, string metin, string? baglanti = null, Action? tikla = null,
         int? ikinciSayi = null, string? ikinciRenk = null, string? ikinciMetin = null)
     {
         var panel = new WrapPanel() { Margin = new Thickness(0, 0, 0, 6) };
@@ -163,22 +163,22 @@ public static class SdArayuz
             var kaynak = new BitmapImage();
             kaynak.BeginInit();
             kaynak.CacheOption = BitmapCacheOption.OnLoad;
-            kaynak.UriSource = new System.Uri(tam);
+            kaynak.UriSource = new Uri(tam);
             kaynak.DecodePixelHeight = (int)Math.Max(1.0, yukseklik * 2.0);
             kaynak.EndInit();
             kaynak.Freeze();
-            var g = new Image { Source = kaynak, Height = yukseklik, Stretch = System.Windows.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Resmi aç" };
+            var g = new Image { Source = kaynak, Height = yukseklik, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Resmi aç" };
             g.MouseLeftButtonUp += (_, _) => Ileti.KabuklaAc(tam);
             return g;
         }
-        catch (Exception e) when (e is System.IO.IOException or NotSupportedException or System.UriFormatException or ArgumentException or InvalidOperationException)
+        catch (Exception e) when (e is System.IO.IOException or NotSupportedException or UriFormatException or ArgumentException or InvalidOperationException)
         {
             return null;
         }
     }
 
     /// <summary>İşlemi çalıştırır; doğrulama ya da iş kuralı hatası bildirim olarak gösterilir.</summary>
-    public static bool Dene(Uygulama app, System.Action islem)
+    public static bool Dene(Uygulama app, Action islem)
     {
         try
         {
