@@ -31,7 +31,7 @@ public static class B2bSayfasi
             + "\nBu bağlantı yalnız size özeldir, lütfen paylaşmayın.";
 
         bool acik = SalesRules.B2bUrl(app, "x") != null;
-        var sonB2bSiparis = new System.Collections.Generic.Dictionary<long, Kayit>();
+        var sonB2bSiparis = new Dictionary<long, Kayit>();
 
         var ic = Ui.Dikey(16);
         if (!acik) ic.Children.Add(Ui.Uyari(
@@ -99,7 +99,7 @@ public static class B2bSayfasi
         return ic;
     }
 
-    static void Uret(Uygulama app, long musteriId, System.Action<long> git)
+    static void Uret(Uygulama app, long musteriId, Action<long> git)
     {
         var m = app.Bul("musteri", musteriId);
         if (m == null) return;
