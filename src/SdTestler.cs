@@ -253,15 +253,15 @@ public static class SdTestler
             var pl = Plasiyer(app, "TST-B2");
             var urun = Urun(app, "TST-B2B", 500);
             var mus = Musteri(app, "Test B2B Marketi", new Kayit { ["plasiyer_id"] = pl, ["b2b_aktif"] = 1 });
-            var m1 = app.Bul("musteri", mus)!;
-            app.Dogrula(System.Text.RegularExpressions.Regex.IsMatch(m1.Metin("b2b_token"), "^[a-f0-9]{32}$"), "B2B açılınca 32 haneli anahtar üretilmeli");
-            app.Dogrula((SalesRules.B2bMusteri(app, m1.Metin("b2b_token"))?.Id ?? 0) == mus, "Anahtar müşteriyi bulmalı");
+            var musteri = app.Bul("musteri", mus)!;
+            app.Dogrula(System.Text.RegularExpressions.Regex.IsMatch(musteri.Metin("b2b_token"), "^[a-f0-9]{32}$"), "B2B açılınca 32 haneli anahtar üretilmeli");
+            app.Dogrula((SalesRules.B2bMusteri(app, musteri.Metin("b2b_token"))?.Id ?? 0) == mus, "Anahtar müşteriyi bulmalı");
             app.Dogrula(SalesRules.B2bMusteri(app, new string('0', 32)) == null, "Geçersiz anahtar müşteri döndürmemeli");
 
             // En az tutar: 1 kolilik sepet reddedilmeli
-            var az = SalesRules.B2bSiparisOlustur(app, m1, Koli(urun, 1));
+            var az = SalesRules.B2bSiparisOlustur(app, musteri, Koli(urun, 1));
             app.Dogrula(!az.Ok, "En az tutarın altındaki B2B sepeti reddedilmeli");
-            var ok = SalesRules.B2bSiparisOlustur(app, m1, Koli(urun, 12).Birlestir(new Kayit { ["aciklama"] = "Cuma teslim olsun" }));
+            var ok = SalesRules.B2bSiparisOlustur(app, musteri, Koli(urun, 12).Birlestir(new Kayit { ["aciklama"] = "Cuma teslim olsun" }));
             app.Dogrula(ok.Ok, "B2B siparişi alınmalı: " + ok.Mesaj);
             var sip = app.Listele("siparis", new Kosul { ["siparis_no"] = ok.No })[0];
             app.Dogrula(sip.Metin("kaynak") == "b2b" && sip.Tam("plasiyer_id") == pl, "B2B siparişi müşterinin plasiyerine yazılmalı");
@@ -272,7 +272,7 @@ public static class SdTestler
 
             // Bloke müşteri: anahtar geçersiz sayılır
             app.Kaydet("musteri", new Kayit { ["durum"] = "bloke" }, mus);
-            app.Dogrula(SalesRules.B2bMusteri(app, m1.Metin("b2b_token")) == null, "Bloke müşterinin linki kapanmalı");
+            app.Dogrula(SalesRules.B2bMusteri(app, musteri.Metin("b2b_token")) == null, "Bloke müşterinin linki kapanmalı");
         });
 
         // ---- Kampanya oluşturma denetimleri ----
