@@ -53,7 +53,7 @@ public class ProgramTestleri
         app.DemoYukle();
 
         var durumlar = app.Listele("siparis").Select(s => s.Metin("durum")).ToHashSet();
-        Assert.Superset(durumlar, new HashSet<string> { "onay_bekliyor", "onaylandi", "toplaniyor", "sevk_edildi", "teslim_edildi" });
+        Assert.Superset(new HashSet<string> { "onay_bekliyor", "onaylandi", "toplaniyor", "sevk_edildi", "teslim_edildi" }, durumlar);
         Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `siparis` s WHERE ABS(s.`genel_toplam` - (SELECT SUM(`net_tutar` + `kdv_tutar`) "
             + "FROM `siparis_kalem` WHERE `siparis_id` = s.`id`)) > 0.01"));
         Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `musteri` m WHERE m.`erp_en_eski_vade` IS NULL AND ABS(COALESCE(m.`bakiye`, 0) - ("
