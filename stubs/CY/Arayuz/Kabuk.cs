@@ -313,7 +313,7 @@ sealed class KabukPenceresi : Window
         [
             k.MetinVeyaNull("_renk") is { } renk ? new Border { Width = 5, Height = 18, CornerRadius = new CornerRadius(2), Background = Tema.Koyu(renk), ToolTip = renk } : null,
             .. alanlar.Select(a => Deger(t, a, k)),
-            .. sanallar.Select(a => (object?)(k[a] is decimal or double ? Tr.SayiKisa(k[a]) : Cevir.Metin(k[a]))),
+            .. sanallar.Select(a => k[a] is decimal or double ? Tr.SayiKisa(k[a]) : Cevir.Metin(k[a])),
         ]).ToList();
         var tablo = Ui.Tablo(sutunlar, hucreler, null, i => KayitAc(t, satirlar[i].Id), "Kayıt yok.");
         var sayfa = new SayfaIcerigi(Ui.Kart(tablo), v.Cogul)
@@ -362,7 +362,7 @@ sealed class KabukPenceresi : Window
         {
             var ka = kv.Alanlar.Values.Take(8).ToList();
             y.Children.Add(Ui.Kart(Ui.Tablo(ka.Select(a => new TabloSutunu(a.Etiket, a.Tur is "tam" or "ondalik" or "para")),
-                app.Kalemler(t, id).Select(s => ka.Select(a => (object?)app.Goster(kv.Kod, a.Ad, s[a.Ad]))), bos: "Satır yok."), kv.Cogul));
+                app.Kalemler(t, id).Select(s => ka.Select(a => app.Goster(kv.Kod, a.Ad, s[a.Ad]))), bos: "Satır yok."), kv.Cogul));
         }
         foreach (var (tablo, olustur) in app.Davranis.Detaylar)
             if (tablo == t) y.Children.Add(Ui.Kart(olustur(k, app) as UIElement ?? Ui.Yazi("—", true)));

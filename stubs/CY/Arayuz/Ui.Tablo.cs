@@ -60,7 +60,7 @@ public static partial class Ui
             }
         }
 
-        Satir(s.Select(c => (object?)c.Baslik), true, false);
+        Satir(s.Select(c => c.Baslik), true, false);
         var n = 0;
         foreach (var satir in satirlar)
         {

@@ -71,16 +71,16 @@ public class Db(SqliteConnection baglanti)
 
     public Kayit? Satir(string sql, params object?[] a) => Satirlar(sql, a).FirstOrDefault();
 
-    object? Deger1(string sql, object?[] a)
+    object? TekDeger(string sql, object?[] a)
     {
         using var k = Komut(sql, a);
         var d = k.ExecuteScalar();
         return d is DBNull ? null : d;
     }
 
-    public long DegerTam(string sql, params object?[] a) => Cevir.Tam(Deger1(sql, a));
-    public decimal DegerOndalik(string sql, params object?[] a) => Cevir.Ondalik(Deger1(sql, a));
-    public string? DegerMetin(string sql, params object?[] a) => Deger1(sql, a) is { } d ? Cevir.Metin(d) : null;
+    public long DegerTam(string sql, params object?[] a) => Cevir.Tam(TekDeger(sql, a));
+    public decimal DegerOndalik(string sql, params object?[] a) => Cevir.Ondalik(TekDeger(sql, a));
+    public string? DegerMetin(string sql, params object?[] a) => TekDeger(sql, a) is { } d ? Cevir.Metin(d) : null;
 
     public List<long> KolonTam(string sql, params object?[] a)
         => Satirlar(sql, a).Select(s => Cevir.Tam(s.Values.FirstOrDefault())).ToList();

@@ -8,7 +8,7 @@ using static SahaDefter.Tests.ProgramTestleri;
 
 namespace SahaDefter.Tests;
 
-public class EksikIsTestleri
+public class IsKurallariTestleri
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -119,17 +119,17 @@ public class EksikIsTestleri
             ["vkn_tckn"] = "9876543210", ["vergi_dairesi"] = "Nilüfer", ["adres"] = "FSM Blv. No:5\nDaire 2", ["ilce"] = "Nilüfer"
         });
         var sid = app.Kaydet("siparis", new Kayit { ["musteri_id"] = mus, ["durum"] = "onaylandi" }, null, [Satir(urun, 5)]);
-        var sevk = Tr.TarihEkle(Tr.Bugun(), 1, "day");
+        var sevkTarihi = Tr.TarihEkle(Tr.Bugun(), 1, "day");
         var sv = app.Kaydet("sevkiyat", new Kayit
         {
-            ["tarih"] = sevk, ["arac_plaka"] = "16 SD 904", ["sofor_adi"] = "Test Şoför", ["sofor_tckn"] = "11111111110", ["durum"] = "yuklendi"
+            ["tarih"] = sevkTarihi, ["arac_plaka"] = "16 SD 904", ["sofor_adi"] = "Test Şoför", ["sofor_tckn"] = "11111111110", ["durum"] = "yuklendi"
         }, null, [new Kayit { ["siparis_id"] = sid }]);
         var irs = app.Kalemler("sevkiyat", sv)[0].Metin("irsaliye_no");
         var satirlar = SalesRules.EirsaliyeSatirlari(app, [app.Bul("sevkiyat", sv)!]);
         Assert.Equal(2, satirlar.Count);
         Assert.Equal(new List<string>
         {
-            irs, Saat.Bugun.ToString("dd.MM.yyyy", Inv), DateTime.Parse(sevk, Inv).ToString("dd.MM.yyyy", Inv), "1234567890", "9876543210",
+            irs, Saat.Bugun.ToString("dd.MM.yyyy", Inv), DateTime.Parse(sevkTarihi, Inv).ToString("dd.MM.yyyy", Inv), "1234567890", "9876543210",
             "Test İrsaliye Şarküteri", "Nilüfer", "FSM Blv. No:5 Daire 2", "Bursa", "Nilüfer", "16 SD 904", "Test Şoför", "11111111110",
             app.Bul("siparis", sid)!.Metin("siparis_no"), "TST-EIR", "Test ürünü TST-EIR", "60", "KGM"
         }, satirlar[1]);
